@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace beltetro.ellaLin.Models;
+
+/// <summary>
+/// Server reply to a code check; the JSON names are snake_case.
+/// </summary>
+public class CodeCheckResponse
+{
+    [JsonPropertyName("result")]
+    public string Result { get; set; }
+
+    [JsonPropertyName("time_remaining")]
+    public long TimeRemaining { get; set; }
+
+    [JsonPropertyName("feedback_eligible")]
+    public bool FeedbackEligible { get; set; }
+
+    [JsonPropertyName("session_count")]
+    public int SessionCount { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace beltetro.ellaLin.Models.Messages;
+
+/// <summary>
+/// Asks for all settings to be reset.
+/// </summary>
+public record RequestToResetSettingsMessage;

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using System.Text.Json;
+
+namespace beltetro.ellaLin.Models;
+
+/// <summary>
+/// Outbounds are kept as raw JSON elements. ServerId is -1 until it is assigned.
+/// </summary>
+public class XrayConfig
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; }
+
+    [JsonPropertyName("outbounds")]
+    public List<JsonElement> Outbounds { get; set; }
+
+    public int ServerId { get; set; } = -1;
+}
+
+public class XrayParameters
+{
+}

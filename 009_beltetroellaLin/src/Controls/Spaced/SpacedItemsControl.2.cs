@@ -1,0 +1,78 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace beltetro.ellaLin.Controls.Spaced;
+
+/// <summary>
+/// Represents an items control where each item is vertically spaced by a specified gap, except for the first and last items, which have only half the gap on respective sides.
+/// </summary>
+public class SpacedItemsControl : ItemsControl
+{
+    /// <summary>
+    /// This dependency property defines the property for the gap between elements within the items control.
+    /// </summary>
+    public static readonly DependencyProperty GapProperty = DependencyProperty.Register(
+        nameof(Gap),
+        typeof(double),
+        typeof(SpacedItemsControl),
+        new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsArrange));
+
+    /// <summary>
+    /// This property specifies the vertical gap between elements within the items control.
+    /// </summary>
+    public double Gap
+    {
+        get => (double)GetValue(GapProperty);
+        set => SetValue(GapProperty, value);
+    }
+
+    /// <summary>
+    /// Overrides the base implementation to apply vertical margins to item containers, creating a spaced-out effect.
+    /// </summary>
+    /// <param name="element">The container element that is being prepared for item presentation.</param>
+    /// <param name="item">The data item that the container represents.</param>
+    protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+    {
+        base.PrepareContainerForItemOverride(element, item);
+
+        if (element is not FrameworkElement frameworkElement)
+        {
+            return;
+        }
+
+        // Margins depend on the item's position and are set only when the container is prepared.
+        // Inserting or removing items does not update neighbours, so the old last item keeps its
+        // edges.
+        int index = this.ItemContainerGenerator.IndexFromContainer(element);
+        int itemCount = this.Items.Count;
+
+        // With Gap 8 and three items the margins are 0/8, 8/8 and 8/0, so adjacent items sit 16
+        // apart, twice the Gap. A single item hits the first branch and gets only a bottom margin.
+        if (index == 0)
+        {
+            frameworkElement.Margin = new Thickness(0, 0, 0, Gap);
+        }
+        else if (index == itemCount - 1)
+        {
+            frameworkElement.Margin = new Thickness(0, Gap, 0, 0);
+        }
+        else
+        {
+            frameworkElement.Margin = new Thickness(0, Gap, 0, Gap);
+        }
+    }
+
+    protected override void ClearContainerForItemOverride(DependencyObject element, object item)
+    {
+        base.ClearContainerForItemOverride(element, item);
+
+        if (element is not FrameworkElement frameworkElement)
+        {
+            return;
+        }
+
+        // Containers are reset when recycled, so a reused container does not carry an old
+        // position's margin.
+        frameworkElement.Margin = new Thickness(0);
+    }
+}

@@ -1,0 +1,11 @@
+namespace beltetro.ellaLin.Infrastructure.Models.Enums;
+
+public enum Scenarios
+{
+    Resources,
+    Games,
+    Shopping,
+    Work,
+    Security,
+    Random
+}

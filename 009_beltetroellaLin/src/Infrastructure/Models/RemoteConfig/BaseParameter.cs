@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace beltetro.ellaLin.Infrastructure.Models.RemoteConfig
+{
+    public class BaseParameter
+    {
+        [JsonPropertyName("defaultValue")]
+        public DefaultValueBase DefaultValue { get; set; }
+
+        [JsonPropertyName("valueType")]
+        public string ValueType { get; set; }
+
+        public class DefaultValueBase
+        {
+            [JsonPropertyName("value")]
+            public string Value { get; set; }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace beltetro.ellaLin.Infrastructure.Models.RemoteConfig
+{
+    /// <summary>
+    /// Record equality compares the code and both names by value.
+    /// </summary>
+    public record RequestServer
+    {
+        [JsonPropertyName("code")]
+        public string Code { get; set; }
+
+        [JsonPropertyName("name_en")]
+        public string NameEn { get; set; }
+
+        [JsonPropertyName("name_ru")]
+        public string NameRu { get; set; }
+    }
+}

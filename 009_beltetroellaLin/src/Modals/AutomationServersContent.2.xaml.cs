@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace beltetro.ellaLin.Modals
+{
+    public partial class AutomationServersContent : UserControl
+    {
+        /// <summary>
+        /// Content-only control with no code-behind logic.
+        /// </summary>
+        public AutomationServersContent()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace beltetro.ellaLin.Pages;
+
+public partial class SpeedtestPage : UserControl
+{
+}
