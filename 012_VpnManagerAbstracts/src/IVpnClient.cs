@@ -1,12 +1,11 @@
 using VpnManager.Abstracts.Entities;
-using VpnManager.Abstracts.Interfaces;
 
 namespace VpnManager.Abstracts
 {
     /// <summary>
     /// What the <see cref="VpnClientManager"/> and its callers use of a client, whatever its config.
     /// </summary>
-    public interface IVpnClient : IDisposable
+    public interface IVpnClient
     {
         VpnState State { get; }
 
@@ -19,8 +18,6 @@ namespace VpnManager.Abstracts
         event EventHandler<BytesResponseEventArgs> BytesReceived;
 
         void Disconnect();
-        void RequestState();
-        void EnableNativeLogging(string fileName, ILogger? logger = null);
         void DisableNativeLogging();
     }
 }

@@ -6,7 +6,7 @@ namespace VpnManager.Abstracts
     /// <summary>
     /// Base of every VPN client: one config type, one state, and logging to the handed-in logger.
     /// </summary>
-    public abstract class VpnClient<TConfig> : IVpnClient
+    public abstract class VpnClient<TConfig> : IVpnClient, IDisposable
     {
         protected ILogger? _logger;
 
