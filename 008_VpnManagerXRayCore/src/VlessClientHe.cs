@@ -1503,7 +1503,7 @@ namespace VpnManager.XRay.Core
             if (process.WaitForExit(StartupRetryDelayMs))
             {
                 var exitCode = SafeGetExitCode(process);
-                throw new InvalidOperationException($"{Path.GetFileName(fileName)} exited immediately with code {exitCode}. Config: {configPath}");
+                throw new InvalidOperationException($"{Path.GetFileNameWithoutExtension(fileName)} exited immediately with code {exitCode}. Config: {configPath}");
             }
 
             return process;
