@@ -3,12 +3,13 @@ namespace beltetro.ellaLin.Models.Messages;
 public class OptimalServerRefreshedMessage
 {
     /// <summary>
-    /// Written as Server.Server because the namespace and the class share the name.
+    /// Written as Models.Server.Server because the namespaces Models.Server and Models.Messages.Server
+    /// share the name of the class.
     /// </summary>
-    public OptimalServerRefreshedMessage(Server.Server server)
+    public OptimalServerRefreshedMessage(Models.Server.Server server)
     {
         Server = server;
     }
 
-    public Server.Server Server { get; }
+    public Models.Server.Server Server { get; }
 }

@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Constants;
+
+public static class Constants
+{
+}

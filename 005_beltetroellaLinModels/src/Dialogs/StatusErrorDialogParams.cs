@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Dialogs;
+
+public class StatusErrorDialogParams
+{
+}

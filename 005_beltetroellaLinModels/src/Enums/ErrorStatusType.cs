@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Enums;
+
+public enum ErrorStatusType
+{
+}

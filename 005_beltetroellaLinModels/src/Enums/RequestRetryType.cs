@@ -1,0 +1,6 @@
+namespace beltetro.ellaLin.Models.Enums;
+
+public enum RequestRetryType
+{
+   None
+}

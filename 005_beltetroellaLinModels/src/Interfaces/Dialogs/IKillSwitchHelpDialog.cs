@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
+
+public interface IKillSwitchHelpDialog
+{
+}

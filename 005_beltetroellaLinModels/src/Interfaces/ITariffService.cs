@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Interfaces;
+
+public interface ITariffService
+{
+}

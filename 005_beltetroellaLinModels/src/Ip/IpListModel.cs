@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Ip;
+
+public class IpListModel
+{
+}

@@ -1,0 +1,5 @@
+namespace beltetro.ellaLin.Models.Messages.Server;
+
+public class ServersAddedMessage
+{
+}

@@ -1,0 +1,1 @@
+namespace beltetro.ellaLin.Models.Messages; public class ThemeChangedMessage {}
