@@ -1,5 +1,9 @@
 namespace beltetro.ellaLin.Models.Interfaces;
 
-public interface IGlitchTipReportingService
+/// <summary>
+/// Sends crash and error reports.
+/// </summary>
+public interface IGlitchTipReportingService : IDisposable
 {
+   void Initialize();
 }

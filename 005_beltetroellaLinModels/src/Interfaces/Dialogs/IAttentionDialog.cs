@@ -1,5 +1,8 @@
+using beltetro.ellaLin.Models.Dialogs;
+
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IAttentionDialog
-{
-}
+/// <summary>
+/// Asks the user to confirm or dismiss a notice.
+/// </summary>
+public interface IAttentionDialog : IDialog<CustomDialogParams>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface ICheckIpAddressDialog
-{
-}
+/// <summary>
+/// Checks and shows the current IP address.
+/// </summary>
+public interface ICheckIpAddressDialog : IDialog<bool>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IKillSwitchHelpDialog
-{
-}
+/// <summary>
+/// Explains the kill switch.
+/// </summary>
+public interface IKillSwitchHelpDialog : IDialog<bool>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IL2TpPptpPasswordDialog
-{
-}
+/// <summary>
+/// Asks for the L2TP/PPTP password.
+/// </summary>
+public interface IL2TpPptpPasswordDialog : IDialog<string>;

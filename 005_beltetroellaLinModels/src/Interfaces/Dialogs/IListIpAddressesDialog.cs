@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IListIpAddressesDialog
-{
-}
+/// <summary>
+/// Lists the IP addresses to change to.
+/// </summary>
+public interface IListIpAddressesDialog : IDialog<bool>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface INotFoundEmailDialog
-{
-}
+/// <summary>
+/// Tells that no account has the e-mail entered.
+/// </summary>
+public interface INotFoundEmailDialog : IDialog<bool>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IObfuscationHelpDialog
-{
-}
+/// <summary>
+/// Explains obfuscation.
+/// </summary>
+public interface IObfuscationHelpDialog : IDialog<bool>;

@@ -1,5 +1,8 @@
+using beltetro.ellaLin.Models.Dialogs;
+
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IProgressDialog
-{
-}
+/// <summary>
+/// Shows the progress of a long operation, which the user may cancel.
+/// </summary>
+public interface IProgressDialog : IDialog<ProgressDialogParams>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface ISelectServerDialog
-{
-}
+/// <summary>
+/// Asks the user to select a server first.
+/// </summary>
+public interface ISelectServerDialog : IDialog<bool>;

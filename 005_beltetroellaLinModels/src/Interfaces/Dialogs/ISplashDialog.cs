@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface ISplashDialog
-{
-}
+/// <summary>
+/// The splash shown while the program starts.
+/// </summary>
+public interface ISplashDialog : IDialog<bool>;

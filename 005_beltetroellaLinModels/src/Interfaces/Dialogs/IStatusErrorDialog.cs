@@ -1,5 +1,8 @@
+using beltetro.ellaLin.Models.Dialogs;
+
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IStatusErrorDialog
-{
-}
+/// <summary>
+/// Shows the details of a failed request.
+/// </summary>
+public interface IStatusErrorDialog : IDialog<StatusErrorDialogParams>;

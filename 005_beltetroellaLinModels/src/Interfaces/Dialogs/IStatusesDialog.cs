@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IStatusesDialog
-{
-}
+/// <summary>
+/// Shows the statuses of the running operations.
+/// </summary>
+public interface IStatusesDialog : IDialog<bool>;

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 
-public interface IUpdateAvailableDialog
-{
-}
+/// <summary>
+/// Tells that a new version is available.
+/// </summary>
+public interface IUpdateAvailableDialog : IDialog<bool>;

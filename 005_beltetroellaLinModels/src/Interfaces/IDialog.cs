@@ -1,5 +1,0 @@
-namespace beltetro.ellaLin.Models.Interfaces;
-
-public interface IDialog<T>
-{
-}
