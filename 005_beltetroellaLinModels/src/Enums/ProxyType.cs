@@ -1,5 +1,11 @@
 namespace beltetro.ellaLin.Models.Enums;
 
-public enum ProxyType
+/// <summary>
+/// Kind of the user's proxy; the "ProxyType" setting stores it as a byte.
+/// </summary>
+public enum ProxyType : byte
 {
+   Http = 0,
+   Socks4,
+   Socks5
 }

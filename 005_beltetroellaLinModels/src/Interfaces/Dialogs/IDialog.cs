@@ -5,6 +5,6 @@ namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 /// </summary>
 public interface IDialog<in T>
 {
-   Task<DialogResult> ShowAsync(T parameter);
+   Task<DialogResult> ShowAsync(T parameter = default!);
    void Dismiss();
 }
