@@ -12,6 +12,7 @@ public interface IAuthService
    event EventHandler<AuthErrorCode>? ErrorCodeChanged;
 
    List<ActivationCode> AvailableCodes { get; }
+   bool IsInitialStartupLoad { get; set; }
    string LastEnteredEmail { get; set; }
    AuthState? State { get; }
 

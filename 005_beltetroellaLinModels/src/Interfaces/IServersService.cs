@@ -20,6 +20,7 @@ public interface IServersService
    string? GetCurrentServerName(Server.Server? server = null);
    Server.Server? GetServerForAutoConnect();
    void KeepOptimalServer(Server.Server connectedServer);
+   void RefreshOptimalServer();
    Task RefreshServerStatusesAsync(CancellationToken cancellationToken = default);
    Task RefreshServersAsync();
    void SelectAutoConnectServer(Server.Server server);

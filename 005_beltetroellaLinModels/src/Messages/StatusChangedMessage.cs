@@ -1,5 +1,33 @@
+using beltetro.ellaLin.Models.Enums;
+
 namespace beltetro.ellaLin.Models.Messages;
 
-public class StatusChangedMessage
+/// <summary>
+/// A status to show: its kind, its progress and its texts, and for a failed request the details
+/// that the error dialog shows (endpoint, status code, request id, server reply).
+/// </summary>
+public class StatusChangedMessage(
+   StatusType status,
+   ProgressStatusType progressStatusType,
+   List<string> messages,
+   bool isSigningIn = false,
+   ErrorStatusType errorStatusType = ErrorStatusType.None,
+   bool needToShowModal = false,
+   string endpoint = "",
+   string statusCode = "",
+   string requestId = "",
+   string serverReply = "",
+   bool isAuthError = false)
 {
+   public StatusType Status { get; } = status;
+   public ProgressStatusType ProgressStatusType { get; } = progressStatusType;
+   public List<string> Messages { get; } = messages;
+   public bool IsSigningIn { get; } = isSigningIn;
+   public ErrorStatusType ErrorStatusType { get; } = errorStatusType;
+   public bool NeedToShowModal { get; } = needToShowModal;
+   public string Endpoint { get; } = endpoint;
+   public string StatusCode { get; } = statusCode;
+   public string RequestId { get; } = requestId;
+   public string ServerReply { get; } = serverReply;
+   public bool IsAuthError { get; } = isAuthError;
 }

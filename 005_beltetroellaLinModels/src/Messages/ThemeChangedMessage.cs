@@ -1,1 +1,12 @@
-namespace beltetro.ellaLin.Models.Messages; public class ThemeChangedMessage {}
+using beltetro.ellaLin.Models.Enums;
+
+namespace beltetro.ellaLin.Models.Messages;
+
+/// <summary>
+/// Sent after the colour theme changed. NormalTheme is the theme now chosen (Auto stays Auto).
+/// </summary>
+public class ThemeChangedMessage(Theme normalTheme, Theme previousTheme)
+{
+   public Theme NormalTheme { get; } = normalTheme;
+   public Theme PreviousTheme { get; } = previousTheme;
+}

@@ -1,5 +1,10 @@
 namespace beltetro.ellaLin.Models.Messages;
 
-public class TimerTickMessage
+/// <summary>
+/// Sent every second; VpnConnectedTime is when the connection came up, MinValue while there is
+/// none.
+/// </summary>
+public class TimerTickMessage(DateTimeOffset vpnConnectedTime)
 {
+   public DateTimeOffset VpnConnectedTime { get; } = vpnConnectedTime;
 }

@@ -1,5 +1,6 @@
 namespace beltetro.ellaLin.Models.Messages;
 
-public class UserMouseActivityMessage
-{
-}
+/// <summary>
+/// Sent when the user moves the mouse over the window; the type itself is the signal.
+/// </summary>
+public class UserMouseActivityMessage;

@@ -1,5 +1,9 @@
 namespace beltetro.ellaLin.Models.Messages;
 
-public class WindowFocusChangedMessage
+/// <summary>
+/// Sent when the main window gains or loses the focus.
+/// </summary>
+public class WindowFocusChangedMessage(bool isFocused)
 {
+   public bool IsFocused { get; } = isFocused;
 }

@@ -1,5 +1,9 @@
 namespace beltetro.ellaLin.Models.Messages;
 
-public class WindowVisibilityChangedMessage
+/// <summary>
+/// Sent after the main window was shown or hidden.
+/// </summary>
+public class WindowVisibilityChangedMessage(bool isVisible)
 {
+   public bool IsVisible { get; } = isVisible;
 }

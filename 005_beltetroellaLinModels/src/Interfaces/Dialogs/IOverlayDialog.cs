@@ -6,4 +6,6 @@ namespace beltetro.ellaLin.Models.Interfaces.Dialogs;
 public interface IOverlayDialog
 {
    bool IsShown { get; }
+
+   void FocusSelf();
 }

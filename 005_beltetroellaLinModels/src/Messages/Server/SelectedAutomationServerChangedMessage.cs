@@ -1,5 +1,9 @@
 namespace beltetro.ellaLin.Models.Messages.Server;
 
-public class SelectedAutomationServerChangedMessage
+/// <summary>
+/// Sent after the server for automatic connection changed.
+/// </summary>
+public class SelectedAutomationServerChangedMessage(Models.Server.Server server)
 {
+   public Models.Server.Server Server { get; } = server;
 }

@@ -1,5 +1,9 @@
 namespace beltetro.ellaLin.Models.Messages.Server;
 
-public class ServersReadyChangedMessage
+/// <summary>
+/// Sent when the server list becomes ready or stops being ready.
+/// </summary>
+public class ServersReadyChangedMessage(bool isReady)
 {
+   public bool IsReady { get; } = isReady;
 }
