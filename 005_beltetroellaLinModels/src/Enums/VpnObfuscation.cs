@@ -2,7 +2,8 @@ namespace beltetro.ellaLin.Models.Enums;
 
 /// <summary>
 /// Obfuscation of a protocol. The first name of each value is the one the "Obfuscations" setting
-/// and the remote config hold ('-' written as '_'), which ToString gives and Enum.TryParse reads;
+/// and the remote config hold ('-' written as '_'), which Enum.TryParse reads (ToString of a value with several names
+/// may give any of them);
 /// the numbers are what VpnProtocolExtensions.SupportsObfuscation checks. The other names stand
 /// for the same values.
 /// </summary>

@@ -3,7 +3,8 @@ namespace beltetro.ellaLin.Models.Enums;
 /// <summary>
 /// VPN protocol; the "Protocol" setting stores it as a byte, 255 standing for the automatic
 /// choice. The first name of each value is its wire name: the key of the server's "services"
-/// entry and the "protocol" of the remote config, which ToString gives and Enum.TryParse reads.
+/// entry and the "protocol" of the remote config, which Enum.TryParse reads (ToString of a value with several names
+/// may give any of them).
 /// The other names stand for the same values, since the callers read one protocol under several
 /// names.
 /// </summary>
