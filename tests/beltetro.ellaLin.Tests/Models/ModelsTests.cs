@@ -69,13 +69,19 @@ public class ModelsTests
    [Fact]
    public void VpnProtocol_WireNamesParseAndPrintAsStoredValues()
    {
+      // ToString gives the wire name back: Services lookups and the saved auto-connect choice use it.
+      string[] wire = ["ovpn_udp", "ovpn_tcp", "wg", "xray", "l2tp", "pptp", "ikev2", "amneziawg",
+         "wstunnel_tls_wg_tcp", "wstunnel_ru_land_wg_udp", "none", "auto"];
+      foreach (var name in wire)
+         Assert.Equal(name, Enum.Parse<VpnProtocol>(name).ToString());
       Assert.Equal(255, (byte)VpnProtocol.Auto);
-      Assert.Equal(VpnProtocol.Automatic, (VpnProtocol)255);
-      Assert.True(Enum.TryParse("ovpn_udp", true, out VpnProtocol udp));
-      Assert.Equal(VpnProtocol.OpenVPN, udp);
+      Assert.Equal("xray", VpnProtocol.XRay.ToString());
+      Assert.Equal("wg", VpnProtocol.WgForWindows.ToString());
       Assert.True(Enum.TryParse("WG", true, out VpnProtocol wg));
       Assert.Equal(VpnProtocol.WireGuard, wg);
       Assert.NotEqual(VpnProtocol.WireGuard, VpnProtocol.AmneziaWG);
+      Assert.Equal("chameleon_2", VpnObfuscation.Stealth.ToString());
+      Assert.Equal("pure_ws", VpnObfuscation.Wss.ToString());
    }
 
    [Fact]
