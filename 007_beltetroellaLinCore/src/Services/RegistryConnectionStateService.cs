@@ -49,7 +49,7 @@ public class RegistryConnectionStateService : IRegistryConnectionStateService
         }
     }
 
-    public (bool wasConnected, int serverId) GetLastConnectionState()
+    public (bool IsConnected, int ServerId) GetLastConnectionState()
     {
         try
         {
