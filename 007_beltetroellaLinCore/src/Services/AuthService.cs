@@ -25,7 +25,7 @@ using Models.Enums;
 using Models.Interfaces;
 using Models.Messages;
 using Providers;
-using Helpers;
+using beltetro.ellaLin.Helpers;
 using Settings;
 
 public partial class AuthService : IAuthService
@@ -107,7 +107,7 @@ public partial class AuthService : IAuthService
         var userEmail = SettingsProvider.Instance.GetSetting<string?>("UserEmail");
         if (!string.IsNullOrWhiteSpace(userEmail))
         {
-            var codes = JsonFileHelper.ReadJson<List<ActivationCode>>(Constants.AppDataVersionFolder);
+            var codes = JsonFileHelper.ReadJson<List<ActivationCode>>(Constants.AppDataVersionFolder, "data");
             if (codes != null)
             {
                 // Entries are compared by Code; only codes not yet listed are added.
@@ -120,7 +120,7 @@ public partial class AuthService : IAuthService
                 // includes the entry built from settings.
                 if (force)
                 {
-                    JsonFileHelper.WriteJson(AvailableCodes, Constants.AppDataVersionFolder);
+                    JsonFileHelper.WriteJson(AvailableCodes, Constants.AppDataVersionFolder, "data");
                 }
             }
         }
@@ -214,11 +214,11 @@ public partial class AuthService : IAuthService
         }
 
         // Codes are masked in the log; e-mail addresses are logged as entered.
-        var searchText = input.IsEmail() ? input : ServiceLocator.TextService.MaskCode(input);
+        var searchText = ValidationHelper.IsEmail(input) ? input : ServiceLocator.TextService.MaskCode(input);
 
         _logger.LogInformation($"Starting the authorization process. Input: {searchText}");
 
-        if (input.IsEmail())
+        if (ValidationHelper.IsEmail(input))
         {
             LastEnteredEmail = input;
             SetState(AuthState.WaitingForPinCode);
@@ -509,7 +509,7 @@ public partial class AuthService : IAuthService
             }
 
             // The list is written only after both requests succeed.
-            JsonFileHelper.WriteJson(AvailableCodes, Constants.AppDataVersionFolder);
+            JsonFileHelper.WriteJson(AvailableCodes, Constants.AppDataVersionFolder, "data");
             
             return true;
         }

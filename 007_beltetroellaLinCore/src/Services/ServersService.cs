@@ -19,6 +19,7 @@ using beltetro.ellaLin.Models.Messages.Server;
 using beltetro.ellaLin.Models.Server;
 using CommunityToolkit.Mvvm.Messaging;
 using VpnManager.Abstracts.Entities;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 
 namespace beltetro.ellaLin.Core.Services
 {

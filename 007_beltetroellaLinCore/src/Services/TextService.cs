@@ -21,6 +21,19 @@ public class TextService
         return text.Length > maxLength ? $"{text[..maxLength]}..." : text;
     }
     
+    /// <summary>
+    /// Hides a code in the log: only the last four characters stay, so "ABCDEFGH" becomes
+    /// "****EFGH"; codes of four characters or fewer are fully starred.
+    /// </summary>
+    public string MaskCode(string code)
+    {
+        if (string.IsNullOrEmpty(code)) return code ?? "null";
+
+        return code.Length <= 4
+            ? new string('*', code.Length)
+            : new string('*', code.Length - 4) + code[^4..];
+    }
+
     public int CompareVersions(string version1, string version2)
     {
         // A blank version sorts after any other, even when both are blank.

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
 using beltetro.ellaLin.Models.Enums;
 using beltetro.ellaLin.Models.Messages;
+using beltetro.ellaLin.Settings;
 
 namespace beltetro.ellaLin.Core.Services;
 
