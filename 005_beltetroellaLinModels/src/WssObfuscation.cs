@@ -18,4 +18,7 @@ public class WssObfuscation
    
    [JsonPropertyName("url")]
    public string Url { get; set; } = string.Empty;
+
+   [JsonPropertyName("port")]
+   public int? Port { get; set; }
 }

@@ -23,6 +23,7 @@ public interface IServersService
    void RefreshOptimalServer();
    Task RefreshServerStatusesAsync(CancellationToken cancellationToken = default);
    Task RefreshServersAsync();
+   Task RefreshServersAsync(CancellationToken cancellationToken);
    void SelectAutoConnectServer(Server.Server server);
    void SelectServer(Server.Server server, bool isOptimal = false, bool isNotify = true);
 }

@@ -1,3 +1,4 @@
+using beltetro.ellaLin.Core.Helpers;
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.NetworkInformation;

@@ -1,3 +1,4 @@
+using beltetro.ellaLin.Core.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

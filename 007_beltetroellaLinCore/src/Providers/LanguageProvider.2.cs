@@ -1,8 +1,10 @@
 using System;
 using System.Windows;
+using System.Windows.Markup;
 using CommunityToolkit.Mvvm.Messaging;
 using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Models.Messages;
+using beltetro.ellaLin.Settings;
 
 namespace beltetro.ellaLin.Core.Providers;
 
@@ -10,6 +12,11 @@ public class LanguageProvider
 {
     private const string ResourceDirectory = "Assets/Texts/";
     private ResourceDictionary? _currentDictionary;
+
+    /// <summary>
+    /// Starts as en-US, and only this class can change it.
+    /// </summary>
+    public XmlLanguage CurrentCulture { get; private set; } = XmlLanguage.GetLanguage("en-US");
 
     public void ApplyLanguage(string languageCode)
     {

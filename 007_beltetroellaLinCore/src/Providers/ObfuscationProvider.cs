@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using CommunityToolkit.Mvvm.Messaging;
 using beltetro.ellaLin.Models.Constants;
 using beltetro.ellaLin.Models.Enums;
 using beltetro.ellaLin.Settings;

@@ -83,7 +83,7 @@ public class SplitTunnelIpProvider
         var normalizedIps = NormalizeIpAddresses(ipAddresses);
 
         var serializedIps = JsonSerializer.Serialize(normalizedIps);
-        SettingsProvider.Instance.SetSetting("SplitTunnelIpAddressesJson", serializedIps, broadcast: false);
+        SettingsProvider.Instance.SetSetting("SplitTunnelIpAddressesJson", serializedIps, false);
         // The change message carries the same serialized JSON string that was just stored.
         WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("SplitTunnelIpAddressesJson", serializedIps));
         _logger.LogInformation($"Saved {normalizedIps.Count} split-tunneling IP address(es).");
@@ -91,7 +91,7 @@ public class SplitTunnelIpProvider
 
     public void SaveIncludeMode(bool includeMode)
     {
-        SettingsProvider.Instance.SetSetting("SplitTunnelIpIncludeMode", includeMode, broadcast: false);
+        SettingsProvider.Instance.SetSetting("SplitTunnelIpIncludeMode", includeMode, false);
         WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("SplitTunnelIpIncludeMode", includeMode));
         _logger.LogInformation("Saved split-tunneling IP mode: " + (includeMode ? "include" : "exclude") + ".");
     }

@@ -86,7 +86,7 @@ public class TimerProvider
             // Set before the refresh is queued, so later ticks skip it until the interval passes.
             // The debouncer collapses calls made within 2 s into one.
             _nextIpRefreshTime = DateTimeOffset.Now.Add(PollingConfig.IpRefreshInterval);
-            _geoIpDebouncer.Debounce(() => ServiceLocator.IpService.RefreshInfoAsync(forceRefresh: true));
+            _geoIpDebouncer.Debounce(() => ServiceLocator.IpService.RefreshInfoAsync(force: true));
         }
 
         var currentState = ServiceLocator.VpnService.CurrentState;

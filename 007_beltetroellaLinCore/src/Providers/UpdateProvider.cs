@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Security.AccessControl;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
+using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
 using beltetro.ellaLin.Core.Interop;
 using beltetro.ellaLin.Core.Services;
@@ -198,7 +199,7 @@ public class UpdateProvider
 
                 if (exitCode == 0)
                 {
-                    WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(nameof(SettingsProvider.Instance.LastConnectedServerId), ServiceLocator.VpnService.CurrentServer?.Id ?? -1));
+                    WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("LastConnectedServerId", ServiceLocator.VpnService.CurrentServer?.Id ?? -1));
                     ServiceLocator.Logger.LogInformation("Update installed successfully. Closing application.");
 
                     // Exit is deferred by one second on a separate task so that this handler can
@@ -457,8 +458,8 @@ public class UpdateProvider
     public async Task<bool> AutoUpdateAsync()
     {
         var result = false;
-        var websiteDomain = SettingsProvider.Instance.GetSetting<string>(nameof(SettingModel.WebsiteDomain), string.Empty);
-        var updateEndpoint = SettingsProvider.Instance.GetSetting<string>(nameof(SettingModel.UpdateEndpoint), string.Empty);
+        var websiteDomain = SettingsProvider.Instance.GetSetting<string>("WebsiteDomain", string.Empty);
+        var updateEndpoint = SettingsProvider.Instance.GetSetting<string>("UpdateEndpoint", string.Empty);
         // Without both settings, no dialog is shown and false is returned.
         if (!string.IsNullOrWhiteSpace(websiteDomain) && !string.IsNullOrWhiteSpace(updateEndpoint))
         {

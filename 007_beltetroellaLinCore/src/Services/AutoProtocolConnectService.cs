@@ -14,6 +14,7 @@ using beltetro.ellaLin.Models.Messages;
 using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using VpnManager.Abstracts.Entities;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 
 
 namespace beltetro.ellaLin.Core.Services;

@@ -3,7 +3,6 @@ using beltetro.ellaLin.Core.Providers;
 using beltetro.ellaLin.Helpers;
 using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Enums;
-using beltetro.ellaLin.Models.Features;
 using beltetro.ellaLin.Models.Interfaces;
 using beltetro.ellaLin.Models.Messages;
 using beltetro.ellaLin.Settings;
@@ -223,8 +222,8 @@ public class TariffService : ITariffService
                     StatusType.Error,
                     ProgressStatusType.NoProgress,
                     new List<string> { errorTitle, $"{errorDetail} {statusCode} {reason}", secondLine },
-                    subject: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}"),
-                    errorContent: $"{statusCode} {reason}".Trim()));
+                    endpoint: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}"),
+                    statusCode: $"{statusCode} {reason}".Trim()));
 
                 // Logs at most the first 160 characters of the body.
                 ServiceLocator.Logger.LogError($"HTTP {statusCode} {reason} while loading tariffs. Body: {tariffsBody[..Math.Min(tariffsBody.Length, 160)]}");
@@ -246,7 +245,7 @@ public class TariffService : ITariffService
                     StatusType.Error,
                     ProgressStatusType.NoProgress,
                     new List<string> { errorTitle, errorDetail, secondLine },
-                    subject: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
+                    endpoint: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
 
                 ServiceLocator.Logger.LogError($"Failed to parse tariffs response. Body: {tariffsBody[..Math.Min(tariffsBody.Length, 160)]}");
 
@@ -329,7 +328,7 @@ public class TariffService : ITariffService
                     StatusType.Error,
                     ProgressStatusType.NoProgress,
                     new List<string> { errorTitle, errorDetail, secondLine },
-                    subject: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
+                    endpoint: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
 
                 ServiceLocator.Logger.LogError($"Failed to parse tariffs data: {ex.Message}. Body: {tariffsBody[..Math.Min(tariffsBody.Length, 160)]}");
 

@@ -58,7 +58,7 @@ public class VpnConfigService : IVpnConfigService
                 try
                 {
                     IsReady = false;
-                    WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Connecting, ProgressStatusType.Indeterminate, [(Application.Current.TryFindResource("GettingOpenVpnCertificatesAndDownloadServerListString")?.ToString() ?? string.Empty)], visible: true));
+                    WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Connecting, ProgressStatusType.Indeterminate, [(Application.Current.TryFindResource("GettingOpenVpnCertificatesAndDownloadServerListString")?.ToString() ?? string.Empty)], true));
                     await InitializeOpenVpnConfigsAsync();
                     IsReady = true;
                     WeakReferenceMessenger.Default.Send(new ConfigsReadyMessage(true));
@@ -241,7 +241,7 @@ public class VpnConfigService : IVpnConfigService
         {
             // When this method is called from the code-change handler, HandleAndReportConfigError
             // reports the rethrown exception again after this status.
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, Application.Current.TryFindResource("ErrorUnzippingOpenVpnArchiveString")?.ToString() ?? string.Empty], visible: true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName("/api/vpn_get_config.php")));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, Application.Current.TryFindResource("ErrorUnzippingOpenVpnArchiveString")?.ToString() ?? string.Empty], true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName("/api/vpn_get_config.php")));
             _logger.LogError($"Error extracting OpenVPN config files. {ex.Message}");
             throw;
         }
@@ -347,7 +347,7 @@ public class VpnConfigService : IVpnConfigService
                 var err = Application.Current.TryFindResource("HttpServerReturnedErrorPrefixString")?.ToString() ?? "Server returned error";
                 var line1 = $"{err} {(int)response.StatusCode} {response.ReasonPhrase}";
                 var line2 = BuildServerReplySecondLine(body);
-                WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, line1, line2], visible: true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName("/api/vpn_get_config_wg.php"), $"{(int)response.StatusCode} {response.ReasonPhrase ?? string.Empty}".Trim(), "", ""));
+                WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, line1, line2], true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName("/api/vpn_get_config_wg.php"), $"{(int)response.StatusCode} {response.ReasonPhrase ?? string.Empty}".Trim(), "", ""));
                 _logger.LogError($"WireGuard config HTTP {(int)response.StatusCode} {response.ReasonPhrase}. Body snippet: {body.Substring(0, Math.Min(100, body.Length))}");
                 // This exception has no inner SocketException, so the plain HttpRequestException
                 // handler below catches it and sends its own status as well.
@@ -357,7 +357,7 @@ public class VpnConfigService : IVpnConfigService
             if (string.IsNullOrWhiteSpace(body))
             {
                 var emptyReply = Application.Current.TryFindResource("VpnCheckCodeApiEmptyResponseString")?.ToString() ?? "Server returned empty reply";
-                WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, emptyReply], visible: true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName("/api/vpn_get_config_wg.php")));
+                WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, emptyReply], true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName("/api/vpn_get_config_wg.php")));
                 // The InvalidOperationException handler below catches this and rebuilds the second
                 // line from RawBody.
                 throw new InvalidOperationException("Empty WireGuard config response") { Data = { ["RawBody"] = body } };
@@ -367,7 +367,7 @@ public class VpnConfigService : IVpnConfigService
             {
                 var invalid = Application.Current.TryFindResource("CantParseServerResponsePrefixString")?.ToString() ?? "Can't parse server response";
                 var line2 = BuildServerReplySecondLine(body);
-                WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, invalid, line2], visible: true, ErrorStatusType.None, true, ""));
+                WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, invalid, line2], true, ErrorStatusType.None, true, ""));
                 throw new InvalidOperationException("Invalid WireGuard config content") { Data = { ["RawBody"] = body } };
             }
 
@@ -417,21 +417,21 @@ public class VpnConfigService : IVpnConfigService
         catch (System.Security.Authentication.AuthenticationException ex)
         {
             var tlsErrorPrefix = Application.Current.TryFindResource("TlsConnectionErrorPrefixString")?.ToString() ?? "TLS error: ";
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, tlsErrorPrefix + ServiceLocator.TextService.GetExceptionDisplayMessage(ex)], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, tlsErrorPrefix + ServiceLocator.TextService.GetExceptionDisplayMessage(ex)], true, ErrorStatusType.None, true, ""));
             _logger.LogError("WireGuard TLS error: " + ex.Message);
             throw;
         }
         catch (TaskCanceledException ex)
         {
             var timeout = Application.Current.TryFindResource("ConnectionTimeOutString")?.ToString() ?? "Timeout";
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, timeout], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, timeout], true, ErrorStatusType.None, true, ""));
             _logger.LogError("WireGuard timeout (TaskCanceled): " + ex.Message);
             throw;
         }
         catch (TimeoutException ex)
         {
             var timeout = Application.Current.TryFindResource("ConnectionTimeOutString")?.ToString() ?? "Timeout";
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, timeout], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, timeout], true, ErrorStatusType.None, true, ""));
             _logger.LogError("WireGuard timeout: " + ex.Message);
             throw;
         }
@@ -440,14 +440,14 @@ public class VpnConfigService : IVpnConfigService
             // The filtered handler must stay above the plain HttpRequestException handler;
             // otherwise socket failures would get the generic message.
             var (errorMessage, _) = ClassifySocketError(se);
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, errorMessage], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, errorMessage], true, ErrorStatusType.None, true, ""));
             _logger.LogError($"WireGuard socket (wrapped) error {se.SocketErrorCode}: {se.Message}");
             throw;
         }
         catch (System.Net.Sockets.SocketException se)
         {
             var (errorMessage, _) = ClassifySocketError(se);
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, errorMessage], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, errorMessage], true, ErrorStatusType.None, true, ""));
             _logger.LogError($"WireGuard socket error {se.SocketErrorCode}: {se.Message}");
             throw;
         }
@@ -456,21 +456,21 @@ public class VpnConfigService : IVpnConfigService
             var invalid = Application.Current.TryFindResource("CantParseServerResponsePrefixString")?.ToString() ?? "Can't parse server response";
             var rawBodyStr = ex.Data["RawBody"] as string ?? string.Empty;
             var line2 = BuildServerReplySecondLine(rawBodyStr);
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, invalid, line2], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, invalid, line2], true, ErrorStatusType.None, true, ""));
             _logger.LogError("WireGuard invalid response: " + ex.Message);
             throw;
         }
         catch (HttpRequestException ex)
         {
             var generic = Application.Current.TryFindResource("GenericConnectionErrorPrefixString")?.ToString() ?? "Can't connect to API server: ";
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, generic + ServiceLocator.TextService.GetExceptionDisplayMessage(ex)], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, generic + ServiceLocator.TextService.GetExceptionDisplayMessage(ex)], true, ErrorStatusType.None, true, ""));
             _logger.LogError("WireGuard HTTP request error: " + ex.Message);
             throw;
         }
         catch (Exception ex)
         {
             var generic = Application.Current.TryFindResource("GenericConnectionErrorPrefixString")?.ToString() ?? "Can't connect to API server: ";
-            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, generic + ServiceLocator.TextService.GetExceptionDisplayMessage(ex)], visible: true, ErrorStatusType.None, true, ""));
+            WeakReferenceMessenger.Default.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, [title, generic + ServiceLocator.TextService.GetExceptionDisplayMessage(ex)], true, ErrorStatusType.None, true, ""));
             _logger.LogError("WireGuard unknown error: " + ex.Message);
             throw;
         }
@@ -778,7 +778,7 @@ public class VpnConfigService : IVpnConfigService
         if (!suppressModal)
         {
             var context = WeakReferenceMessenger.Default;
-            context.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, serverReply != null ? [title, userFriendlyMessage, serverReply] : [title, userFriendlyMessage], visible: true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName(endpoint)));
+            context.Send(new StatusChangedMessage(StatusType.Disconnected, ProgressStatusType.Indeterminate, serverReply != null ? [title, userFriendlyMessage, serverReply] : [title, userFriendlyMessage], true, ErrorStatusType.None, true, ApiEndpointFriendlyNames.GetFriendlyName(endpoint)));
         }
 
         // Runs whether or not the modal was shown. On failure only the message is sent; the

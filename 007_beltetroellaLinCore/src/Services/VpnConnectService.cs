@@ -11,7 +11,6 @@ using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Dialogs;
 using beltetro.ellaLin.Models.Interfaces;
 using beltetro.ellaLin.Models.Messages;
-using beltetro.ellaLin.Models.Paths;
 using beltetro.ellaLin.Settings;
 using VpnManager.Abstracts.Entities;
 using beltetro.ellaLin.Models.Interfaces.Dialogs;
@@ -274,7 +273,7 @@ public class VpnConnectService
                 // or null, and it is ignored.
                 if (responseObj != null && responseObj.IsSuccessStatusCode)
                 {
-                    var responseObject = await responseObj.DeserializeAsync<CodeCheckResponse>();
+                    var responseObject = await ResponseParser.DeserializeAsync<CodeCheckResponse>(responseObj);
                     if (responseObject?.Result?.Equals("OK", StringComparison.InvariantCultureIgnoreCase) ?? false)
                     {
                         // The next remote check is scheduled only on an OK or EXPIRED answer.

@@ -1,3 +1,4 @@
+using beltetro.ellaLin.Core.Helpers;
 using CommunityToolkit.Mvvm.Messaging;
 using H.Wfp;
 using beltetro.ellaLin;
@@ -73,7 +74,7 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
     private Server _lastOptimalServer = null;
 
     private readonly ILogger _logger = ServiceLocator.Logger;
-    private readonly IVpnConfigService _configService;
+    private readonly VpnConfigService _configService;
     private readonly IVpnClientManager _vpnClientManager;
     private readonly IServersService _serversService;
     private readonly IAutomationService _automationService;
@@ -164,31 +165,33 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
     {
         _serversService = ServiceLocator.ServersService;
         _automationService = ServiceLocator.AutomationService;
-        _configService = ServiceLocator.VpnConfigService;
+        _configService = (VpnConfigService)ServiceLocator.VpnConfigService;
         _vpnClientManager = new VpnClientManager();
         MigrateLegacySplitTunnelIps();
 
-        var ovpnClient = new OpenVpnClient(Constants.OpenVpnFolder, "beltetro.name VPN", _logger);
+        // The program's logger (LoggerService) is the log sink of the VPN clients too.
+        var clientLogger = (VpnManager.Abstracts.Interfaces.ILogger)_logger;
+        var ovpnClient = new OpenVpnClient(Constants.OpenVpnFolder, "beltetro.name VPN", clientLogger);
         ovpnClient.EnableNativeLogging("OpenVPN.log");
         ovpnClient.BytesStatsInterval = BytesStatsInterval;
         ovpnClient.ErrorOccurred += OnOpenVpnClientError;
-        var awgClient = new AmneziaWgClient("beltetro.ellaLin", _logger);
+        var awgClient = new AmneziaWgClient("beltetro.ellaLin", clientLogger);
         awgClient.EnableNativeLogging("WireGuard.log");
         awgClient.BytesStatsInterval = BytesStatsInterval;
 
-        var l2tpPptpClient = new NativeVpnClient("beltetro.ellaLin", _logger);
+        var l2tpPptpClient = new NativeVpnClient("beltetro.ellaLin", clientLogger);
         l2tpPptpClient.EnableNativeLogging("L2TP_PPTP.log");
         l2tpPptpClient.BytesStatsInterval = BytesStatsInterval;
         var xrayFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XRay", "ExternalBinaries");
         var xrayClient = new VlessClientHe(
             Path.Combine(xrayFolder, "xray.exe"),
             Path.Combine(xrayFolder, "leaf.exe"),
-            _logger);
+            clientLogger);
         xrayClient.EnableNativeLogging("Xray.log");
         xrayClient.BytesStatsInterval = BytesStatsInterval;
         // Names the same adapter that _persistentAdapter manages.
         xrayClient.PersistentAdapterName = "beltetroVPN";
-        _persistentAdapter = new WintunAdapterController("beltetroVPN", PersistentAdapterGuid, "beltetroVPN", _logger);
+        _persistentAdapter = new WintunAdapterController("beltetroVPN", PersistentAdapterGuid, "beltetroVPN", clientLogger);
 
         // L2TP and PPTP are registered with one shared client instance.
         _vpnClientManager.RegisterClient(VpnManager.Abstracts.Entities.VpnProtocol.OpenVPN, ovpnClient);

@@ -88,7 +88,7 @@ public class L2TpPptpProvider
             return;
         }
 
-        var result = await response!.DeserializeToStringAsync();
+        var result = await ResponseParser.DeserializeToStringAsync(response!);
 
         if (!string.IsNullOrEmpty(result))
         {

@@ -20,6 +20,7 @@ using beltetro.ellaLin.Models.Messages;
 using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using VpnManager.Abstracts.Entities;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 using System.IO;
 
 namespace beltetro.ellaLin.Core.Providers.Protocols
@@ -78,7 +79,7 @@ namespace beltetro.ellaLin.Core.Providers.Protocols
         {
             return new Dictionary<string, string>
             {
-                ["<VLESS_VPN_PROXY_DNS>"] = ValidationHelper.GetEffectiveDnsServer(SettingsProvider.Instance.GetSetting<string>(nameof(ISettings.DnsServer), null), "1.1.1.1"),
+                ["<VLESS_VPN_PROXY_DNS>"] = ValidationHelper.GetEffectiveDnsServer(SettingsProvider.Instance.GetSetting<string>("DnsServer", null), "1.1.1.1"),
                 ["<VLESS_VPN_PROXY_LOCAL_ADDRESS>"] = LocalIp,
                 ["<VLESS_VPN_PROXY_LOCAL_PORT>"] = LocalPort.ToString()
             };
