@@ -1,10 +1,13 @@
-using beltetro.ellaLin.Core.Providers;
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using beltetro.ellaLin.Core.Providers;
 using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
+using AppLogger = beltetro.ellaLin.Models.Interfaces.ILogger;
 
 namespace beltetro.ellaLin.Tests.CoreVpn;
 
@@ -25,11 +28,15 @@ internal static class CoreVpnSetup
         Set("ProxyHost", string.Empty);
         Set("Obfuscations", string.Empty);
         Set("LocalNetworkEnabled", true);
-        ServiceLocator.RegisterTypes();
+        Set("CurrentLanguage", "en");
+        // The program's logger writes files; this one keeps the lines for the tests to read.
+        ServiceLocator.RegisterTypes().AddSingleton<AppLogger>(Log);
         ServiceLocator.Build();
         ProviderLocator.RegisterTypes();
         return true;
     });
+
+    public static readonly LinesLogger Log = new();
 
     public static void Ensure() => _ = Built.Value;
 
@@ -46,6 +53,17 @@ internal static class CoreVpnSetup
     }
 
     public static void Set(string key, object value) => WeakReferenceMessenger.Default.Send(new SettingsChangedMessage(key, value));
+}
+
+internal sealed class LinesLogger : AppLogger, VpnManager.Abstracts.Interfaces.ILogger
+{
+    public readonly ConcurrentQueue<string> Lines = new();
+
+    public void Log(string message, string? fileName = null) => Lines.Enqueue(message);
+
+    public void LogError(string message) => Lines.Enqueue(message);
+
+    public void LogInformation(string message) => Lines.Enqueue(message);
 }
 
 [CollectionDefinition(nameof(CoreVpnSetup), DisableParallelization = true)]
