@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using beltetro.ellaLin.Core.Providers;
@@ -18,6 +21,13 @@ public class VpnConfigTests
     public VpnConfigTests() => CoreVpnSetup.Ensure();
 
     private static VpnConfigService ConfigService => (VpnConfigService)ServiceLocator.VpnConfigService;
+
+    private static XrayConfig VlessConfig(int serverId, string address) => new()
+    {
+        ServerId = serverId,
+        Version = "1",
+        Outbounds = [JsonDocument.Parse($$$"""{"protocol":"vless","settings":{"vnext":[{"address":"{{{address}}}","port":443}]}}""").RootElement]
+    };
 
     [Fact]
     public void OpenVpn_udp_config_carries_the_server_and_the_chosen_obfuscation()
@@ -70,9 +80,10 @@ public class VpnConfigTests
     [Fact]
     public void Xray_config_for_a_vless_server_joins_its_outbound_the_loopback_inbound_and_the_routing()
     {
-        const string outbound = """{"protocol":"vless","settings":{"vnext":[{"address":"198.51.100.4","port":443}]}}""";
         var xray = ProviderLocator.XrayProvider;
-        xray.XrayConfigs.Add(new XrayConfig { ServerId = 5, Version = "1", Outbounds = [JsonDocument.Parse(outbound).RootElement] });
+        // The set starts from what an earlier run stored beside the program.
+        xray.XrayConfigs.Clear();
+        xray.XrayConfigs.Add(VlessConfig(5, "198.51.100.4"));
         ProviderLocator.VpnBypassProvider.Update("10.117.0.1", ["not-an-ip"]);
 
         try
@@ -103,5 +114,37 @@ public class VpnConfigTests
         Assert.Contains("10.8.0.0/32", direct);
         Assert.DoesNotContain("10.0.0.0/8", direct);
         Assert.DoesNotContain("10.8.0.1/32", direct);
+    }
+
+    [Fact]
+    public async Task Xray_config_fetched_for_a_new_server_version_replaces_the_old_one()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        CoreVpnSetup.Set("ApiDomain", $"http://127.0.0.1:{port}");
+        var serve = Task.Run(async () =>
+        {
+            var context = await http.GetContextAsync();
+            var body = Encoding.UTF8.GetBytes("""{"6":{"outbounds":[{"protocol":"vless","settings":{"vnext":[{"address":"198.51.100.66"}]}}]}}""");
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+            return context.Request.Url!.AbsolutePath;
+        });
+        var xray = ProviderLocator.XrayProvider;
+        xray.XrayConfigs.Clear();
+        xray.XrayConfigs.Add(VlessConfig(6, "198.51.100.6"));
+        var server = CoreVpnSetup.NewServer(6, "xray", new Service { Version = "2" });
+        Assert.Equal([server], xray.GetServersWithoutConfigs([server]));
+
+        await xray.UpdateConfigAsync("CODE1", [server]);
+
+        Assert.Equal("/api/vpn_get_config_xray.php", await serve);
+        Assert.Equal("198.51.100.66", xray.PrepareXRayConfig(6));
+        Assert.Empty(xray.GetServersWithoutConfigs([server]));
     }
 }

@@ -190,8 +190,9 @@ namespace beltetro.ellaLin.Core.Providers.Protocols
 
                     lock (_xrayConfigsLock)
                     {
-                        // HashSet.Add keeps an existing equal element and drops the new one, so
-                        // replacement depends on XrayConfig equality.
+                        // XrayConfig has no equality of its own, so the server's older config is
+                        // dropped first; otherwise PrepareXRayConfig would keep finding it.
+                        XrayConfigs.RemoveWhere(config => config.ServerId == serverId);
                         XrayConfigs.Add(pair.Value);
                     }
                 }
