@@ -3,7 +3,7 @@ using beltetro.ellaLin.Models.Enums;
 namespace beltetro.ellaLin.Models.Ip;
 
 /// <summary>
-/// One address in the list of IP addresses to change to; IsDefault marks the connection's own.
+/// One address in the list of IP addresses to change to; IsDefault marks the connection's own, IsPrivate one of the account's private addresses.
 /// </summary>
 public class IpListModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
@@ -11,6 +11,7 @@ public class IpListModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 
    public string Ip { get; set; } = string.Empty;
    public bool IsDefault { get; set; }
+   public bool IsPrivate { get; set; }
 
    public IpSelectingState State
    {

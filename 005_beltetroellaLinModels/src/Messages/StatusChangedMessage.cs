@@ -4,7 +4,7 @@ namespace beltetro.ellaLin.Models.Messages;
 
 /// <summary>
 /// A status to show: its kind, its progress and its texts, and for a failed request the details
-/// that the error dialog shows (endpoint, status code, request id, server reply).
+/// that the error dialog shows (endpoint, status code, request id, server reply; for a failed tariffs request, the endpoint's name and the error).
 /// </summary>
 public class StatusChangedMessage(
    StatusType status,
@@ -17,7 +17,9 @@ public class StatusChangedMessage(
    string statusCode = "",
    string requestId = "",
    string serverReply = "",
-   bool isAuthError = false)
+   bool isAuthError = false,
+   string subject = "",
+   string errorContent = "")
 {
    public StatusType Status { get; } = status;
    public ProgressStatusType ProgressStatusType { get; } = progressStatusType;
@@ -30,4 +32,6 @@ public class StatusChangedMessage(
    public string RequestId { get; } = requestId;
    public string ServerReply { get; } = serverReply;
    public bool IsAuthError { get; } = isAuthError;
+   public string Subject { get; } = subject;
+   public string ErrorContent { get; } = errorContent;
 }

@@ -3,7 +3,6 @@ using beltetro.ellaLin.Core.Providers;
 using beltetro.ellaLin.Helpers;
 using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Enums;
-using beltetro.ellaLin.Models.Features;
 using beltetro.ellaLin.Models.Interfaces;
 using beltetro.ellaLin.Models.Messages;
 using beltetro.ellaLin.Settings;

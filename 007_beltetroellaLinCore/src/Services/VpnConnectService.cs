@@ -11,7 +11,6 @@ using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Dialogs;
 using beltetro.ellaLin.Models.Interfaces;
 using beltetro.ellaLin.Models.Messages;
-using beltetro.ellaLin.Models.Paths;
 using beltetro.ellaLin.Settings;
 using VpnManager.Abstracts.Entities;
 using beltetro.ellaLin.Models.Interfaces.Dialogs;

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using beltetro.ellaLin.Models.Enums;
-using beltetro.ellaLin.Models.Wcf;
 using beltetro.ellaLin.Services;
 using beltetro.ellaLin.ViewModels;
 

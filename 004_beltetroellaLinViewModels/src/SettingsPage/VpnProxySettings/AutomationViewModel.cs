@@ -7,7 +7,6 @@ using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Helpers;
 using beltetro.ellaLin.Models.Enums;
 using beltetro.ellaLin.Models.Messages;
-using beltetro.ellaLin.Models.Navigation;
 using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using System;
