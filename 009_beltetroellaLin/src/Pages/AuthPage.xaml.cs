@@ -9,16 +9,10 @@ using beltetro.ellaLin.Models.Interfaces;
 using beltetro.ellaLin.Services;
 
 namespace beltetro.ellaLin.Pages;
-public class AuthPage : UserControl, System.Windows.Markup.IComponentConnector
+public partial class AuthPage : UserControl
 {
     private readonly IAuthService _authService = Core.Services.ServiceLocator.AuthService;
     private readonly INavigationService _navigationService;
-
-    internal AuthPage root;
-
-    internal Controls.WaterMarkTextBox InputBox;
-
-    private bool _contentLoaded;
 
     public AuthPage()
     {
@@ -97,60 +91,5 @@ public class AuthPage : UserControl, System.Windows.Markup.IComponentConnector
     private void SkipBtn(object sender, RoutedEventArgs e)
     {
         _authService.SkipAuth();
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    public void InitializeComponent() {
-        if (_contentLoaded) {
-            return;
-        }
-        _contentLoaded = true;
-        System.Uri resourceLocater = new System.Uri("/beltetro.name VPN 3.0;component/pages/authpage.xaml", System.UriKind.Relative);
-        
-        #line 1 "..\..\..\Pages\AuthPage.xaml"
-        System.Windows.Application.LoadComponent(this, resourceLocater);
-        
-        #line default
-        #line hidden
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1043:UseIntegralOrStringArgumentForIndexers")]
-    internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-        return System.Delegate.CreateDelegate(delegateType, this, handler);
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-        switch (connectionId)
-        {
-        case 1:
-        this.root = ((AuthPage)(target));
-        return;
-        case 2:
-        
-        #line 124 "..\..\..\Pages\AuthPage.xaml"
-        ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.BackBtn);
-        
-        #line default
-        #line hidden
-        return;
-        case 3:
-        
-        #line 127 "..\..\..\Pages\AuthPage.xaml"
-        ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.SkipBtn);
-        
-        #line default
-        #line hidden
-        return;
-        case 4:
-        this.InputBox = ((beltetro.ellaLin.Controls.WaterMarkTextBox)(target));
-        return;
-        }
-        this._contentLoaded = true;
     }
 }

@@ -10,24 +10,12 @@ using beltetro.ellaLin.Modals;
 using beltetro.ellaLin.Services;
 
 namespace beltetro.ellaLin.Pages;
-public class EmailSentPage : UserControl, System.Windows.Markup.IComponentConnector
+public partial class EmailSentPage : UserControl
 {
     private readonly Models.Interfaces.IAuthService _authService = Core.Services.ServiceLocator.AuthService;
     private INavigationService _navigationService;
 
     public ICommand OnEnterPinCodeCommand { get; }
-
-    internal EmailSentPage root;
-
-    internal Controls.ButtonWithAnimations PinCodeButton;
-
-    internal Border ModalOverlay;
-
-    internal Grid ModalContent;
-
-    internal beltetro.ellaLin.Modals.EmailTroubleModal EmailTroubleModal;
-
-    private bool _contentLoaded;
 
     public EmailSentPage()
     {
@@ -119,83 +107,5 @@ public class EmailSentPage : UserControl, System.Windows.Markup.IComponentConnec
     private void CloseBtn(object sender, RoutedEventArgs e)
     {
         _authService.SkipAuth();
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    public void InitializeComponent() {
-        if (_contentLoaded) {
-            return;
-        }
-        _contentLoaded = true;
-        System.Uri resourceLocater = new System.Uri("/beltetro.name VPN 3.0;component/pages/emailsentpage.xaml", System.UriKind.Relative);
-        
-        #line 1 "..\..\..\Pages\EmailSentPage.xaml"
-        System.Windows.Application.LoadComponent(this, resourceLocater);
-        
-        #line default
-        #line hidden
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1043:UseIntegralOrStringArgumentForIndexers")]
-    internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-        return System.Delegate.CreateDelegate(delegateType, this, handler);
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-        switch (connectionId)
-        {
-        case 1:
-        this.root = ((EmailSentPage)(target));
-        return;
-        case 2:
-        
-        #line 74 "..\..\..\Pages\EmailSentPage.xaml"
-        ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.BackBtn);
-        
-        #line default
-        #line hidden
-        return;
-        case 3:
-        this.PinCodeButton = ((beltetro.ellaLin.Controls.ButtonWithAnimations)(target));
-        return;
-        case 4:
-        
-        #line 104 "..\..\..\Pages\EmailSentPage.xaml"
-        ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OnEmailNotFoundClick);
-        
-        #line default
-        #line hidden
-        return;
-        case 5:
-        
-        #line 119 "..\..\..\Pages\EmailSentPage.xaml"
-        ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.CloseBtn);
-        
-        #line default
-        #line hidden
-        return;
-        case 6:
-        this.ModalOverlay = ((System.Windows.Controls.Border)(target));
-        
-        #line 130 "..\..\..\Pages\EmailSentPage.xaml"
-        this.ModalOverlay.MouseDown += new System.Windows.Input.MouseButtonEventHandler(this.ModalOverlay_MouseDown);
-        
-        #line default
-        #line hidden
-        return;
-        case 7:
-        this.ModalContent = ((System.Windows.Controls.Grid)(target));
-        return;
-        case 8:
-        this.EmailTroubleModal = ((beltetro.ellaLin.Modals.EmailTroubleModal)(target));
-        return;
-        }
-        this._contentLoaded = true;
     }
 }

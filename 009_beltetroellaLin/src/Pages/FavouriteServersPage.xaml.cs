@@ -9,12 +9,8 @@ using beltetro.ellaLin.ViewModels;
 
 namespace beltetro.ellaLin.Pages;
 
-public class FavouriteServersPage : UserControl, System.Windows.Markup.IComponentConnector
+public partial class FavouriteServersPage : UserControl
 {
-    internal ListBox FavoriteServersListBox;
-
-    private bool _contentLoaded;
-
     public FavouriteServersPage()
     {
         InitializeComponent();
@@ -163,35 +159,5 @@ public class FavouriteServersPage : UserControl, System.Windows.Markup.IComponen
             if (found != null) return found;
         }
         return null;
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    public void InitializeComponent() {
-        if (_contentLoaded) {
-            return;
-        }
-        _contentLoaded = true;
-        System.Uri resourceLocater = new System.Uri("/beltetro.name VPN 3.0;component/pages/favouriteserverspage.xaml", System.UriKind.Relative);
-        System.Windows.Application.LoadComponent(this, resourceLocater);
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-        return System.Delegate.CreateDelegate(delegateType, this, handler);
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-        if (connectionId == 1)
-        {
-            this.FavoriteServersListBox = ((System.Windows.Controls.ListBox)(target));
-            this.FavoriteServersListBox.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.OnListPreviewKeyDown);
-            return;
-        }
-        this._contentLoaded = true;
     }
 }
