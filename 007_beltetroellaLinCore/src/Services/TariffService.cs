@@ -222,8 +222,8 @@ public class TariffService : ITariffService
                     StatusType.Error,
                     ProgressStatusType.NoProgress,
                     new List<string> { errorTitle, $"{errorDetail} {statusCode} {reason}", secondLine },
-                    endpoint: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}"),
-                    statusCode: $"{statusCode} {reason}".Trim()));
+                    subject: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}"),
+                    errorContent: $"{statusCode} {reason}".Trim()));
 
                 // Logs at most the first 160 characters of the body.
                 ServiceLocator.Logger.LogError($"HTTP {statusCode} {reason} while loading tariffs. Body: {tariffsBody[..Math.Min(tariffsBody.Length, 160)]}");
@@ -245,7 +245,7 @@ public class TariffService : ITariffService
                     StatusType.Error,
                     ProgressStatusType.NoProgress,
                     new List<string> { errorTitle, errorDetail, secondLine },
-                    endpoint: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
+                    subject: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
 
                 ServiceLocator.Logger.LogError($"Failed to parse tariffs response. Body: {tariffsBody[..Math.Min(tariffsBody.Length, 160)]}");
 
@@ -328,7 +328,7 @@ public class TariffService : ITariffService
                     StatusType.Error,
                     ProgressStatusType.NoProgress,
                     new List<string> { errorTitle, errorDetail, secondLine },
-                    endpoint: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
+                    subject: ApiEndpointFriendlyNames.GetFriendlyName("/api/tariffs.php?out=js&lang={0}")));
 
                 ServiceLocator.Logger.LogError($"Failed to parse tariffs data: {ex.Message}. Body: {tariffsBody[..Math.Min(tariffsBody.Length, 160)]}");
 
