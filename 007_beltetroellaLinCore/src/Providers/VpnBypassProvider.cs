@@ -189,8 +189,8 @@ public class VpnBypassProvider
         }
 
         var adapter = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-            .First(networkInterface => Guid.TryParse(networkInterface.Id, out var id) && id == guid);
-        return (uint)adapter.GetIPProperties().GetIPv4Properties().Index;
+            .FirstOrDefault(networkInterface => Guid.TryParse(networkInterface.Id, out var id) && id == guid);
+        return (uint?)adapter?.GetIPProperties().GetIPv4Properties()?.Index;
     }
 
     /// <summary>
