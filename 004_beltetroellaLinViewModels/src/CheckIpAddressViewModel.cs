@@ -4,6 +4,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using beltetro.ellaLin.Core;
 using beltetro.ellaLin.Core.Providers;
 using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Models.Enums;

@@ -14,6 +14,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Windows;
 using VpnManager.Abstracts.Entities;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 
 namespace beltetro.ellaLin.ViewModels;
 
@@ -101,7 +102,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Nothing is built until a language has been chosen, so the status line stays empty during
         // first start.
-        if (!_settingsProvider.IsSettingExists<string>(Keys.CurrentLanguage))
+        if (!_settingsProvider.SettingExists<string>(Keys.CurrentLanguage))
         {
             return;
         }

@@ -144,11 +144,6 @@ public class ViewModelLocator
         get => _container.GetRequiredService<AutoUpdateViewModel>();
     }
 
-    public static SettingsViewModel SettingsViewModel
-    {
-        get => _container.GetRequiredService<SettingsViewModel>();
-    }
-    
     public static AdditionalViewModel AdditionalViewModel
     {
         get => _container.GetRequiredService<AdditionalViewModel>();
@@ -219,8 +214,6 @@ public class ViewModelLocator
 
         services.AddSingleton<AutoUpdateViewModel>();
 
-        services.AddSingleton<SettingsViewModel>();
-        
         services.AddSingleton<AdditionalViewModel>();
         
         services.AddSingleton<PinCodeViewModel>();
@@ -259,11 +252,12 @@ public class ViewModelLocator
 
         ChangeIpAddressViewModel.Initialize();
 
+        CheckIpAddressViewModel.Initialize();
+
         FavoriteViewModel.Initialize();
 
         LogsViewModel.Initialize();
         
-        SettingsViewModel.Initialize();
         AutoUpdateViewModel.Initialize();
         
         ServerByRequestViewModel.Initialize();

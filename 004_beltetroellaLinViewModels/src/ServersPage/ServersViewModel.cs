@@ -28,6 +28,7 @@ using DataSizeUnit = beltetro.ellaLin.Models.Enums.DataSizeUnit;
 using AuthState = beltetro.ellaLin.Models.Enums.AuthState;
 using Server = beltetro.ellaLin.Models.Server.Server;
 using SortOrder = System.Windows.Forms.SortOrder;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 
 
 namespace beltetro.ellaLin.ViewModels.ServersPage;
@@ -142,6 +143,11 @@ public partial class ServersViewModel : ObservableObject
         // 15.8 rounds to 16 and still counts.
         Constants.DisplaySingleFrame = Math.Round(GetRamGbCount()) <= MinimumRamCount;
     }
+
+    /// <summary>
+    /// Physical memory of the machine in GB, as the runtime sees it.
+    /// </summary>
+    private static double GetRamGbCount() => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024d * 1024 * 1024);
 
     public IRelayCommand FilterAlphabeticServersCommand { get; }
     public IRelayCommand ConnectCommand { get; }
@@ -636,7 +642,7 @@ public partial class ServersViewModel : ObservableObject
         {
             ServiceLocator.AuthService.SetState(AuthState.Register);
             WeakReferenceMessenger.Default.Send(new NavigateToMessage(PagesEnum.AuthorizationPage,
-                NavigationKeys.RegisterPage, force: true));
+                NavigationKeys.RegisterPage, true));
 
             ServiceLocator.Logger.LogInformation("Navigated to AuthPage.");
             return;
@@ -1379,7 +1385,7 @@ public partial class ServersViewModel : ObservableObject
     private void SignInExecute()
     {
         ServiceLocator.AuthService.SetState(AuthState.Register);
-        WeakReferenceMessenger.Default.Send(new NavigateToMessage(PagesEnum.SignInPage, NavigationKeys.RegisterPage, force: true));
+        WeakReferenceMessenger.Default.Send(new NavigateToMessage(PagesEnum.SignInPage, NavigationKeys.RegisterPage, true));
     }
 
     private void OnSettingsChanged(object recipient, SettingsChangedMessage message)

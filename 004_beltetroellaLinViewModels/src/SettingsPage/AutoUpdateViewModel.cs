@@ -7,7 +7,6 @@ using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Models.Constants;
 using beltetro.ellaLin.Models.Dialogs;
 using beltetro.ellaLin.Models.Enums;
-using beltetro.ellaLin.Models.Exceptions;
 using beltetro.ellaLin.Models.Messages;
 using beltetro.ellaLin.Settings;
 using System;

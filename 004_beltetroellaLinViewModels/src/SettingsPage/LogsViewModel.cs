@@ -15,6 +15,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Media;
+using HSettings = beltetro.ellaLin.Settings.SettingKeys;
 
 namespace beltetro.ellaLin.ViewModels.SettingsPage;
 
@@ -256,7 +257,7 @@ public class LogsViewModel : ObservableObject
         sb.AppendLine($"Version: {ViewModelLocator.MainViewModel.VersionLabel}");
 
         // Пользователь
-        if (SettingsProvider.Instance.TryGetSetting<string>(nameof(Server.SelectedCode), out var selectedCode))
+        if (SettingsProvider.Instance.TryGetSetting<string>(nameof(SettingKeys.SelectedCode), out var selectedCode))
         {
             sb.AppendLine($"\n[User]");
             sb.AppendLine($"Authorized code: {selectedCode}");

@@ -11,6 +11,7 @@ public class IpListModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 
    public string Ip { get; set; } = string.Empty;
    public bool IsDefault { get; set; }
+   public bool IsPrivate { get; set; }
 
    public IpSelectingState State
    {

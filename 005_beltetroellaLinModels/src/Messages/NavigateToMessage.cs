@@ -4,7 +4,7 @@ namespace beltetro.ellaLin.Models.Messages;
 
 public class NavigateToMessage
 {
-    public NavigateToMessage(PagesEnum page, NavigationKeys navigationKey, bool needOnboarding = false)
+    public NavigateToMessage(PagesEnum page, NavigationKeys navigationKey = NavigationKeys.Auth, bool needOnboarding = false)
     {
         Page = page;
         NavigationKey = navigationKey;

@@ -7,7 +7,7 @@ public class ShowNotificationMessage
     /// <summary>
     /// Message is the display text; Type picks the notification kind.
     /// </summary>
-    public ShowNotificationMessage(string message, NotificationType type)
+    public ShowNotificationMessage(string message, NotificationType type = NotificationType.Info)
     {
         Message = message;
         Type = type;

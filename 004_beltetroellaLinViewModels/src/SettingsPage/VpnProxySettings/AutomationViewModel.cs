@@ -7,7 +7,6 @@ using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Helpers;
 using beltetro.ellaLin.Models.Enums;
 using beltetro.ellaLin.Models.Messages;
-using beltetro.ellaLin.Models.Navigation;
 using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using System;
@@ -327,7 +326,7 @@ namespace beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings
         }
         private void OnNavigated(object recipient, NavigatedMessage message)
         {
-            if (message.Page is PagesEnum.AutomationSettingsPage)
+            if (message.Page is PagesEnum.AutomationSettings)
             {
                 SystemLaunchChecked = SettingsProvider.Instance.GetSetting("SystemLaunch", false);
                 MinimizeOnConnectChecked = SettingsProvider.Instance.GetSetting("MinimizeOnConnect", false);

@@ -19,6 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using VpnManager.Abstracts.Entities;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 
 namespace beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings;
 
