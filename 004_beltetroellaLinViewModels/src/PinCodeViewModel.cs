@@ -329,7 +329,7 @@ public class PinCodeViewModel : ObservableObject
 
     private void OnNavigated(object recipient, NavigatedMessage message)
     {
-        if (message.Page != PagesEnum.PinCodeAuthPage)
+        if (message.Page != PagesEnum.EmailSentPage)
         {
             return;
         }

@@ -268,7 +268,7 @@ public partial class ProxyViewModel : ObservableObject
         PasswordChangedMessage message)
     {
         // Password messages from other pages share this message type and are ignored.
-        if (message.Page != PagesEnum.ProxySettings)
+        if (message.Page != PagesEnum.ProxyPage)
             return;
 
         // An empty password leaves the previously received one in place.

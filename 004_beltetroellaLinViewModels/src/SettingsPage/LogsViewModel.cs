@@ -76,7 +76,7 @@ public class LogsViewModel : ObservableObject
 
     private void OnNavigated(object recipient, NavigatedMessage message)
     {
-        if (message.Page == PagesEnum.LogsPage)
+        if (message.Page == PagesEnum.Logs)
         {
             // Old logs are checked and pruned before each visit, then the selected file is
             // reloaded so the view is current.

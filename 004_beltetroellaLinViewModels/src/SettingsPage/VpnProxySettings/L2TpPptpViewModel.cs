@@ -37,7 +37,7 @@ this, OnPasswordChanged);
         {
             // Other pages send the same message type, so only passwords tagged for this page are
             // kept and others cannot overwrite it.
-            if (message.Page != PagesEnum.L2tpPptp)
+            if (message.Page != PagesEnum.L2tpPptpPage)
             {
                 return;
             }
