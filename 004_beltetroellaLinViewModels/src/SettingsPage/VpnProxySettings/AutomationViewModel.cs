@@ -326,7 +326,7 @@ namespace beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings
         }
         private void OnNavigated(object recipient, NavigatedMessage message)
         {
-            if (message.Page is PagesEnum.AutomationSettingsPage)
+            if (message.Page is PagesEnum.AutomationSettings)
             {
                 SystemLaunchChecked = SettingsProvider.Instance.GetSetting("SystemLaunch", false);
                 MinimizeOnConnectChecked = SettingsProvider.Instance.GetSetting("MinimizeOnConnect", false);
