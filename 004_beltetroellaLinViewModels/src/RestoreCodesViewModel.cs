@@ -82,6 +82,8 @@ namespace beltetro.ellaLin.ViewModels
             }
         }
 
+        public bool IsEmailErrorVisible => !string.IsNullOrWhiteSpace(Email) && !ValidationHelper.IsEmail(Email);
+
         public bool Checking
         {
             get => _checking;

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using beltetro.ellaLin.Core;
 using beltetro.ellaLin.Core.Providers;
 using beltetro.ellaLin.Core.Services;
-using beltetro.ellaLin.Core.Version;
 using beltetro.ellaLin.Dialogs;
 using beltetro.ellaLin.Helpers;
 using beltetro.ellaLin.Infrastructure.Helpers;
@@ -38,6 +37,7 @@ using System.Windows.Media.Imaging;
 using VpnManager.Abstracts.Entities;
 using VpnManager.Abstracts.Interfaces;
 using AppSettings = beltetro.ellaLin.Properties.Settings;
+using Constants = beltetro.ellaLin.Models.Constants.Constants;
 
 namespace beltetro.ellaLin;
 
@@ -481,10 +481,10 @@ public partial class App : System.Windows.Application
             {
                 this.mainWindow.ChangeVisibilityState(true);
                 
-                NavigationServiceFactory.Get(NavigationKeys.BaseKey).NavigateTo<SettingsPage>(pageKey: PagesEnum.SettingsPage);
+                NavigationServiceFactory.Get(NavigationKeys.BaseKey).NavigateTo<SettingsPage>(pageType: PagesEnum.SettingsPage);
                 // The outer navigation runs first. The settings-level service is null-checked, so
                 // the inner step is skipped when none is returned.
-                NavigationServiceFactory.Get(NavigationKeys.SettingsKey)?.NavigateTo<VPNSettingsPage>(pageKey: PagesEnum.VPNSettingsPage);
+                NavigationServiceFactory.Get(NavigationKeys.SettingsKey)?.NavigateTo<VPNSettingsPage>(pageType: PagesEnum.VPNSettings);
             }
             catch { }
         };

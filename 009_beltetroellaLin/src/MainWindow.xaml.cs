@@ -34,6 +34,8 @@ using beltetro.ellaLin.ViewModels;
 using beltetro.ellaLin.ViewModels.Modals;
 using Microsoft.Extensions.DependencyInjection;
 using VpnManager.Abstracts.Entities;
+using SettingsConstants = beltetro.ellaLin.Settings.SettingKeys;
+using SettingsProvider = beltetro.ellaLin.Settings.SettingsProvider;
 
 namespace beltetro.ellaLin;
 
@@ -110,13 +112,13 @@ public partial class MainWindow : Window
             {
                 // Messages can arrive on any thread, so the modal is opened through the
                 // synchronization context.
-                _ = ProviderLocator.SynchronizationContextProvider.Run(() =>
+                ProviderLocator.SynchronizationContextProvider.Run(() =>
                 {
                     _modalService.Show(new StandardModalContext
                     {
                         Content = new ServerAddedNotification(serversAddedCount, serverAddedNames)
                         {
-                            CloseModalCommand = new(() =>
+                            CloseModalCommand = new RelayCommand(() =>
                             {
                                 _modalService.Close();
                             })
@@ -150,7 +152,7 @@ public partial class MainWindow : Window
 
         WeakReferenceMessenger.Default.Register<ChangeWindowVisibilityMessage>(this, (_, message) =>
         {
-            _ = ProviderLocator.SynchronizationContextProvider.Run(() =>
+            ProviderLocator.SynchronizationContextProvider.Run(() =>
             {
                 (System.Windows.Application.Current.MainWindow as MainWindow)?.ChangeVisibilityState(message.IsVisible);
             });
@@ -321,7 +323,7 @@ public partial class MainWindow : Window
                 });
                     break;
                 case AuthState.Authorized:
-                    _ = ProviderLocator.SynchronizationContextProvider.Run(async () =>
+                    ProviderLocator.SynchronizationContextProvider.Run(async () =>
                 {
                     _navigationService.NavigateTo<MainPage>(serverAddedNames, true);
                     NavigationServiceFactory.Get(NavigationKeys.MainWindow)?.NavigateTo<ServersPage>(null, false, PagesEnum.Servers);
@@ -335,13 +337,13 @@ public partial class MainWindow : Window
                     // modal is queued to the same context after it.
                     if (serversAddedCount > 0)
                 {
-                    _ = ProviderLocator.SynchronizationContextProvider.Run(() =>
+                    ProviderLocator.SynchronizationContextProvider.Run(() =>
                     {
                         _modalService.Show(new StandardModalContext
                         {
                             Content = new ServerAddedNotification(serversAddedCount, serverAddedNames)
                             {
-                                CloseModalCommand = new(() =>
+                                CloseModalCommand = new RelayCommand(() =>
                                 {
                                     _modalService.Close();
                                 })
@@ -702,7 +704,7 @@ public partial class MainWindow : Window
         if (message.NewState is VpnState.Connected && SettingsProvider.Instance.TryGetSetting(SettingsConstants.MinimizeOnConnect, out bool shouldMinimize) &&
             shouldMinimize)
         {
-            _ = ProviderLocator.SynchronizationContextProvider.Run(() =>
+            ProviderLocator.SynchronizationContextProvider.Run(() =>
             {
                 // Minimize on connect actually hides the window instead of minimizing it.
                 ChangeVisibilityState(false);

@@ -1,35 +1,33 @@
 namespace beltetro.ellaLin.Models.Enums;
 
 /// <summary>
-/// Keys under which the navigation services (frames) of the window are registered.
+/// Keys under which the navigation services of the window are registered. The program names each
+/// of its four navigation hosts in several ways; the names of one host share its value, so each
+/// finds the service that host registered.
 /// </summary>
 public enum NavigationKeys
 {
-   AdvancedSettings,
-   Auth,
-   AuthLogin,
-   AutomationKey,
-   AutomationSpecificKey,
-   CustomSearchText,
-   HomePage,
-   LeftNavigationService,
-   Main,
+   // the window's frame (splash, main and onboarding pages) and the onboarding host's content
    MainKey,
-   MainNavigationKey,
+   Root = MainKey, RootNavigationService = MainKey, Auth = MainKey, AuthLogin = MainKey,
+   MainNavigationKey = MainKey, RegisterPage = MainKey, SingleInstance = MainKey,
+   MainWindowPage = MainKey, Settings = MainKey,
+
+   // the main page's content: servers and settings
+   Main,
+   MainWindow = Main, LeftNavigationService = Main, BaseKey = Main, HomePage = Main,
+   ProtocolItem = Main, Security = Main,
+
+   // the settings page's content: its sections
    MainPages,
-   MainWindow,
-   MainWindowPage,
-   ProtocolItem,
-   RegisterPage,
-   RightNavigationService,
-   Root,
-   RootNavigationService,
-   Security,
-   Select,
-   Settings,
-   SingleInstance,
-   TunnelProtocolKey,
-   VpnProtocol,
-   VpnSettingsNavigation,
+   SettingsKey = MainPages, RightNavigationService = MainPages, VpnSettingsNavigation = MainPages,
+
+   // the VPN settings page's content: its protocol and automation sections
    VpnSettingsNavigationKey,
+   AdvancedSettings = VpnSettingsNavigationKey, VpnProtocol = VpnSettingsNavigationKey,
+   TunnelProtocolKey = VpnSettingsNavigationKey, AutomationKey = VpnSettingsNavigationKey,
+   AutomationSpecificKey = VpnSettingsNavigationKey,
+
+   CustomSearchText,
+   Select,
 }

@@ -35,6 +35,7 @@ public static class ServiceLocator
     public static AutoProtocolConnectService AutoProtocolConnectService => _container.GetRequiredService<AutoProtocolConnectService>();
     public static IServersRepository ServersRepository => _container.GetRequiredService<IServersRepository>();
     public static IRequestedCountriesRepository RequestedCountriesRepository => _container.GetRequiredService<IRequestedCountriesRepository>();
+    public static IGlitchTipReportingService GlitchTipReportingService => _container.GetRequiredService<IGlitchTipReportingService>();
 
     /// <summary>
     /// Starts a fresh collection on each call and drops any earlier one, along with registrations
@@ -67,6 +68,7 @@ public static class ServiceLocator
         _services.AddSingleton<TextService>();
         _services.AddSingleton<AutoProtocolConnectService>();
         _services.AddSingleton<TextService>();
+        _services.AddSingleton<IGlitchTipReportingService, GlitchTipReportingService>();
 
 
         return _services;

@@ -56,6 +56,15 @@ namespace beltetro.ellaLin.Controls
             InitializeComponent();
         }
 
+        public void FocusFirstCell()
+        {
+            if (_textBoxes.Count > 0)
+            {
+                _textBoxes[0].Focus();
+                Keyboard.Focus(_textBoxes[0]);
+            }
+        }
+
         public void Clear()
         {
             foreach (var textBox in _textBoxes)

@@ -5,8 +5,6 @@ using beltetro.ellaLin.Infrastructure.Helpers;
 using beltetro.ellaLin.Infrastructure.Interfaces;
 using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Enums;
-using beltetro.ellaLin.Pages.SignInPages;
-using beltetro.ellaLin.Resources.Localization;
 using beltetro.ellaLin.Services;
 using beltetro.ellaLin.ViewModels;
 

@@ -1,6 +1,5 @@
 using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Enums;
-using beltetro.ellaLin.Resources.Localization;
 using beltetro.ellaLin.ViewModels;
 using System;
 using System.ComponentModel;

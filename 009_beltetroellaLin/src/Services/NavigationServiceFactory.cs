@@ -32,9 +32,9 @@ namespace beltetro.ellaLin.Services
                 _navigationServices[key] = service;
         }
 
-        public static INavigationService Get(NavigationKeys key)
+        public static INavigationService Get(NavigationKeys key = NavigationKeys.MainKey)
         {
-            // Returns null when the key was never registered.
+            // Returns null when the key was never registered. Without a key: the window's service.
             return _navigationServices.GetValueOrDefault(key);
         }
 

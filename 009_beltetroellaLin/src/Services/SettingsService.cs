@@ -28,6 +28,7 @@ using beltetro.ellaLin.Settings;
 using beltetro.ellaLin.ViewModels;
 using beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings;
 using ServiceLocator = beltetro.ellaLin.Core.Services.ServiceLocator;
+using Constants = beltetro.ellaLin.Models.Constants.Constants;
 
 namespace beltetro.ellaLin.Services;
 
@@ -243,7 +244,7 @@ public class SettingsService : ViewModelBase, ISettingsService
 
         if (string.IsNullOrWhiteSpace(SettingsProvider.Instance.GetSetting<string>("Obfuscations", string.Empty)) || isForce)
         {
-            WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(name: "Obfuscations", value: "chameleon_2|awg2s4"));
+            WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(key: "Obfuscations", value: "chameleon_2|awg2s4"));
         }
 
         SetMaxPadding(32);
@@ -301,7 +302,7 @@ public class SettingsService : ViewModelBase, ISettingsService
                 await SetRegionAsync(response);
             else
             {
-                WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(name: "Region", value: region));
+                WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(key: "Region", value: region));
             }
 
             // Only a fresh response reschedules the TTL. The cached and failed paths have already
@@ -399,7 +400,7 @@ public class SettingsService : ViewModelBase, ISettingsService
 
         var (region, isFallback) = await DetectRegionAsync(
             GetRegionCheckUrls(ruDefaultDomain, defaultRuDomain),
-            url => ProviderLocator.RegionProvider.GetRegionAsync(url, suppressErrors: false));
+            url => ProviderLocator.RegionProvider.GetRegionAsync(url, false));
 
         SaveRegion(region, isFallback);
     }
@@ -443,7 +444,7 @@ public class SettingsService : ViewModelBase, ISettingsService
             region = "global";
 
         WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(nameof(Settings.Default.IsFallbackRegionSet), isFallback));
-        WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(name: "Region", value: region));
+        WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(key: "Region", value: region));
     }
 
     #endregion
@@ -761,7 +762,7 @@ public class SettingsService : ViewModelBase, ISettingsService
         }
         finally
         {
-            SettingsProvider.Instance.SetSetting("OneBuildParamsVersion", currentVersion, forceSave: true);
+            SettingsProvider.Instance.SetSetting("OneBuildParamsVersion", currentVersion, needSave: true);
         }
 
         _logger.LogInformation($"RC1B-{(int)result}");
@@ -912,7 +913,7 @@ public class SettingsService : ViewModelBase, ISettingsService
 
         if (!forceFetch &&
             !RemoteConfigTtlResolver.ShouldFetch(
-                hasCachedResponse: _cachedResponse is not null,
+                hasCachedConfig: _cachedResponse is not null,
                 nextAllowedUnixSeconds: nextAllowedTimestamp,
                 DateTimeOffset.Now.ToUnixTimeSeconds()))
         {
@@ -1066,8 +1067,8 @@ public class SettingsService : ViewModelBase, ISettingsService
             DateTimeOffset.Now.ToUnixTimeSeconds(),
             freshSeconds);
 
-        SettingsProvider.Instance.SetSetting("FirebaseUpdateFrequencySeconds", freshSeconds, forceSave: true);
-        SettingsProvider.Instance.SetSetting("FirebaseRequestNextTimestamp", nextAllowedUnix, forceSave: true);
+        SettingsProvider.Instance.SetSetting("FirebaseUpdateFrequencySeconds", freshSeconds, needSave: true);
+        SettingsProvider.Instance.SetSetting("FirebaseRequestNextTimestamp", nextAllowedUnix, needSave: true);
 
         _logger.LogInformation(
             $"Remote config TTL = {freshSeconds} s (region {region}). Next fetch allowed after {DateTimeOffset.FromUnixTimeSeconds(nextAllowedUnix):O}");
@@ -1082,7 +1083,7 @@ public class SettingsService : ViewModelBase, ISettingsService
             DateTimeOffset.Now.ToUnixTimeSeconds(),
             3600);
 
-        SettingsProvider.Instance.SetSetting("FirebaseRequestNextTimestamp", nextAllowedUnix, forceSave: true);
+        SettingsProvider.Instance.SetSetting("FirebaseRequestNextTimestamp", nextAllowedUnix, needSave: true);
 
         _logger.LogInformation($"Firebase fetch failed. Next try allowed after {DateTimeOffset.FromUnixTimeSeconds(nextAllowedUnix):O}");
     }

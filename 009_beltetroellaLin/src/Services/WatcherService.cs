@@ -140,7 +140,7 @@ public class WatcherService
                 {
                     ServiceLocator.Logger.LogError($"Error killing watcher process: {killEx.Message}");
                 }
-                throw new TimeoutException("Watcher Service process did not start within the expected time.");
+                throw new System.TimeoutException("Watcher Service process did not start within the expected time.");
             }
 
             ServiceLocator.Logger.LogInformation($"Watcher process exited with code: {process.ExitCode}");

@@ -30,10 +30,10 @@ public class ServerCountCaseConverter : IValueConverter
 
         // исключения для чисел вида 11–19
         if (lastTwoDigits is >= 11 and <= 14)
-            return Settings.Default.CurrentLanguage == "en" ? "servers" : "серверов";
+            return Properties.Settings.Default.CurrentLanguage == "en" ? "servers" : "серверов";
 
         // English only distinguishes exactly one from everything else, zero included.
-        if (Settings.Default.CurrentLanguage == "en")
+        if (Properties.Settings.Default.CurrentLanguage == "en")
             return count == 1 ? "server" : "servers";
 
         return lastDigit switch

@@ -9,10 +9,10 @@ public interface INavigationService
     event EventHandler<NavigationEventArgs> NavigatedViewChanged;
 
     /// <summary>
-    /// T must be a UserControl that also accepts a navigation parameter through INavigable.
+    /// T is a Page, shown in the frame, or another element, shown in the content control; one that
+    /// implements INavigable receives the parameter.
     /// </summary>
-    void NavigateTo<T>(object? parameter = null, Boolean slide = false, PagesEnum page = default)
-        where T : UserControl, INavigable;
+    void NavigateTo<T>(object? parameter = null, Boolean slide = false, PagesEnum pageType = default);
 
     void GoBack();
     void SetFrame(Frame frame);

@@ -2,7 +2,7 @@ using beltetro.ellaLin.Infrastructure.Interfaces;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
 
-namespace beltetro.ellaLin.Infrastructure.Models
+namespace beltetro.ellaLin.Infrastructure.Interfaces
 {
     /// <summary>
     /// Settings for a standard modal with up to two buttons. Record equality compares all six

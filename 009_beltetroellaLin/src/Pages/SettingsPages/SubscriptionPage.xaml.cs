@@ -126,7 +126,7 @@ public partial class SubscriptionPage
     {
         // Restores the saved activation code on load; containers exist only after layout, which is
         // why this runs on Loaded and not in the constructor.
-        var selectedCode = Settings.Default.SelectedCode;
+        var selectedCode = Properties.Settings.Default.SelectedCode;
         foreach (var item in CodesItemsControl.Items.Cast<object>())
         {
             if (CodesItemsControl.ItemContainerGenerator.ContainerFromItem(item) is not FrameworkElement container)

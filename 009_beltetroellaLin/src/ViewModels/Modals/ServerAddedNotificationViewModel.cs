@@ -1,6 +1,4 @@
 using beltetro.ellaLin.Core.Services;
-using beltetro.ellaLin.Localization;
-using beltetro.ellaLin.Localization.Interfaces;
 
 namespace beltetro.ellaLin.ViewModels.Modals
 {

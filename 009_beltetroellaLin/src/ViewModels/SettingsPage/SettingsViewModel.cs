@@ -13,7 +13,6 @@ using beltetro.ellaLin.Pages;
 using beltetro.ellaLin.Pages.SettingsPages;
 using beltetro.ellaLin.Services;
 using beltetro.ellaLin.Settings;
-using beltetro.ellaLin.ViewModels.Misc;
 using beltetro.ellaLin.ViewModels.Modals;
 using Microsoft.Extensions.DependencyInjection;
 using System;

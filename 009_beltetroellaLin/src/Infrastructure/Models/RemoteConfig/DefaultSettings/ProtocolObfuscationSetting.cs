@@ -11,6 +11,12 @@ public record ProtocolObfuscationSetting
     [JsonPropertyName("obfuscation")]
     public List<string>? Obfuscation { get; set; }
 
+    /// <summary>
+    /// The app version an entry of the one-build parameters is meant for.
+    /// </summary>
+    [JsonPropertyName("version")]
+    public string? Version { get; set; }
+
     [JsonIgnore] public VpnProtocol ParsedProtocol { get; private set; }
     [JsonIgnore] public List<VpnObfuscation>? ParsedObfuscations { get; private set; }
 
