@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using beltetro.ellaLin.Infrastructure.Models.Enums;
+using beltetro.ellaLin.Models;
 using System.Windows;
 using System.Windows.Media;
 
@@ -209,14 +210,4 @@ public class Constants
             }
         }
     }
-}
-
-/// <summary>
-/// One onboarding slide. Empty defaults keep the texts non-null.
-/// </summary>
-public class OnboardingStep
-{
-    public string ImageKey { get; set; } = "";
-    public string TextRu { get; set; } = "";
-    public string TextEn { get; set; } = "";
 }
