@@ -1,0 +1,75 @@
+using beltetro.ellaLin.Core.Providers;
+using beltetro.ellaLin.Models.Enums;
+using beltetro.ellaLin.Models.Messages;
+using beltetro.ellaLin.Models.Server;
+using beltetro.ellaLin.Settings;
+using beltetro.ellaLin.Tests.CoreVpn;
+using beltetro.ellaLin.ViewModels;
+using beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using Xunit;
+
+namespace beltetro.ellaLin.Tests.ViewModels;
+
+[Collection(nameof(CoreVpnSetup))]
+public class SettingsAndFavoritesTests
+{
+    [Fact]
+    public async Task L2tpPptp_NewPassword_IsSentForTheCode_AndStored_OnlyFromItsOwnPage()
+    {
+        using var api = new ApiStub();
+        var vm = new L2TpPptpViewModel();
+        var change = (IAsyncRelayCommand)vm.ChangePasswordCommand;
+        try
+        {
+            WeakReferenceMessenger.Default.Send(new PasswordChangedMessage("elsewhere", PagesEnum.ProxyPage));
+            await change.ExecuteAsync(null);
+            Assert.Empty(api.Requests);
+
+            WeakReferenceMessenger.Default.Send(new PasswordChangedMessage("n3w-pass", PagesEnum.L2tpPptpPage));
+            await change.ExecuteAsync(null);
+
+            var (path, body) = Assert.Single(api.Requests);
+            Assert.Equal("/api/setpass.php", path);
+            Assert.Contains("code=CODE1", body);
+            Assert.Contains("pass=n3w-pass", body);
+            Assert.Equal("n3w-pass", SettingsProvider.Instance.GetSetting<string>("L2TpPptpPassword"));
+            Assert.False(vm.Working);
+        }
+        finally { WeakReferenceMessenger.Default.UnregisterAll(vm); }
+    }
+
+    [Fact]
+    public void Favorites_ToggleByServerKey_AndFollowTheLoadedList()
+    {
+        CoreVpnSetup.Ensure();
+        // The loaded list is applied on the UI thread; this test's thread plays that part.
+        ProviderLocator.SynchronizationContextProvider.Initialize();
+        var vm = new FavoriteViewModel();
+        vm.Initialize();
+        try
+        {
+            var server = CoreVpnSetup.NewServer(7, "ovpn", new());
+            vm.ToggleStateCommand.Execute(server);
+            Assert.True(server.IsFavorite);
+            Assert.Same(server, Assert.Single(vm.FavoriteServers));
+            Assert.True(vm.IsServersVisible);
+
+            // Another instance of the same server counts as the one already listed.
+            var copy = CoreVpnSetup.NewServer(7, "ovpn", new());
+            copy.IsFavorite = true;
+            vm.ToggleStateCommand.Execute(copy);
+            Assert.Empty(vm.FavoriteServers);
+            Assert.False(vm.IsServersVisible);
+
+            var loaded = CoreVpnSetup.NewServer(8, "ovpn", new());
+            loaded.IsFavorite = true;
+            var country = new CountryServer { Servers = [loaded, CoreVpnSetup.NewServer(9, "ovpn", new())] };
+            WeakReferenceMessenger.Default.Send(new ServersLoadedMessage(true, [country], [country], true));
+            Assert.Same(loaded, Assert.Single(vm.FavoriteServers));
+            Assert.Same(country, loaded.CountryServer);
+        }
+        finally { WeakReferenceMessenger.Default.UnregisterAll(vm); }
+    }
+}
