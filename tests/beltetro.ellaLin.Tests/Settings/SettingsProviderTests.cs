@@ -7,7 +7,7 @@ public class SettingsProviderTests
 {
     private static SettingsProvider Provider()
     {
-        SettingsProvider.Instance.Initialize(new Dictionary<string, object> { [SettingKeys.Region] = "eu" });
+        SettingsProvider.Instance.Initialize(new Dictionary<string, object> { ["SettingsProviderTests.Initial"] = "eu" });
         return SettingsProvider.Instance;
     }
 
