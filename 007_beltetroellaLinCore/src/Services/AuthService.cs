@@ -83,7 +83,7 @@ public partial class AuthService : IAuthService
             // expired.
             var daysRemaining = (int)Math.Floor(diff.TotalDays);
             if (daysRemaining < 0) daysRemaining = 0;
-            var activatedTs = SettingsProvider.Instance.GetSetting<int>("SelectedCodeActivatedTimestamp");
+            var activatedTs = SettingsProvider.Instance.GetSetting<long>("SelectedCodeActivatedTimestamp");
 
             var activationCode = new ActivationCode
             {
