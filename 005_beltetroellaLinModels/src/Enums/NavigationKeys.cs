@@ -11,20 +11,21 @@ public enum NavigationKeys
    MainKey,
    Root = MainKey, RootNavigationService = MainKey, Auth = MainKey, AuthLogin = MainKey,
    MainNavigationKey = MainKey, RegisterPage = MainKey, SingleInstance = MainKey,
-   MainWindowPage = MainKey, Settings = MainKey,
+   MainWindowPage = MainKey, Settings = MainKey, HomePage = MainKey,
 
    // the main page's content: servers and settings
    Main,
-   MainWindow = Main, LeftNavigationService = Main, BaseKey = Main, HomePage = Main,
+   MainWindow = Main, LeftNavigationService = Main, BaseKey = Main,
    ProtocolItem = Main, Security = Main,
 
    // the settings page's content: its sections
    MainPages,
    SettingsKey = MainPages, RightNavigationService = MainPages, VpnSettingsNavigation = MainPages,
+   AdvancedSettings = MainPages,
 
    // the VPN settings page's content: its protocol and automation sections
    VpnSettingsNavigationKey,
-   AdvancedSettings = VpnSettingsNavigationKey, VpnProtocol = VpnSettingsNavigationKey,
+   VpnProtocol = VpnSettingsNavigationKey,
    TunnelProtocolKey = VpnSettingsNavigationKey, AutomationKey = VpnSettingsNavigationKey,
    AutomationSpecificKey = VpnSettingsNavigationKey,
 

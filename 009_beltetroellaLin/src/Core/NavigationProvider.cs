@@ -44,6 +44,7 @@ public class NavigationProvider
         { PagesEnum.Tariffs, (service, param) => service.NavigateTo<TariffsPage>(param, false, PagesEnum.Tariffs) },
         { PagesEnum.RestoreCodes, (service, param) => service.NavigateTo<RestoreCodesModal>(param, false, PagesEnum.RestoreCodes) },
         { PagesEnum.L2tpPptpSettings, (service, param) => service.NavigateTo<L2tpPptpPage>(param, false, PagesEnum.L2tpPptpSettings) },
+        { PagesEnum.RequestConfirmationCodePage, (service, param) => service.NavigateTo<PostAuthSelectCodePage>(param, false, PagesEnum.PostAuthCodesSelect) },
     };
 
     private void OnNavigateTo(object recipient, NavigateToMessage message)
