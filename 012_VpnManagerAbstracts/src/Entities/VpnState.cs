@@ -15,7 +15,6 @@ namespace VpnManager.Abstracts.Entities
         Invalid,
 
         NotConnected = Disconnected,
-        NoConnected = Disconnected,
         Stopped = Disconnected,
         Offline = Disconnected,
         ConnectionSucceed = Connected,
