@@ -26,15 +26,11 @@ namespace VpnManager.AmneziaWG.Core.Tunnel
             AllAccess = 0xF01FF
         }
 
+        /// <summary>The states the client waits for; the service control manager reports others too.</summary>
         public enum ServiceState : uint
         {
             Stopped = 1,
-            StartPending = 2,
-            StopPending = 3,
-            Running = 4,
-            ContinuePending = 5,
-            PausePending = 6,
-            Paused = 7
+            Running = 4
         }
 
         public enum ServiceControl : uint

@@ -21,13 +21,12 @@ namespace VpnManager.XRay.Core.Utilities
         private const int TcpRowSize = 24;
 
         /// <summary>
-        /// SOCKADDR_INET: IPv4 view of the union (family, port, address), padded to the IPv6 size.
+        /// SOCKADDR_INET: IPv4 view of the union (family, address; the port is not used), padded to the IPv6 size.
         /// </summary>
         [StructLayout(LayoutKind.Explicit, Size = 28)]
         public struct SOCKADDR_INET
         {
             [FieldOffset(0)] public ushort si_family;
-            [FieldOffset(2)] public ushort Port;
             [FieldOffset(4)] public uint Ipv4Addr;
         }
 

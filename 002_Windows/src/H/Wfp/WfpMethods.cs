@@ -96,17 +96,14 @@ namespace H.Wfp
                 .AddUInt16(PInvoke.FWPM_CONDITION_IP_REMOTE_PORT, port);
         }
 
+        /// <summary>Only blocks and permits: a callout action needs a callout, which no filter here has.</summary>
         internal static FWP_ACTION_TYPE ToFwpActionType(this ActionType action)
         {
             return action switch
             {
                 ActionType.Block => FWP_ACTION_TYPE.FWP_ACTION_BLOCK,
                 ActionType.Permit => FWP_ACTION_TYPE.FWP_ACTION_PERMIT,
-                ActionType.CalloutTerminating => FWP_ACTION_TYPE.FWP_ACTION_CALLOUT_TERMINATING,
-                ActionType.CalloutInspection => FWP_ACTION_TYPE.FWP_ACTION_CALLOUT_INSPECTION,
-                ActionType.CalloutUnknown => FWP_ACTION_TYPE.FWP_ACTION_CALLOUT_UNKNOWN,
-                ActionType.NoneNoMatch => FWP_ACTION_TYPE.FWP_ACTION_NONE_NO_MATCH,
-                _ => FWP_ACTION_TYPE.FWP_ACTION_NONE,
+                _ => throw new ArgumentOutOfRangeException(nameof(action), action, "Only Block and Permit filters are added."),
             };
         }
 

@@ -46,11 +46,4 @@ namespace Windows.Win32.Foundation
 
         public static implicit operator PWSTR(char* value) => new PWSTR(value);
     }
-
-    internal unsafe readonly struct PSID
-    {
-        internal readonly void* Value;
-
-        internal PSID(void* value) => this.Value = value;
-    }
 }

@@ -1,7 +1,5 @@
 // Written from the Windows SDK's declarations (winnt.h) in the shape that
 // Microsoft.Windows.CsWin32 generates, for the generated files beside it.
-using Windows.Win32.Foundation;
-
 namespace Windows.Win32.Security
 {
     internal struct SID
@@ -19,12 +17,5 @@ namespace Windows.Win32.Security
     internal unsafe struct SID_IDENTIFIER_AUTHORITY
     {
         internal fixed byte Value[6];
-    }
-
-    internal struct SID_AND_ATTRIBUTES
-    {
-        internal PSID Sid;
-
-        internal uint Attributes;
     }
 }

@@ -6,17 +6,10 @@ using Windows.Win32.Security;
 
 namespace Windows.Win32.NetworkManagement.WindowsFilteringPlatform
 {
+    /// <summary>The filters here are added with no flags.</summary>
     [global::System.Flags]
     internal enum FWPM_FILTER_FLAGS : uint
     {
-        FWPM_FILTER_FLAG_NONE = 0x0,
-        FWPM_FILTER_FLAG_PERSISTENT = 0x1,
-        FWPM_FILTER_FLAG_BOOTTIME = 0x2,
-        FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT = 0x4,
-        FWPM_FILTER_FLAG_CLEAR_ACTION_RIGHT = 0x8,
-        FWPM_FILTER_FLAG_PERMIT_IF_CALLOUT_UNREGISTERED = 0x10,
-        FWPM_FILTER_FLAG_DISABLED = 0x20,
-        FWPM_FILTER_FLAG_INDEXED = 0x40,
     }
 
     internal struct FWPM_DISPLAY_DATA0
