@@ -26,21 +26,17 @@ namespace VpnManager.OpenVPN.Infrastructure
         }
 
         /// <param name="managementEndpoint">Null picks a free port on 127.0.0.1.</param>
-        /// <param name="additionalArguments">Appended as they are to the openvpn.exe arguments.</param>
-        /// <param name="displayName">Name shown for the adapter.</param>
+        /// <param name="additionalArguments">Not used: the client passes no other openvpn.exe arguments.</param>
+        /// <param name="displayName">Not used: the client names the adapter itself.</param>
         public OpenVpnConfig(OpenVpnConfigFiles configFiles, IPEndPoint? managementEndpoint = null,
             string? additionalArguments = null, string? displayName = null)
         {
             ConfigFiles = configFiles;
             ManagementEndpoint = managementEndpoint ?? new IPEndPoint(IPAddress.Loopback, GetFreePort());
-            AdditionalArguments = additionalArguments;
-            DisplayName = displayName;
         }
 
         public OpenVpnConfigFiles ConfigFiles { get; }
         public IPEndPoint ManagementEndpoint { get; }
-        public string? AdditionalArguments { get; }
-        public string? DisplayName { get; }
 
         /// <summary>
         /// Command line of openvpn.exe: the config, its CA, certificate and key files, and the
@@ -54,10 +50,6 @@ namespace VpnManager.OpenVPN.Infrastructure
             AddFile(arguments, "--cert", ConfigFiles.CertPath);
             AddFile(arguments, "--key", ConfigFiles.KeyPath);
             arguments.Add($"--management {ManagementEndpoint.Address} {ManagementEndpoint.Port}");
-            if (!string.IsNullOrWhiteSpace(AdditionalArguments))
-            {
-                arguments.Add(AdditionalArguments);
-            }
 
             return string.Join(" ", arguments);
         }
