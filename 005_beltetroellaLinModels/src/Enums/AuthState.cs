@@ -38,7 +38,6 @@ public enum AuthState
    Authenticated = Logged,
    Activated = Logged,
    ConfigLoaded = Logged,
-   Ok = Authorized,
    Success = Authorized,
    Pending = Logging,
    CodeCheck = Logging,

@@ -26,9 +26,4 @@ public enum NavigationKeys
    // the VPN settings page's content: its protocol and automation sections
    VpnSettingsNavigationKey,
    VpnProtocol = VpnSettingsNavigationKey,
-   TunnelProtocolKey = VpnSettingsNavigationKey, AutomationKey = VpnSettingsNavigationKey,
-   AutomationSpecificKey = VpnSettingsNavigationKey,
-
-   CustomSearchText,
-   Select,
 }

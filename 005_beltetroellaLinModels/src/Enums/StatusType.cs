@@ -18,6 +18,5 @@ public enum StatusType
    Progress = Info,
    Message = Error,
    Incorrect = Error,
-   Disconnect = Disconnected,
    NotConnected = Disconnected
 }

@@ -4,7 +4,8 @@ namespace beltetro.ellaLin.Models.Messages;
 
 /// <summary>
 /// A status to show: its kind, its progress and its texts, and for a failed request the details
-/// that the error dialog shows (endpoint, status code, request id, server reply; for a failed tariffs request, the endpoint's name and the error).
+/// that the error dialog shows (endpoint, status code, request id, server reply). Subject and
+/// errorContent, given for a failed tariffs request, are read by no receiver.
 /// </summary>
 public class StatusChangedMessage(
    StatusType status,
@@ -32,6 +33,4 @@ public class StatusChangedMessage(
    public string RequestId { get; } = requestId;
    public string ServerReply { get; } = serverReply;
    public bool IsAuthError { get; } = isAuthError;
-   public string Subject { get; } = subject;
-   public string ErrorContent { get; } = errorContent;
 }
