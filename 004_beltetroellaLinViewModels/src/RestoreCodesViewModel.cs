@@ -19,6 +19,7 @@ namespace beltetro.ellaLin.ViewModels
         private RecoverCodesState _recoverCodesState = RecoverCodesState.Default;
         private bool _isCodeChecking;
         private bool _isErrorVisible;
+        private bool _isEmailErrorVisible;
         private bool _isNewEmail;
         private bool _checking;
 
@@ -78,11 +79,19 @@ namespace beltetro.ellaLin.ViewModels
                     // Re-evaluates whether the restore command is enabled, since it depends on
                     // Email not being blank.
                     RestoreCodesCommand.NotifyCanExecuteChanged();
+                    IsEmailErrorVisible = false;
                 }
             }
         }
 
-        public bool IsEmailErrorVisible => !string.IsNullOrWhiteSpace(Email) && !ValidationHelper.IsEmail(Email);
+        /// <summary>
+        /// Set when a restore was asked for with an address that is no email; any edit clears it.
+        /// </summary>
+        public bool IsEmailErrorVisible
+        {
+            get => _isEmailErrorVisible;
+            private set => SetProperty(ref _isEmailErrorVisible, value);
+        }
 
         public bool Checking
         {
@@ -101,8 +110,8 @@ namespace beltetro.ellaLin.ViewModels
 
         private async Task RestoreCodesExecuteAsync()
         {
-            // An invalid address leaves the state unchanged and sends nothing, though the command
-            // stays enabled for any non-blank text.
+            // An invalid address leaves the state unchanged, sends nothing and shows the email
+            // error, though the command stays enabled for any non-blank text.
             if (Email is string email && ValidationHelper.IsEmail(email))
             {
                 // transends to another ui
@@ -114,6 +123,10 @@ namespace beltetro.ellaLin.ViewModels
                 // stored email counts as new.
                 _isNewEmail = string.IsNullOrWhiteSpace(oldEmail) || !oldEmail.Equals(email);
                 await ServiceLocator.AuthService.SendCodeToEmailAsync(email);
+            }
+            else
+            {
+                IsEmailErrorVisible = true;
             }
         }
 

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using beltetro.ellaLin.Controls;
 using beltetro.ellaLin.Dialogs;
+using beltetro.ellaLin.Models.Interfaces.Dialogs;
 
 namespace beltetro.ellaLin.Modals;
 

@@ -173,11 +173,6 @@ public sealed class Settings : ApplicationSettingsBase
     [UserScopedSetting, DefaultSettingValue("False")]
     public bool NeedDisplayUpdateDialog { get => (bool)this[nameof(NeedDisplayUpdateDialog)]; set => this[nameof(NeedDisplayUpdateDialog)] = value; }
 
-    [UserScopedSetting, DefaultSettingValue("")]
-    public string PreviousInstallerPath { get => (string)this[nameof(PreviousInstallerPath)]; set => this[nameof(PreviousInstallerPath)] = value; }
-
-    [UserScopedSetting, DefaultSettingValue("")]
-    public string PreviousVersion { get => (string)this[nameof(PreviousVersion)]; set => this[nameof(PreviousVersion)] = value; }
 
     [UserScopedSetting, DefaultSettingValue("")]
     public string SplitTunnelIpAddressesJson { get => (string)this[nameof(SplitTunnelIpAddressesJson)]; set => this[nameof(SplitTunnelIpAddressesJson)] = value; }
