@@ -745,7 +745,7 @@ public class XRayVpnClient : VpnClient<XRayConfig>
         InternetSetOption(IntPtr.Zero, InternetOptionRefresh, IntPtr.Zero, 0);
     }
 
-    private void DisableSystemProxy()
+    public static void DisableSystemProxy()
     {
         var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true);
         if (key == null)
