@@ -1,4 +1,6 @@
 using beltetro.ellaLin.Core.Providers;
+using beltetro.ellaLin.Core.Services;
+using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Enums;
 using beltetro.ellaLin.Models.Messages;
 using beltetro.ellaLin.Models.Server;
@@ -38,6 +40,28 @@ public class SettingsAndFavoritesTests
             Assert.False(vm.Working);
         }
         finally { WeakReferenceMessenger.Default.UnregisterAll(vm); }
+    }
+
+    [Fact]
+    public void Tariffs_AreListed_TheFirstTimeTheirPageOpens()
+    {
+        CoreVpnSetup.Ensure();
+        var source = ServiceLocator.TariffService.TariffsSource;
+        source.AddRange([new TariffModel { Days = 31 }, new TariffModel { Days = 366 }]);
+        var vm = new TariffsViewModel();
+        vm.Initialize();
+        try
+        {
+            // What the settings sidebar and NavigationProvider send when the page opens.
+            WeakReferenceMessenger.Default.Send(new NavigatedMessage(PagesEnum.Tariffs, null));
+            Assert.Equal([31, 366], vm.Tariffs.Select(t => t.Days));
+            Assert.True(vm.IsTariffsVisible);
+        }
+        finally
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(vm);
+            source.Clear();
+        }
     }
 
     [Fact]
