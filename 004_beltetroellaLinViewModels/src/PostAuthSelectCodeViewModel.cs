@@ -162,6 +162,7 @@ public partial class PostAuthSelectCodeViewModel : ObservableObject
         if (message.Page == PagesEnum.PostAuthCodesSelect)
         {
             _authService.UpdateAvailableCodes(false);
+            Codes.Clear();
             foreach (var code in _authService.AvailableCodes)
             {
                 Codes.Add(code);

@@ -72,6 +72,30 @@ public class SignInTests
     }
 
     [Fact]
+    public void PostAuthSelectCode_ListsEachCodeOnce_WhenItsPageIsShownAgain()
+    {
+        CoreVpnSetup.Ensure();
+        var codes = ServiceLocator.AuthService.AvailableCodes;
+        var saved = codes.ToList();
+        codes.Clear();
+        codes.AddRange([new ActivationCode { Code = "111" }, new ActivationCode { Code = "222" }, new ActivationCode { Code = "333" }]);
+        var vm = new PostAuthSelectCodeViewModel();
+        vm.Initialize();
+        try
+        {
+            WeakReferenceMessenger.Default.Send(new NavigatedMessage(PagesEnum.PostAuthCodesSelect, null));
+            WeakReferenceMessenger.Default.Send(new NavigatedMessage(PagesEnum.PostAuthCodesSelect, null));
+            Assert.Equal(["111", "222", "333"], vm.Codes.Select(c => c.Code));
+        }
+        finally
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(vm);
+            codes.Clear();
+            codes.AddRange(saved);
+        }
+    }
+
+    [Fact]
     public void NewUser_OffersThePlans_OfOneSixAndTwelveMonths_AndNoOthers()
     {
         CoreVpnSetup.Ensure();
