@@ -147,8 +147,8 @@ namespace beltetro.ellaLin.ViewModels
 					{
 						Title = Application.Current.TryFindResource("ActiveCodeChangeConfirmTitle")?.ToString() ?? "Are you sure you want to activate another code?",
 						Description = Application.Current.TryFindResource("AlreadyActiveCodeMessage")?.ToString() ?? "Activating a new code does not deactivate the previous ones",
-						PrimaryButtonText = Application.Current.TryFindResource("CancelString") as string,
-						SecondaryButtonText = Application.Current.TryFindResource("AuthorizeString") as string
+						PrimaryButtonText = Application.Current.TryFindResource("AuthorizeString") as string,
+						SecondaryButtonText = Application.Current.TryFindResource("CancelString") as string
 					});
 					// Anything other than Yes, including closing the dialog, leaves the selection
 					// unchanged.
@@ -175,8 +175,8 @@ namespace beltetro.ellaLin.ViewModels
 			{
 				Title = Application.Current.TryFindResource("AttentionString")?.ToString() ?? "Attention",
 				Description = Application.Current.TryFindResource("AwareToSignInWithAnotherCodeString")?.ToString() ?? "This code is already active. Do you want to select it?",
-				PrimaryButtonText = Application.Current.TryFindResource("CancelString") as string,
-				SecondaryButtonText = Application.Current.TryFindResource("AuthorizeString") as string
+				PrimaryButtonText = Application.Current.TryFindResource("AuthorizeString") as string,
+				SecondaryButtonText = Application.Current.TryFindResource("CancelString") as string
 			});
 			if (confirmation.OperationResult == OperationResult.Yes)
 			{

@@ -536,8 +536,8 @@ public class GeneralViewModel : ObservableObject
         {
             Title = Application.Current.TryFindResource("ResetSettingsTitle")?.ToString() ?? string.Empty,
             Description = Application.Current.TryFindResource("ResetSettingsDescription")?.ToString() ?? string.Empty,
-            PrimaryButtonText = Application.Current.TryFindResource("CancelString")?.ToString() ?? string.Empty,
-            SecondaryButtonText = Application.Current.TryFindResource("ResetSettingsConfirm")?.ToString() ?? string.Empty
+            PrimaryButtonText = Application.Current.TryFindResource("ResetSettingsConfirm")?.ToString() ?? string.Empty,
+            SecondaryButtonText = Application.Current.TryFindResource("CancelString")?.ToString() ?? string.Empty
         });
 
         if (result.OperationResult == OperationResult.Cancel)
