@@ -1181,7 +1181,7 @@ public class SettingsService : ViewModelBase, ISettingsService
 
     private void OnRequestToResetSettings(object recipient, RequestToResetSettingsMessage message)
     {
-        SetDefaultSettings();
+        SetDefaultSettings(true);
     }
 
     #endregion

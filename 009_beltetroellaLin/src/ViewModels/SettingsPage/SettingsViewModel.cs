@@ -64,9 +64,9 @@ namespace beltetro.ellaLin.ViewModels.SettingsPage
                             PrimaryButtonCommand = new RelayCommand(() => ModalService.Close()),
                             SecondaryButtonCommand = new RelayCommand(() =>
                             {
-                                // SetDefaultSettings(false) runs before Close, so the modal stays
+                                // SetDefaultSettings(true) runs before Close, so the modal stays
                                 // open until the reset returns.
-                                AppServiceProvider.Provider.GetRequiredService<ISettingsService>().SetDefaultSettings(false);
+                                AppServiceProvider.Provider.GetRequiredService<ISettingsService>().SetDefaultSettings(true);
                                 ModalService.Close();
                             })
                         });
