@@ -2,6 +2,7 @@ using beltetro.ellaLin.Core.Data;
 using beltetro.ellaLin.Core.Data.Entities;
 using beltetro.ellaLin.Core.Data.Repositories;
 using beltetro.ellaLin.Models.Server;
+using beltetro.ellaLin.Tests.CoreVpn;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -71,6 +72,21 @@ public class RepositoriesTests : IDisposable
         await repository.ReplaceForCodeAsync("fav", new List<CountryServer>());
         Assert.Empty(await ServerRowsAsync());
         Assert.Empty(await repository.GetByCodeAsync("fav"));
+    }
+
+    [Fact]
+    public async Task ServersRepository_KeepsTheSavedFavourites_WhenAFreshListReplacesTheKey()
+    {
+        var repository = _provider.GetRequiredService<IServersRepository>();
+        await repository.EnsureCreatedAsync();
+        await AddCountryAsync("CODE1", "de", 1, 2);
+        await repository.UpdateServerFavoriteAsync(1, true);
+
+        // The refreshed list comes from the API, where no server is a favourite.
+        var fresh = new CountryServer { Servers = [CoreVpnSetup.NewServer(1, "ovpn", new()), CoreVpnSetup.NewServer(2, "ovpn", new())] };
+        await repository.ReplaceForCodeAsync("CODE1", [fresh]);
+
+        Assert.Equal([("CODE1", 1, true), ("CODE1", 2, false)], await ServerRowsAsync());
     }
 
     [Fact]

@@ -51,6 +51,10 @@ public class ServersRepository : IServersRepository
 
         await using AppDbContext ctx = await contextFactory.CreateDbContextAsync(cancellationToken);
 
+        // Favourites are saved on these rows (UpdateServerFavoriteAsync) and a fresh list from the
+        // API has none, so the ids flagged under the key are read first and flagged again below.
+        List<int?> favoriteIds = await ctx.Servers.Where(s => s.IsFavorite && s.CountryServer!.Code == code).Select(s => s.ServerId).ToListAsync(cancellationToken);
+
         // The delete runs straight in the database before the adds, so old rows for the key are
         // gone even when the new list is null or empty, which leaves the key cleared.
         await ctx.Countries.Where(c => c.Code == code).ExecuteDeleteAsync(cancellationToken);
@@ -65,6 +69,7 @@ public class ServersRepository : IServersRepository
             // New rows are saved in a separate step after the delete, so a failure here leaves the
             // key with no rows.
             await ctx.SaveChangesAsync(cancellationToken);
+            await ctx.Servers.Where(s => s.CountryServer!.Code == code && favoriteIds.Contains(s.ServerId)).ExecuteUpdateAsync(s => s.SetProperty(server => server.IsFavorite, true), cancellationToken);
         }
     }
 
