@@ -62,9 +62,10 @@ public class IpService
         var timeouts = ProviderLocator.RetryTimeoutProvider;
         for (int attempt = 0; attempt < policy.MaxAttempts; attempt++)
         {
+            // Its receivers show attempts from the second on; the first clears the attempt shown.
+            WeakReferenceMessenger.Default.Send(new RequestRetryAttemptMessage(attempt + 1, policy.MaxAttempts, GeoIpEndpoint, true, false, RequestRetryType.IpInfo));
             if (attempt > 0)
             {
-                WeakReferenceMessenger.Default.Send(new RequestRetryAttemptMessage(attempt + 1, policy.MaxAttempts, GeoIpEndpoint, false, false, RequestRetryType.IpInfo));
                 await Task.Delay(timeouts.GetRetryDelay(policy, attempt - 1));
             }
 
@@ -112,16 +113,36 @@ public class IpService
     /// </summary>
     public async Task<bool> ChangeIpAsync(string ip, CancellationToken cancellationToken)
     {
-        using var response = await SendControlAsync(new() { ["action"] = "change_ip", ["ip"] = ip }, cancellationToken);
-        _logger.LogInformation($"Change of the IP address: HTTP {(int)response.StatusCode}");
-        return response.IsSuccessStatusCode;
+        // Tried by the change-IP policy: a failed answer or a failed attempt is tried again after
+        // its delay, and the last attempt's answer or exception goes to the caller.
+        RetryPolicy policy = RetryTimeoutProvider.ChangeIp;
+        var timeouts = ProviderLocator.RetryTimeoutProvider;
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                using var response = await SendControlAsync(new() { ["action"] = "change_ip", ["ip"] = ip }, cancellationToken, timeouts.GetTimeout(policy, attempt));
+                _logger.LogInformation($"Change of the IP address, attempt {attempt + 1}/{policy.MaxAttempts}: HTTP {(int)response.StatusCode}");
+                if (response.IsSuccessStatusCode || attempt == policy.MaxAttempts - 1)
+                {
+                    return response.IsSuccessStatusCode;
+                }
+            }
+            catch (Exception ex) when (attempt < policy.MaxAttempts - 1 && !cancellationToken.IsCancellationRequested)
+            {
+                _logger.LogError($"Change of the IP address, attempt {attempt + 1}/{policy.MaxAttempts} failed: {ex.Message}");
+            }
+
+            await Task.Delay(timeouts.GetRetryDelay(policy, attempt), cancellationToken);
+        }
     }
 
-    private async Task<HttpResponseMessage> SendControlAsync(Dictionary<string, string> form, CancellationToken cancellationToken)
+    private async Task<HttpResponseMessage> SendControlAsync(Dictionary<string, string> form, CancellationToken cancellationToken, TimeSpan? timeout = null)
     {
         form["auth"] = SettingsProvider.Instance.GetSetting("AuthToken", string.Empty);
         using var builder = _requestBuilderFactory.Create();
-        return await builder.Create()
+        var request = builder.Create();
+        return await (timeout is { } limit ? request.SetTimeout(limit) : request)
             .WithDomain(VpnApiEndpointResolver.GetCurrentServerApiBaseUrl())
             .Post(ControlEndpoint)
             .WithFormDataBody(form)
