@@ -262,7 +262,7 @@ public class KillSwitchProvider
         return protocol switch
         {
             VpnProtocol.OpenVpnUdp or VpnProtocol.OpenVpnTcp => new[] { "beltetro.name VPN" },
-            VpnProtocol.WireGuard or VpnProtocol.AmneziaWg or VpnProtocol.Native => new[] { "beltetro.ellaLin" },
+            VpnProtocol.WireGuard or VpnProtocol.AmneziaWg or VpnProtocol.L2TP or VpnProtocol.PPTP => new[] { "beltetro.ellaLin" },
             VpnProtocol.XRay => string.IsNullOrWhiteSpace(xrayTunName) || string.Equals(xrayTunName, "beltetroVPN", StringComparison.OrdinalIgnoreCase)
                 ? new[] { "beltetroVPN" }
                 : new[] { xrayTunName!, "beltetroVPN" },
@@ -293,7 +293,7 @@ public class KillSwitchProvider
             {
                 VpnProtocol.OpenVpnUdp or VpnProtocol.WireGuard or VpnProtocol.OpenVpnTcp or VpnProtocol.AmneziaWg =>
                     new[] { protocol.ToString() },
-                VpnProtocol.Native =>
+                VpnProtocol.L2TP or VpnProtocol.PPTP =>
                     new[] { protocol.ToString(), "ipsec" },
                 _ => Array.Empty<string>()
             };

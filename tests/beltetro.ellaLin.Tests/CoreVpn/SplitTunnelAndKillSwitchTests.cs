@@ -1,8 +1,11 @@
+using System.Net;
 using System.Text.RegularExpressions;
 using beltetro.ellaLin.Core.Providers;
+using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Enums;
 using VpnManager.Abstracts.Entities;
 using Rule = beltetro.ellaLin.Core.Providers.KillSwitchProvider.FirewallRule;
+using VpnProtocol = beltetro.ellaLin.Models.Enums.VpnProtocol;
 
 namespace beltetro.ellaLin.Tests.CoreVpn;
 
@@ -47,6 +50,21 @@ public class SplitTunnelAndKillSwitchTests
         {
             ProviderLocator.VpnBypassProvider.Clear();
         }
+    }
+
+    /// <summary>
+    /// VpnService dials L2TP and PPTP (Protocol 4 and 5) through the RAS client, whose entry names
+    /// the tunnel; the kill switch lets the server of that protocol and the tunnel through.
+    /// </summary>
+    [Theory]
+    [InlineData("l2tp", 4)]
+    [InlineData("pptp", 5)]
+    public void Kill_switch_permits_the_server_and_tunnel_of_an_L2tp_or_Pptp_session(string service, byte protocol)
+    {
+        var server = CoreVpnSetup.NewServer(3, service, new Service { Ip = "203.0.113.5" });
+
+        Assert.Equal([IPAddress.Parse("203.0.113.5")], KillSwitchProvider.CollectServiceEndpoints(server, [(VpnProtocol)protocol]));
+        Assert.Equal(["beltetro.ellaLin"], KillSwitchProvider.GetTunnelAdapterAliases((VpnProtocol)protocol, null));
     }
 
     /// <summary>
