@@ -5,7 +5,8 @@ namespace beltetro.ellaLin.Pages.SettingsPages;
 public partial class DeveloperModePage : UserControl
 {
     /// <summary>
-    /// Placeholder page; its markup holds only an empty Grid.
+    /// Developer settings: maximum padding and domain, applied or reset through
+    /// DeveloperViewModel.
     /// </summary>
     public DeveloperModePage()
     {
