@@ -18,8 +18,8 @@ public class ThemeManager
     {
         ServiceLocator.Logger.LogInformation($"Changing theme to {theme}");
         
-        // The requested value is kept before Auto is resolved, so the saved setting stays Auto
-        // instead of the resolved theme.
+        // The requested value is kept before Auto is resolved, so the saved setting and the
+        // theme the message reports stay Auto instead of the resolved theme.
         var previousTheme = theme;
 
         if (theme == Theme.Auto)
@@ -60,7 +60,7 @@ public class ThemeManager
         
         WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("CurrentTheme", (int)previousTheme));
 
-        WeakReferenceMessenger.Default.Send(new ThemeChangedMessage(theme, previousTheme));
+        WeakReferenceMessenger.Default.Send(new ThemeChangedMessage(previousTheme, previousTheme));
         ServiceLocator.Logger.LogInformation($"Changed to {theme}");
     }
 
