@@ -71,7 +71,7 @@ public class ReconnectProvider
     public void CheckAndReconnect()
     {
         var authState = ServiceLocator.AuthService.State;
-        if (authState is not AuthState.LoggedIn)
+        if (authState is not AuthState.Authorized)
         {
             return;
         }
