@@ -39,6 +39,7 @@ public enum AuthState
    Activated = Logged,
    ConfigLoaded = Logged,
    Success = Authorized,
+   Forbidden = Authorized,
    Pending = Logging,
    CodeCheck = Logging,
    Anonymous = Skipped,
@@ -46,7 +47,6 @@ public enum AuthState
    EmailSent = WaitingForPinCode,
    WaitingActivation = WaitingForPinCode,
    Restricted = Blocked,
-   Forbidden = Blocked,
    Fail = LoginError,
    Invalid = LoginError,
    InvalidCode = LoginError
