@@ -127,7 +127,7 @@ public partial class MainViewModel : ObservableObject
         var notFullyLoaded = string.Empty;
         var authService = ServiceLocator.AuthService;
 
-        if (authService.State == AuthState.Activated)
+        if (authService.State == AuthState.Authorized)
         {
             var code = authService.GetSelectedCode();
             var ac = authService.AvailableCodes.FirstOrDefault(c =>
@@ -222,7 +222,7 @@ public partial class MainViewModel : ObservableObject
     private void OnAuthStateChanged(object recipient, AuthStateChangedMessage message)
     {
         CurrentAuthState = message.CurrentState;
-        if (CurrentAuthState == AuthState.Activated)
+        if (CurrentAuthState == AuthState.Authorized)
         {
             UpdateStatusText();
         }

@@ -21,7 +21,7 @@ namespace beltetro.ellaLin.ViewModels
         {
             // Requests are recorded only for an authenticated user; otherwise the call does
             // nothing.
-            if (ServiceLocator.AuthService.State != AuthState.Authenticated)
+            if (ServiceLocator.AuthService.State != AuthState.Authorized)
                 return;
 
             // Each country code is kept once, so a repeated request neither adds to the list nor

@@ -193,7 +193,7 @@ namespace beltetro.ellaLin.ViewModels.SettingsPage
                     break;
                 // An unauthenticated user sent to Authorize from Subscription is redirected to
                 // Tariffs instead.
-                case PagesEnum.Authorize when SelectedPage == PagesEnum.Subscription && ServiceLocator.AuthService.State != Models.Enums.AuthState.Authenticated:
+                case PagesEnum.Authorize when SelectedPage == PagesEnum.Subscription && ServiceLocator.AuthService.State != Models.Enums.AuthState.Authorized:
                     WeakReferenceMessenger.Default.Send(new NavigateToMessage(PagesEnum.Tariffs, NavigationKeys.Root, false));
                     break;
             }
