@@ -294,6 +294,8 @@ public partial class MainWindow : Window
                 // A source that is already ready completes its task here, because its ready
                 // message may have been sent before this wait started.
                 case AuthState.ConfigLoaded:
+                    // A mistake made before this code was accepted does not count against it.
+                    _hasSigningError = false;
                     _ = Task.Run(async () =>
                 {
                     if (_serversService.IsReady)
