@@ -84,7 +84,7 @@ public class SignedInStateTests : IDisposable
     {
         CoreVpnSetup.Set("Region", "eu");
         var code = new ActivationCode { Code = "CODE1", RemainingTimeSpan = TimeSpan.FromDays(3.5) };
-        _auth.AvailableCodes.Add(code);
+        _auth.AvailableCodes.Insert(0, code);
         var vm = new MainViewModel();
         vm.Initialize();
         try
