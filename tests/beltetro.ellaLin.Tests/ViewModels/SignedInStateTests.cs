@@ -39,6 +39,7 @@ public class SignedInStateTests : IDisposable
         var vpn = ServiceLocator.VpnService;
         var network = typeof(NetworkProvider).GetProperty(nameof(NetworkProvider.NetworkStatus))!;
         var reconnect = ProviderLocator.ReconnectProvider;
+        var status = ProviderLocator.NetworkProvider.NetworkStatus;
         network.SetValue(ProviderLocator.NetworkProvider, NetworkStatus.Available);
         reconnect.ResetNextCheckingTime();
         try
@@ -53,7 +54,7 @@ public class SignedInStateTests : IDisposable
         {
             vpn.IsConnectionBroken = false;
             reconnect.ResetNextCheckingTime();
-            network.SetValue(ProviderLocator.NetworkProvider, NetworkStatus.Unavailable);
+            network.SetValue(ProviderLocator.NetworkProvider, status);
         }
     }
 
