@@ -79,7 +79,7 @@ public class UserActivityProvider
             TriggerServerListCheck();
         }
 
-        if (shouldRefreshStatuses && ServiceLocator.AuthService.State == AuthState.Logged)
+        if (shouldRefreshStatuses && ServiceLocator.AuthService.State == AuthState.Authorized)
         {
             TriggerServerStatusRefresh();
         }
