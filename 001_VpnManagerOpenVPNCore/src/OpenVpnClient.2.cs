@@ -145,7 +145,18 @@ namespace VpnManager.OpenVPN.Core
             Log("Starting openvpn.exe.");
             // Start can return false without throwing. In that case the state falls back to
             // Disconnected below.
-            if (_ovpnProcess.Start())
+            bool started;
+            try
+            {
+                started = _ovpnProcess.Start();
+            }
+            catch (Exception ex)
+            {
+                Log($"openvpn.exe could not be launched: {ex.Message}");
+                started = false;
+            }
+
+            if (started)
             {
                 _ovpnProcess.BeginOutputReadLine();
                 _ovpnProcess.BeginErrorReadLine();
@@ -257,7 +268,10 @@ namespace VpnManager.OpenVPN.Core
                 // If dev-node is NOT FOUND in .ovpn file ADD it to config
                 _logger?.Log($"Adding dev-node \"{adapterName}\" to config...");
 
+                bool needsNewLine = lines.Length > 0 && !File.ReadAllText(filePath).EndsWith('\n');
                 using var writer = File.AppendText(filePath);
+                if (needsNewLine)
+                    writer.WriteLine();
                 writer.WriteLine("dev-node \"" + adapterName + "\"");
             }
             else
