@@ -185,11 +185,11 @@ namespace VpnManager.OpenVPN.Core.Tap
             // Only output on stderr counts as failure. The exit code is ignored.
             using var process = new Process { StartInfo = startInfo };
             process.Start();
-            // Waiting before reading can hang if the child fills a redirected pipe buffer first.
-            process.WaitForExit();
-
+            // Both pipes are drained before waiting so a full pipe buffer cannot block the child.
+            var stdErrTask = process.StandardError.ReadToEndAsync();
             var stdOut = process.StandardOutput.ReadToEnd();
-            var stdErr = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            var stdErr = stdErrTask.Result;
 
             if (!string.IsNullOrWhiteSpace(stdErr))
                 throw new TapException($"Errors occured in {file}: {stdErr}");
@@ -328,10 +328,10 @@ namespace VpnManager.OpenVPN.Core.Tap
                     using (var process = new Process { StartInfo = startInfo })
                     {
                         process.Start();
-                        process.WaitForExit();
-
+                        var stdErrTask = process.StandardError.ReadToEndAsync();
                         var stdOut = process.StandardOutput.ReadToEnd();
-                        var stdErr = process.StandardError.ReadToEnd();
+                        process.WaitForExit();
+                        var stdErr = stdErrTask.Result;
 
                         if (process.ExitCode == 0)
                         {
