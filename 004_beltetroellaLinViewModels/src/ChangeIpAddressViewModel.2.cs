@@ -320,10 +320,25 @@ public class ChangeIpAddressViewModel : ObservableObject
 
         Task.Run(async () =>
         {
-            await ServiceLocator.VpnConnectService.AuthorizeAsync(CancellationToken.None);
-            // Release is skipped if AuthorizeAsync throws, which leaves the button ignoring clicks
-            // from then on.
-            _tryAgainSemaphoreSlim.Release();
+            try
+            {
+                await ServiceLocator.VpnConnectService.AuthorizeAsync(CancellationToken.None);
+            }
+            catch (Exception e)
+            {
+                _logger.LogError("Error in TryAgainGetApiTokenExecute: " + e.Message);
+
+                await ProviderLocator.SynchronizationContextProvider.Run(() =>
+                {
+                    IsTryAgainButtonVisible = true;
+                });
+            }
+            finally
+            {
+                // Release always runs, so a failed attempt does not leave the button ignoring
+                // clicks from then on.
+                _tryAgainSemaphoreSlim.Release();
+            }
         });
     }
 }
