@@ -244,6 +244,10 @@ public class PinCodeViewModel : ObservableObject
         {
             // Cancellation is requested when the user changed the input or cancelled the check.
         }
+        catch (Exception ex)
+        {
+            Error = ex.Message;
+        }
         finally
         {
             if (isSemaphoreAcquired)
@@ -294,6 +298,10 @@ public class PinCodeViewModel : ObservableObject
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             // Cancellation is requested when the user changed the input or cancelled the check.
+        }
+        catch (Exception ex)
+        {
+            Error = ex.Message;
         }
         finally
         {
