@@ -163,8 +163,8 @@ namespace beltetro.ellaLin.ViewModels
                         .AuthService
                         .CheckPinCodeAsync(pin, Email, _isNewEmail);
 
-                    // Checking is reset only when the check returns; if it throws, the finally
-                    // block still releases the guard but Checking stays true.
+                    // Checking is reset when the check returns; if it throws, the finally
+                    // block releases the guard and resets Checking.
                     Checking = false;
                     // The flag is consumed by one check, so after any answer, valid or not, later
                     // PINs for the same address are sent as not new.
@@ -199,6 +199,7 @@ namespace beltetro.ellaLin.ViewModels
                 }
                 finally
                 {
+                    Checking = false;
                     _isCodeChecking = false;
                 }
             }
