@@ -783,9 +783,9 @@ namespace beltetro.ellaLin.ViewModels.ServersPage
                         }
                     }
 
-                    // The comparison is against the untrimmed text, so trailing spaces also count
-                    // as a change and stop this run.
-                    if (SearchText != searchText)
+                    // The comparison is against the trimmed text, so only a real change of the
+                    // search stops this run.
+                    if (SearchText.Trim() != searchText)
                     {
                         return;
                     }
@@ -842,7 +842,7 @@ namespace beltetro.ellaLin.ViewModels.ServersPage
                     }
                 }
 
-                if (SearchText != searchText)
+                if (SearchText.Trim() != searchText)
                 {
                     return;
                 }
@@ -861,7 +861,7 @@ namespace beltetro.ellaLin.ViewModels.ServersPage
                     filteredServers.Add(requestServers);
                 }
 
-                if (SearchText != searchText)
+                if (SearchText.Trim() != searchText)
                 {
                     return;
                 }
@@ -897,7 +897,7 @@ namespace beltetro.ellaLin.ViewModels.ServersPage
 
                 // Catches search text typed while the semaphore was busy: that debounce was
                 // skipped, so one more rebuild is scheduled here. Case-only changes are ignored.
-                if (!SearchText.Equals(searchText, StringComparison.InvariantCultureIgnoreCase))
+                if (!SearchText.Trim().Equals(searchText, StringComparison.InvariantCultureIgnoreCase))
                 {
                     _searchDebouncer.Debounce(() =>
                     {
@@ -920,7 +920,7 @@ namespace beltetro.ellaLin.ViewModels.ServersPage
 
             for (var i = 0; i < servers.Count; i += batchSize)
             {
-                if (SearchText != originalSearchText)
+                if (SearchText.Trim() != originalSearchText)
                 {
                     return;
                 }
