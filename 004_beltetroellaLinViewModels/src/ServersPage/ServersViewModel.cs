@@ -1039,7 +1039,7 @@ public partial class ServersViewModel : ObservableObject
 
                 // These checks abandon the pass when the text changed meanwhile. The finally block
                 // still releases the semaphore and reschedules.
-                if (SearchText != searchText)
+                if (SearchText.Trim() != searchText)
                     return;
 
                 ProviderLocator.SynchronizationContextProvider.Run(() =>
@@ -1090,7 +1090,7 @@ public partial class ServersViewModel : ObservableObject
                     additionalServers.Servers.Add(serverByRequest);
             }
 
-            if (SearchText != searchText)
+            if (SearchText.Trim() != searchText)
                 return;
 
             ProviderLocator.SynchronizationContextProvider.Run(() =>
@@ -1103,23 +1103,32 @@ public partial class ServersViewModel : ObservableObject
             if (string.IsNullOrWhiteSpace(searchText) && additionalServers.Servers.Count > 0)
                 filteredServers.Add(additionalServers);
 
-            if (SearchText != searchText)
+            if (SearchText.Trim() != searchText)
                 return;
 
+            var batchesDone = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             ProviderLocator.SynchronizationContextProvider.Run(async () =>
             {
-                // An empty search result is not an empty server list. The flag is set only for an
-                // authorized user, with no search text, when nothing at all is left to show.
-                IsServerListEmpty = isAuthorized && string.IsNullOrEmpty(searchText) &&
-                                    filteredServers.Count == 0;
+                try
+                {
+                    // An empty search result is not an empty server list. The flag is set only for an
+                    // authorized user, with no search text, when nothing at all is left to show.
+                    IsServerListEmpty = isAuthorized && string.IsNullOrEmpty(searchText) &&
+                                        filteredServers.Count == 0;
 
-                if (IsServerListEmpty)
-                    ClearOptimalServers();
-                else
-                    UpdateOptimalServerIfNeeded();
+                    if (IsServerListEmpty)
+                        ClearOptimalServers();
+                    else
+                        UpdateOptimalServerIfNeeded();
 
-                await AddServersInBatchesAsync(filteredServers, searchText);
+                    await AddServersInBatchesAsync(filteredServers, searchText);
+                }
+                finally
+                {
+                    batchesDone.TrySetResult();
+                }
             });
+            await batchesDone.Task;
         }
         finally
         {
@@ -1134,7 +1143,7 @@ public partial class ServersViewModel : ObservableObject
             // If the text changed during this pass (ignoring case), a fresh debounced pass is
             // queued. Text typed while the semaphore was held would otherwise never be applied,
             // because the debounced call in SearchText skips the refresh when Wait(0) fails.
-            if ((SearchText.Equals(searchText, StringComparison.InvariantCultureIgnoreCase) is false))
+            if ((SearchText.Trim().Equals(searchText, StringComparison.InvariantCultureIgnoreCase) is false))
             {
                 _searchDebouncer.Debounce(() =>
                 {
@@ -1156,7 +1165,7 @@ public partial class ServersViewModel : ObservableObject
         for (int i = 0; i < servers.Count; i += batchSize)
         {
             // Check if search text has changed during processing
-            if (SearchText != originalSearchText)
+            if (SearchText.Trim() != originalSearchText)
                 return; // Exit if search changed
 
             var currentBatch = Math.Min(batchSize, servers.Count - i);
@@ -1168,8 +1177,8 @@ public partial class ServersViewModel : ObservableObject
                 if (server is CountryServer countryServer)
                     countryServer.RefreshFilteredServers();
 
-                // Highlighting uses the live SearchText, which equals originalSearchText here
-                // because of the check at the top of the batch.
+                // Highlighting uses the live SearchText, whose trimmed form equals originalSearchText
+                // here because of the check at the top of the batch.
                 if (server is Server baseServer)
                     baseServer.HighlightText =
                         ServiceLocator.TextService.GetHighlightedSegments(baseServer?.Name, SearchText);
