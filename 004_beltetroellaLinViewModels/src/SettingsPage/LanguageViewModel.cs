@@ -22,7 +22,7 @@ public class LanguageViewModel : ObservableObject
 
         // Stored values may keep surrounding quotes, for example "\"de\"" becomes "de", so they
         // are trimmed off.
-        CurrentLanguage = SettingsProvider.Instance.GetSetting(nameof(CurrentLanguage), (string?)null).Trim('"');
+        CurrentLanguage = SettingsProvider.Instance.GetSetting(nameof(CurrentLanguage), string.Empty).Trim('"');
         ChangeLanguageCommand = new RelayCommand<string>(ChangeLanguageExecute);
     }
 
