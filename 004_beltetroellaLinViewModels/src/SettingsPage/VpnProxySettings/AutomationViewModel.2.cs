@@ -113,10 +113,15 @@ namespace beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings
             {
                 if (SetProperty(ref _isSelectedChecked, value) && value)
                 {
-                    // Picks the first server of the first group as a default; it is null when the
-                    // source is empty or the first group has no servers.
-                    Server server = ServiceLocator.ServersService.ServersSource.FirstOrDefault()?.Servers?.FirstOrDefault();
-                    ServiceLocator.ServersService.SelectAutoConnectServer(server);
+                    // Keeps the saved server when one exists; otherwise picks the first server of
+                    // the first group as a default, which is null when the source is empty or the
+                    // first group has no servers.
+                    bool hasSaved = SettingsProvider.Instance.TryGetSetting("AutomationSelectedServerId", out int savedId) && savedId != -1;
+                    Server server = hasSaved
+                        ? ServiceLocator.ServersService.ServersSource.Where(g => g.Servers != null).SelectMany(g => g.Servers).FirstOrDefault(s => s.Id == savedId)
+                        : ServiceLocator.ServersService.ServersSource.FirstOrDefault()?.Servers?.FirstOrDefault();
+                    if (server != null || !hasSaved)
+                        ServiceLocator.ServersService.SelectAutoConnectServer(server);
                     WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("Autoconnect", (byte)2));
                 }
             }
