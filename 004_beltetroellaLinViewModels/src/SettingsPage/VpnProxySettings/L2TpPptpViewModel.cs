@@ -55,9 +55,14 @@ this, OnPasswordChanged);
             // Working stays true only while the provider call is awaited.
             Working = true;
 
-            await ProviderLocator.L2TpPptpProvider.ChangePasswordAsync(_password);
-
-            Working = false;
+            try
+            {
+                await ProviderLocator.L2TpPptpProvider.ChangePasswordAsync(_password);
+            }
+            finally
+            {
+                Working = false;
+            }
         }
     }
 }
