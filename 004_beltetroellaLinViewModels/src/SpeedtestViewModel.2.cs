@@ -415,6 +415,7 @@ namespace beltetro.ellaLin.ViewModels
                     SpeedtestState = SpeedtestState.Running;
                     _cancellationTokenSource = new CancellationTokenSource();
                     _initialWifiSsid = ProviderLocator.NetworkProvider.GetCurrentNetworkIdentifier();
+                    _testedServersCount = 0;
 
                     // The test runs off the calling thread. The return to Idle is marshalled back
                     // through the synchronization context.
@@ -555,6 +556,7 @@ namespace beltetro.ellaLin.ViewModels
                 if (!isSuccess)
                 {
                     await DelayCheckingAsync(minCheckingTime, cancellationToken);
+                    model.SetHover(PingIdleState);
                     return isSuccess;
                 }
 
