@@ -19,6 +19,7 @@ namespace beltetro.ellaLin.ViewModels
 		private bool _isUpdateVisible;
 		private bool _isDownloading;
 		private int _downloadProgress;
+		private string _changeLog = string.Empty;
 
 		public UpdateViewModel()
 		{
@@ -30,7 +31,11 @@ namespace beltetro.ellaLin.ViewModels
 		}
 		public IRelayCommand UpdateCommand { get; }
 		public IRelayCommand CloseCommand { get; }
-		public string ChangeLog { get; set; } = string.Empty;
+		public string ChangeLog
+		{
+			get => _changeLog;
+			set => SetProperty(ref _changeLog, value);
+		}
 		public string UpdateUrl { get; set; } = string.Empty;
 		public bool IsUpdateVisible
 		{
@@ -70,6 +75,7 @@ namespace beltetro.ellaLin.ViewModels
 				await ProviderLocator.UpdateProvider.TryUpdateAsync();
 			}
 			ProgressDialog.Dismiss();
+			IsDownloading = false;
 		}
 
 		private void CloseExecute()
