@@ -34,7 +34,12 @@ public class ServersPingModel : ObservableObject
         }
     }
 
-    public string Name { get; private set; } = string.Empty;
+    private string _name = string.Empty;
+    public string Name
+    {
+        get => _name;
+        private set => SetProperty(ref _name, value);
+    }
 
     private readonly string _nameEn = string.Empty;
     public string NameEn
