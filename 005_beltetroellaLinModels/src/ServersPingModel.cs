@@ -214,6 +214,7 @@ public class ServersPingModel : ObservableObject
       }
       // Any code other than "en" selects the Russian name.
       Name = languageCode == "en" ? NameEn : NameRu;
+      OnPropertyChanged(nameof(Name));
       OnPropertyChanged(nameof(AccessibleDescription));
    }
 
