@@ -80,7 +80,7 @@ public class TariffModel : ObservableObject
 
         // Price texts are rebuilt only when the region differs from the last one applied. Title
         // and Save are set on every call.
-        if (!_region.Equals(region, StringComparison.Ordinal))
+        if (!string.Equals(_region, region, StringComparison.Ordinal))
         {
             this._region = region;
 
