@@ -78,7 +78,7 @@ public class TariffModel : ObservableObject
       // Prices are rebuilt only when the Region setting differs from the one last used, so a
       // language change alone keeps them. Because _region starts empty, the first call with a
       // Region set builds them.
-      if (!_region.Equals(region))
+      if (!string.Equals(_region, region))
       {
          _region = region!;
          // The "ru" region prices from Rub; any other region prices from Usd.
