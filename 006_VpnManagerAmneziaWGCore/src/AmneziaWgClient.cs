@@ -34,6 +34,7 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
     private bool _disposed;
 
     private CancellationTokenSource? _byteStatsTokenSource;
+    private CancellationTokenSource? _sessionTokenSource;
     private Task? _byteStatsTask;
     private WireGuardConfig? _config;
     private Ringlogger? _ringLogger;
@@ -176,7 +177,9 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
 
             // The handshake wait runs in the background, so Connect returns while the state is
             // still Connecting.
-            _ = Task.Run(() => TailTransferAsync(cancellationToken, _config.PrivateIp), cancellationToken);
+            _sessionTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var sessionToken = _sessionTokenSource.Token;
+            _ = Task.Run(() => TailTransferAsync(sessionToken, _config.PrivateIp), sessionToken);
         }
         catch (Exception ex)
         {
@@ -199,6 +202,7 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
         // Set before removal so the State setter rejects active states raised by the still-running
         // watchers.
         State = VpnState.Disconnecting;
+        _sessionTokenSource?.Cancel();
         _byteStatsTokenSource?.Cancel();
         ResetSessionTrafficBaseline();
         RemoveService();
@@ -680,7 +684,7 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
                 // Open the service once and reuse the handle.
                 nint serviceHandle = Win32.OpenService(scManager, serviceNameCheck, Win32.ServiceAccessRights.AllAccess);
                 // A missing service or a non-running one is thrown as WireGuardServiceException,
-                // which the general catch below swallows, so polling continues.
+                // which ends monitoring and, while still Connected, is handled as a tunnel loss.
                 if (serviceHandle == IntPtr.Zero)
                     throw new WireGuardServiceException();
 
@@ -719,6 +723,15 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
 
                 // 2s per-iteration cadence.
                 await Task.Delay(2000, token);
+            }
+            catch (WireGuardServiceException)
+            {
+                if (State == VpnState.Connected)
+                {
+                    Log("Detected VPN tunnel down: AWG tunnel service is not running");
+                    RemoveService();
+                }
+                break;
             }
             catch (TimeoutException ex)
             {
