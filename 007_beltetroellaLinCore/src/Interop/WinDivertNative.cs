@@ -127,11 +127,11 @@ internal static class WinDivertNative
         [FieldOffset(8)] public ulong ParentEndpoint;
         [FieldOffset(16)] public uint ProcessId;
         /// <summary>
-        /// The local and remote address arrays start at 20 and 36. Offsets 32 and 48 are their last
+        /// The local and remote address arrays start at 20 and 36. Offsets 20 and 36 are their first
         /// 32-bit words, which is where WinDivert keeps an IPv4 address.
         /// </summary>
-        [FieldOffset(32)] public uint LocalAddrV4;
-        [FieldOffset(48)] public uint RemoteAddrV4;
+        [FieldOffset(20)] public uint LocalAddrV4;
+        [FieldOffset(36)] public uint RemoteAddrV4;
         [FieldOffset(52)] public ushort LocalPort;
         [FieldOffset(54)] public ushort RemotePort;
         [FieldOffset(56)] public byte Protocol;
