@@ -285,6 +285,8 @@ public class KillSwitchProvider
             // full list arrives.
             if (IsActive && (_needUpdateWhenServersIsLoaded || !message.IsFullyLoaded))
                 RebuildFirewallAllowedNetworks();
+            else if (_needUpdateWhenServersIsLoaded)
+                UpdateKillSwitch();
             _needUpdateWhenServersIsLoaded = false;
         }
     }
