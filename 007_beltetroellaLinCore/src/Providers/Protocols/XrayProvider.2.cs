@@ -141,6 +141,7 @@ public class XrayProvider
                     // unset.
                     config.Value.ServerId = serverId;
 
+                    XrayConfigs.RemoveWhere(x => x.ServerId == serverId);
                     XrayConfigs.Add(config.Value);
                 }
             }
