@@ -80,7 +80,7 @@ public class ServersProvider
             {
                 IsRefreshing = false;
             }
-        }, cancellationToken);
+        });
 
         // The next deadline is scheduled when the refresh starts, not when it ends, so a failed
         // refresh still waits a full interval.
