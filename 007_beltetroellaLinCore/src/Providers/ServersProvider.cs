@@ -81,7 +81,7 @@ public class ServersProvider
             {
                 Interlocked.Exchange(ref _isRefreshing, 0);
             }
-        }, cancellationToken);
+        });
     }
 
     public List<BaseServer> FilterCountryServers(List<CountryServer> countryServers, string searchText)
