@@ -247,11 +247,11 @@ public class SplitTunnelIpProvider
         Match match = Regex.Match(config, AllowedIpsPattern, RegexOptions.Multiline);
 
         // When the config has no AllowedIPs line, the match fails, this list is empty, and the
-        // Replace below changes nothing. The full-tunnel entries are dropped because the computed
-        // ranges replace them. Any other existing entries are carried over.
+        // Replace below changes nothing. The IPv4 full-tunnel entry is dropped because the computed
+        // ranges replace it. Any other existing entries are carried over.
         List<string> serverAllowedIps = [.. match.Groups[1].Value
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(cidr => cidr != "0.0.0.0/0" && cidr != "::/0")];
+            .Where(cidr => cidr != "0.0.0.0/0")];
 
          IReadOnlyList<string> allowedIps = BuildWireGuardAllowedIps(
              serverAllowedIps,
