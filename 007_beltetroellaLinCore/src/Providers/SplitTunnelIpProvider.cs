@@ -366,7 +366,7 @@ public class SplitTunnelIpProvider
         // the same list. Without such a line the config comes back unchanged.
         var serverAllowedIps = allowedIpsMatch.Groups[1].Value
             .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
-            .Where(cidr => cidr is not "0.0.0.0/0" and not "::/0")
+            .Where(cidr => cidr is not "0.0.0.0/0")
             .ToList();
         var allowedIps = BuildWireGuardAllowedIps(serverAllowedIps, BuildForcedTunnelCidrs());
 

@@ -43,7 +43,8 @@ public class SplitTunnelAndKillSwitchTests
             var allowed = Regex.Match(config, "AllowedIPs = (.+)").Groups[1].Value.Split(", ");
 
             Assert.Equal(["0.0.0.0/5", "8.0.0.0/7", "11.0.0.0/8"], allowed[..3]);
-            Assert.DoesNotContain(allowed, range => range.StartsWith("192.168.") || range.StartsWith("10.0.") || range.StartsWith("224.") || range.Contains("/0"));
+            Assert.DoesNotContain(allowed, range => range.StartsWith("192.168.") || range.StartsWith("10.0.") || range.StartsWith("224.") || range == "0.0.0.0/0");
+            Assert.Contains("::/0", allowed);
             Assert.Equal(["10.20.0.0/16", "10.117.0.1/32"], allowed[^2..]);
         }
         finally
