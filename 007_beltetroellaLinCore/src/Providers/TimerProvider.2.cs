@@ -76,6 +76,7 @@ public class TimerProvider
         if (_isWindowFocused && _isWindowVisible && ServiceLocator.VpnService.CurrentState == VpnState.Connected
             && DateTimeOffset.Now >= _nextIpRefreshTime)
         {
+            _nextIpRefreshTime = DateTimeOffset.Now.Add(PollingConfig.IpRefreshInterval);
             _geoIpDebouncer.Debounce(() =>
             {
                 _nextIpRefreshTime = DateTimeOffset.Now.Add(PollingConfig.IpRefreshInterval);
