@@ -32,11 +32,11 @@ public class UpdateProvider
         WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("PreviousInstallerPath", _setupFilePath));
         WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("PreviousVersion", _newVersion));
 
-        if (File.Exists(_setupFilePath))
-            return true;
-
         try
         {
+            if (File.Exists(_setupFilePath))
+                File.Delete(_setupFilePath);
+
             using var httpClient = new HttpClient();
             using var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             response.EnsureSuccessStatusCode();
@@ -103,7 +103,7 @@ public class UpdateProvider
             // ReSharper disable once StringLiteralTypo
             Arguments = $"""INSTALLDIR="{newFolderDir}" LAUNCH_AFTER_INSTALL="yes" INSTALL_DESKTOP_SHORTCUT="yes" /quiet""",
             Verb = "runas",
-            UseShellExecute = false,
+            UseShellExecute = true,
             CreateNoWindow = true
         };
 
