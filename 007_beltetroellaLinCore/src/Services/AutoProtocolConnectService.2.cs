@@ -306,9 +306,16 @@ public class AutoProtocolConnectService
         var deadline = DateTimeOffset.Now.AddMilliseconds(timeoutMs);
         while (_vpnService.CurrentState != targetState && DateTimeOffset.Now < deadline && !token.IsCancellationRequested)
         {
-            // Polls every 100 ms. When the token is cancelled, Task.Delay throws
-            // OperationCanceledException, which leaves ConnectAutoAsync.
-            await Task.Delay(100, token).ConfigureAwait(false);
+            // Polls every 100 ms. When the token is cancelled, the wait ends early without
+            // throwing.
+            try
+            {
+                await Task.Delay(100, token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
         }
     }
 
