@@ -119,9 +119,10 @@ public class AutomationService : IAutomationService
         if (lastConnectedServer != -1)
         {
             serverToReconnect = _serversService.ServersSource.SelectMany(sc => sc.Servers).FirstOrDefault(s => s.Id == lastConnectedServer);
-            // The stored id is reset to -1 whether or not it matched, so it is used on this launch
-            // only.
-            WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("LastConnectedServerId", -1));
+            // Once the list is loaded, the stored id is reset to -1 whether or not it matched, so it
+            // is used on this launch only.
+            if (!serversNotLoaded)
+                WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage("LastConnectedServerId", -1));
         }
 
         switch (autoconnectMode)
