@@ -877,19 +877,27 @@ public class ServersService : IServersService
             List<string> deletedCountryNames = new();
             List<string> savedCodes;
 
-            using var requestBuilderForStatuses = _requestBuilderFactory.Create();
+            Dictionary<int, string> keyValuePairs = null;
+            try
+            {
+                using var requestBuilderForStatuses = _requestBuilderFactory.Create();
 
-            var statusesResp = await requestBuilderForStatuses.Create()
-                .Get("/api/server_status.php")
-                .SendAsync();
+                var statusesResp = await requestBuilderForStatuses.Create()
+                    .Get("/api/server_status.php")
+                    .SendAsync();
 
-            // Status lookups are optional here. A failed status request leaves an empty body,
-            // which yields an empty map, and every server then falls back to "ok".
-            string statusesContent = statusesResp.IsSuccessStatusCode ? await ResponseParser.DeserializeToStringAsync(statusesResp) : string.Empty;
+                // Status lookups are optional here. A failed status request leaves an empty body,
+                // which yields an empty map, and every server then falls back to "ok".
+                string statusesContent = statusesResp.IsSuccessStatusCode ? await ResponseParser.DeserializeToStringAsync(statusesResp) : string.Empty;
 
-            //фиксируем коды, переданные по запросу
-            Dictionary<int, string> keyValuePairs = statusesContent?.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(pair => pair.Split(';', StringSplitOptions.RemoveEmptyEntries))
-                                                                    .ToDictionary(pair => int.Parse(pair[0]), pair => pair[1]);
+                //фиксируем коды, переданные по запросу
+                keyValuePairs = ParseServerStatuses(statusesContent) ?? new Dictionary<int, string>();
+            }
+            catch (Exception ex)
+            {
+                ServiceLocator.Logger.LogError($"Failed to load server statuses: {ex.Message}");
+                keyValuePairs = new Dictionary<int, string>();
+            }
             try
             {
                 savedCodes = await ServiceLocator.RequestedCountriesRepository.GetAllAsync();
