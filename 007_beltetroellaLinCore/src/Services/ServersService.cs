@@ -1059,10 +1059,7 @@ namespace beltetro.ellaLin.Core.Services
                 // Each line has the form "id;state". Lines with fewer than two fields or a
                 // non-numeric id are dropped.
                 Dictionary<int, string>? keyValuePairs = statuses != null
-                    ? statuses.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                        .Select(pair => pair.Split(';', StringSplitOptions.RemoveEmptyEntries))
-                        .Where(pair => pair.Length >= 2 && int.TryParse(pair[0], out _))
-                        .ToDictionary(pair => int.Parse(pair[0]), pair => pair[1])
+                    ? ParseServerStatuses(statuses) ?? new Dictionary<int, string>()
                     : null;
 
                 List<string> savedCodes;
