@@ -63,6 +63,7 @@ public class VpnConnectService
 		};
 
 		ServiceLocator.Logger.LogInformation($"Starting VPN authorization via {domain}.");
+		var authorized = false;
 
 		var policy = RetryTimeoutProvider.Authorize;
 		var timeoutProvider = ProviderLocator.RetryTimeoutProvider;
@@ -117,8 +118,8 @@ public class VpnConnectService
 
 						if (authCookie != null)
 						{
-							string[] authPair = authCookie.Split(new[] { '=' });
-							string authToken = authPair[1];
+							string[] authPair = authCookie.Split(new[] { '=' }, 2);
+							string authToken = authPair.Length == 2 ? authPair[1] : string.Empty;
 
 							if (authPair.Length == 2)
 							{
@@ -134,6 +135,7 @@ public class VpnConnectService
 
 					// Any successful response ends the loop, even without an auth cookie, so a
 					// missing cookie is not retried.
+					authorized = true;
 					break;
 				}
 			}
@@ -156,11 +158,11 @@ public class VpnConnectService
 			}
 		}
 
-		if (!cancellationToken.IsCancellationRequested &&
+		if (!authorized && !cancellationToken.IsCancellationRequested &&
 			_vpnService.CurrentState == VpnManager.Abstracts.Entities.VpnState.Connected)
 		{
-			// Reached both after exhausting attempts and after a success that breaks out early, as
-			// long as the tunnel is still connected and nothing was cancelled.
+			// Reached only after exhausting attempts without success, as long as the tunnel is
+			// still connected and nothing was cancelled.
 			WeakReferenceMessenger.Default.Send(new RequestRetryAttemptMessage(-1, -1, "", true, true, RequestRetryType.Session));
 			ServiceLocator.Logger.LogError($"VPN authorization failed after {policy.MaxAttempts} attempts via {domain}.");
 		}
