@@ -308,10 +308,13 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
                         localServerIp = service.Ip;
 
                     // Without a service entry named after the protocol there is no address to
-                    // dial; leaving the switch here sets no state, so CurrentState stays
-                    // Connecting.
+                    // dial; the state is set back to Disconnected before leaving the switch.
                     if (string.IsNullOrWhiteSpace(localServerIp))
+                    {
+                        SetCurrentState(VpnState.Disconnected);
+                        DisplayedVpnState = VpnState.Disconnected;
                         break;
+                    }
 
                     var nativeVpnClientConfig = new NativeVpnConfig(
                         localServerIp,
@@ -345,6 +348,8 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
                     if (!File.Exists(Path.Combine(Constants.AppDataVersionFolder, "xray_config.json")) || string.IsNullOrEmpty(xrayConfigFilePath))
                     {
                         ServiceLocator.Logger.LogInformation("XRay config file not found.");
+                        SetCurrentState(VpnState.Disconnected);
+                        DisplayedVpnState = VpnState.Disconnected;
                         break;
                     }
 
@@ -446,7 +451,18 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
 
                 // The connect token is cancelled off the calling thread after the client's
                 // Disconnect call.
-                Task.Run(CancelVpnConnection);
+                var connectCts = _connectCts;
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        Interlocked.CompareExchange(ref _connectCts, null, connectCts);
+                        connectCts?.Cancel();
+                    }
+                    catch
+                    {
+                    }
+                });
             }
         }
         catch (Exception ex)
@@ -509,12 +525,11 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
         // Connected or Disconnected report still stops a pending WireGuard timeout.
         if (CurrentState == state) return;
 
-        CurrentState = state;
-
-        // Both assignments above run before this test, so _lastVpnState always equals state here;
-        // the "Connected then Disconnected" branch below can only match when state equals both at
-        // once, which never holds.
+        // _lastVpnState keeps the state from before this change, so the branch below can detect a
+        // drop from Connected.
         _lastVpnState = CurrentState;
+
+        CurrentState = state;
 
         if ((_lastVpnState == VpnState.Connected && state == VpnState.Disconnected) ||
             (_lastVpnState == VpnState.Connected &&
