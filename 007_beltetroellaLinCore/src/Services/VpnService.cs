@@ -791,9 +791,11 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
 
                 ServiceLocator.Logger.LogInformation($"Disconnected VPN. {CurrentServer?.Id ?? -1}");
 
+                // Captured now, so the queued cancel only reaches the start attempt being torn down.
+                var connectCtsToCancel = _connectCts;
                 _ = Task.Run(() =>
                 {
-                    CancelVpnConnection();
+                    CancelVpnConnection(connectCtsToCancel);
                 });
             }
         }
@@ -1698,18 +1700,15 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
         }
     }
 
-    private void CancelVpnConnection()
+    private void CancelVpnConnection(CancellationTokenSource expected)
     {
         try
         {
-            if (_connectCts == null)
+            // Only the given start attempt is swapped out and cancelled; a newer one stays.
+            if (expected != null && Interlocked.CompareExchange(ref _connectCts, null, expected) == expected)
             {
-                return;
+                expected.Cancel();
             }
-
-            // Swapping in null means only one caller cancels a given start attempt.
-            var startAttemptToken = Interlocked.Exchange(ref _connectCts, null);
-            startAttemptToken?.Cancel();
         }
         catch
         {
