@@ -108,11 +108,11 @@ public sealed class NetworkMonitor
     }
 
     /// <summary>
-    /// When a counter goes backwards, the difference is taken in unsigned arithmetic and capped at
-    /// long.MaxValue, so the delta is never negative.
+    /// When a counter goes backwards, it is treated as reset and counted from zero, so the delta
+    /// is the current count and is never negative.
     /// </summary>
     private static long SafeDelta(long prev, long curr)
-        => curr >= prev ? curr - prev : (long)Math.Min((ulong)curr - (ulong)prev, long.MaxValue);
+        => curr >= prev ? curr - prev : curr;
 }
 
 public sealed record NetworkMonitorSample(
