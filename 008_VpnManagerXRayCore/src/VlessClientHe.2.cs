@@ -159,6 +159,8 @@ public class VlessClientHe : VpnClient<XRayConfig>
                     catch (OperationCanceledException)
                     {
                         Log("Connection cancelled");
+                        if (!_disconnectRequested)
+                            Disconnect();
                     }
                     catch (Exception ex)
                     {
@@ -323,6 +325,7 @@ public class VlessClientHe : VpnClient<XRayConfig>
             catch (OperationCanceledException)
             {
                 // Don't retry on user-initiated cancellation
+                CleanupFailedStartupAttempt(config, renewIpConfig: false);
                 throw;
             }
             catch (Exception ex)
@@ -811,15 +814,15 @@ public class VlessClientHe : VpnClient<XRayConfig>
         {
             try
             {
-                // The current physical interface is preferred when it still has a gateway.
-                // Otherwise the first other up, non-loopback, non-virtual interface with a gateway
-                // is used. The WinTun adapter is excluded because it has the virtual type.
+                // The current physical interface is preferred when it still has an IPv4 gateway.
+                // Otherwise the first other up, non-loopback, non-virtual interface with an IPv4
+                // gateway is used. The WinTun adapter is excluded because it has the virtual type.
                 var networkInterface = NetworkInterface.GetAllNetworkInterfaces()
                     .Where(ni => ni.OperationalStatus == OperationalStatus.Up &&
                                  ni.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
                                  ni.NetworkInterfaceType != PropVirtualInterfaceType)
                     .OrderBy(ni => ni.GetIPProperties().GetIPv4Properties()?.Index == _realIndex ? 0 : 1)
-                    .FirstOrDefault(ni => ni.GetIPProperties().GatewayAddresses.Any());
+                    .FirstOrDefault(ni => ni.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork));
 
                 Log("Detected network changes");
 
@@ -829,7 +832,7 @@ public class VlessClientHe : VpnClient<XRayConfig>
                     return;
 
                 var newGateway = networkInterface.GetIPProperties().GatewayAddresses
-                    .FirstOrDefault()?.Address.ToString();
+                    .FirstOrDefault(g => g.Address.AddressFamily == AddressFamily.InterNetwork)?.Address.ToString();
                 var newIndex = (uint)networkInterface.GetIPProperties().GetIPv4Properties().Index;
 
                 if (newGateway != _realGateway || newIndex != _realIndex)
@@ -1308,16 +1311,17 @@ public class VlessClientHe : VpnClient<XRayConfig>
             return;
 
         // Cancel any pending debounce and register a fresh one
+        CancellationToken token;
         lock (_routeLock)
         {
             _networkChangeCts?.Cancel();
             _networkChangeCts?.Dispose();
             _networkChangeCts = new CancellationTokenSource();
-        }
 
-        // The field is read outside the lock, so a concurrent event or Disconnect may already have
-        // replaced or disposed this source.
-        var token = _networkChangeCts.Token;
+            // The token is taken inside the lock, before a concurrent event or Disconnect can
+            // replace or dispose this source.
+            token = _networkChangeCts.Token;
+        }
 
         _ = Task.Run(async () =>
         {
