@@ -186,8 +186,9 @@ namespace VpnManager.XRay.Core
 
                 lock (_ctsLock)
                 {
-                    // Only the previous source object is disposed here. The new linked source
-                    // takes its place for this call.
+                    // The previous source is cancelled and disposed here, so a task still running
+                    // for it stops. The new linked source takes its place for this call.
+                    _connectCts?.Cancel();
                     _connectCts?.Dispose();
                     _connectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 }
@@ -245,6 +246,10 @@ namespace VpnManager.XRay.Core
                         // so no duplicate event is raised otherwise.
                         State = VpnState.Connecting;
 
+                        // Processes and routes left by an earlier session or a superseded attempt
+                        // are removed before this attempt starts.
+                        CleanupFailedStartupAttempt(_config ?? config);
+
                         var currentInterface = NetworkInterfaceUtils.GetCurrentNetworkInterface();
                         _config = config;
                         _realGateway = NetworkInterfaceUtils.GetInterfaceGateway(currentInterface);
@@ -258,7 +263,15 @@ namespace VpnManager.XRay.Core
                     }
                     catch (OperationCanceledException)
                     {
-                        // Unconditional teardown on every cancellation path. PerformTeardown kills any
+                        // A newer Connect cancelled this attempt and removes its processes and
+                        // routes itself, so a teardown here would only cancel the newer attempt.
+                        if (myGen != System.Threading.Interlocked.Read(ref _connectGeneration))
+                        {
+                            Log("Connection superseded by a newer Connect — leaving cleanup to it");
+                            return;
+                        }
+
+                        // Teardown on every other cancellation path. PerformTeardown kills any
                         // xray/leaf process that might still be alive and removes routes; it is safe to
                         // call when nothing was set up.
                         Log("Connection cancelled — unconditional teardown (kill xray/leaf + routes)");
@@ -474,7 +487,8 @@ namespace VpnManager.XRay.Core
                 catch (OperationCanceledException)
                 {
                     // A cancellation skips CleanupFailedStartupAttempt. The catch in Connect runs
-                    // PerformTeardown instead, which removes routes and kills both processes.
+                    // PerformTeardown instead, or the newer Connect that cancelled this attempt
+                    // cleans up before it starts; either removes routes and kills both processes.
                     throw;
                 }
                 catch (PersistentAdapterException pex)
@@ -1338,15 +1352,20 @@ namespace VpnManager.XRay.Core
 
             _bytesStatsCts = new CancellationTokenSource();
             var token = _bytesStatsCts.Token;
+            var delayMs = _bytesStatsInterval;
             _bytesStatsTask = Task.Run(async () =>
             {
                 while (!token.IsCancellationRequested)
                 {
                     try
                     {
-                        // The interval is read again on every tick, so a new value applies from
-                        // the next sample.
-                        await Task.Delay(_bytesStatsInterval, token);
+                        // The interval is read again on every tick, so a new positive value applies
+                        // from the next sample. A value of zero or less keeps the last one.
+                        if (_bytesStatsInterval > 0)
+                        {
+                            delayMs = _bytesStatsInterval;
+                        }
+                        await Task.Delay(delayMs, token);
                         if (_tunIndex == 0)
                         {
                             continue; // tunIndex not set yet; skip sample
@@ -1518,14 +1537,15 @@ namespace VpnManager.XRay.Core
 
             // Each event cancels the pending delay and replaces its source. A burst of address
             // changes therefore leads to a single route re-apply after the last event.
+            CancellationToken token;
             lock (_routeLock)
             {
                 _networkChangeCts?.Cancel();
                 _networkChangeCts?.Dispose();
                 _networkChangeCts = new CancellationTokenSource();
+                token = _networkChangeCts.Token;
             }
 
-            var token = _networkChangeCts.Token;
             // Capture current generation BEFORE the delay. If a Disconnect+Connect cycle happens
             // during the delay, a wake-up would otherwise call HandleNetworkChange against a
             // different connection, which would leave stale gateway values.
