@@ -415,6 +415,11 @@ public class XRayVpnClient : VpnClient<XRayConfig>
                     _vpnProxyProcess = null;
                 }
             }
+            else if (_vpnProxyProcess != null)
+            {
+                _vpnProxyProcess.Dispose();
+                _vpnProxyProcess = null;
+            }
 
             // Clean up any remaining XRay processes
             var remainingProcesses = Process.GetProcessesByName("xray");
