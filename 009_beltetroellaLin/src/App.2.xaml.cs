@@ -297,17 +297,21 @@ namespace beltetro.ellaLin
                     // until the next client, so the background thread ends with the process.
                     while (!_cancellationTokenSource.Token.IsCancellationRequested)
                     {
-                        using var client = listener.AcceptTcpClient();
-                        using var stream = client.GetStream();
-                        using var reader = new StreamReader(stream);
-                        // Only the exact line "activate" triggers the action; other input is read
-                        // and dropped.
-                        if (reader.ReadLine()?.Equals("activate") == true)
+                        try
                         {
-                            // The listener thread cannot touch WPF objects, so the left-click
-                            // toggle is marshalled to the UI thread.
-                            Dispatcher.Invoke(() => OnIconMouseDown(this, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+                            using var client = listener.AcceptTcpClient();
+                            using var stream = client.GetStream();
+                            using var reader = new StreamReader(stream);
+                            // Only the exact line "activate" triggers the action; other input is read
+                            // and dropped.
+                            if (reader.ReadLine()?.Equals("activate") == true)
+                            {
+                                // The listener thread cannot touch WPF objects, so the left-click
+                                // toggle is marshalled to the UI thread.
+                                Dispatcher.Invoke(() => OnIconMouseDown(this, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+                            }
                         }
+                        catch (Exception ex) when (ex is IOException or SocketException) { }
                     }
                 })
                 { IsBackground = true }.Start();
