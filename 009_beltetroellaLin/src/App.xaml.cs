@@ -304,8 +304,6 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            // Restore system proxy on unexpected exit
-            ProxyCleanupHelper.DisableSystemProxy();
             ServiceLocator.Logger.LogError($"Dispatcher unhandled exception: {e.Exception}");
         }
         catch
@@ -325,6 +323,8 @@ public partial class App : System.Windows.Application
             }
             catch { }
 
+            // Restore system proxy on unexpected exit
+            try { ProxyCleanupHelper.DisableSystemProxy(); } catch { }
             System.Windows.Application.Current.Shutdown(1);
             return;
         }
