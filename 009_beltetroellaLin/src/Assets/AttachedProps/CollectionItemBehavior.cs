@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows;
 
 namespace beltetro.ellaLin.Assets.AttachedProps;
@@ -20,6 +21,10 @@ public class CollectionItemBehavior
     public static readonly DependencyProperty IsContainedProperty = DependencyProperty.RegisterAttached(
         "IsContained", typeof(bool), typeof(CollectionItemBehavior),
         new FrameworkPropertyMetadata(false, OnIsContainedChanged));
+
+    private static readonly DependencyProperty HandlerProperty = DependencyProperty.RegisterAttached(
+        "Handler", typeof(NotifyCollectionChangedEventHandler), typeof(CollectionItemBehavior),
+        new PropertyMetadata(null));
 
     public static ObservableCollection<string> GetCollection(DependencyObject obj)
     {
@@ -53,13 +58,20 @@ public class CollectionItemBehavior
 
     private static void OnCollectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        // This removes a new lambda instance, which never equals the handler added earlier, so the
-        // old collection keeps calling back into this element.
+        // One handler instance is kept per element, so the same instance added earlier is removed
+        // from the old collection.
+        var handler = (NotifyCollectionChangedEventHandler)d.GetValue(HandlerProperty);
+        if (handler == null)
+        {
+            handler = (sender, args) => UpdateIsContained(d);
+            d.SetValue(HandlerProperty, handler);
+        }
+
         if (e.OldValue is ObservableCollection<string> oldCollection)
-            oldCollection.CollectionChanged -= (sender, args) => UpdateIsContained(d);
+            oldCollection.CollectionChanged -= handler;
 
         if (e.NewValue is ObservableCollection<string> newCollection)
-            newCollection.CollectionChanged += delegate { UpdateIsContained(d); };
+            newCollection.CollectionChanged += handler;
 
         // Runs after both subscriptions so IsContained reflects the new collection immediately.
         UpdateIsContained(d);
