@@ -17,7 +17,7 @@ namespace beltetro.ellaLin.Behaviors
         /// Accepts incomplete addresses while typing, such as "", "19", "192." or "192.168.1". It
         /// rejects "1..2" and "1234".
         /// </summary>
-        private static readonly Regex PartialIpRegex = new Regex(@"^(\d{1,3}\.?){0,4}$");
+        private static readonly Regex PartialIpRegex = new Regex(@"^(\d{1,3}(\.|$)){0,4}$");
 
         protected override void OnAttached()
         {
