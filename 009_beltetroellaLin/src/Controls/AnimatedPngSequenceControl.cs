@@ -806,6 +806,8 @@ public class AnimatedPngSequenceControl : Image
             if (control.IsLoaded && control.IsVisible)
             {
                 await control.LoadFramesAsync();
+                if (control.IsPlaying)
+                    control.Play();
             }
         }
     }
@@ -821,6 +823,8 @@ public class AnimatedPngSequenceControl : Image
             if (control.IsLoaded && control.IsVisible)
             {
                 await control.LoadFramesAsync();
+                if (control.IsPlaying)
+                    control.Play();
             }
         }
     }
@@ -838,6 +842,8 @@ public class AnimatedPngSequenceControl : Image
             if (control.IsLoaded && control.IsVisible)
             {
                 await control.LoadFramesAsync();
+                if (control.IsPlaying)
+                    control.Play();
             }
         }
     }
