@@ -285,7 +285,8 @@ namespace beltetro.ellaLin.Controls
                     // The override is cleared before the gradient starts because
                     // StartGradientAnimation sets the button background to transparent, and a
                     // leftover animated brush must not cover the gradient.
-                    ResetBackgroundOverride();
+                    if (!_isGradientAnimating)
+                        ResetBackgroundOverride();
                     StartGradientAnimation();
                 }
                 else
