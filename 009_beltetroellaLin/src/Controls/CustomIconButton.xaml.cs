@@ -168,7 +168,17 @@ namespace beltetro.ellaLin.Controls
             // from a Type change or from a theme message. Before the control is in a tree, only
             // its own and application resources are searched.
             if (TryFindResource(key) is Style style)
+            {
                 PART_Button.Style = style;
+                if (_animatedBrush != null)
+                    PART_Button.ClearValue(Control.BackgroundProperty);
+                if (_borderBrush != null)
+                    PART_Button.ClearValue(Control.BorderBrushProperty);
+                _animatedBrush = null;
+                _borderBrush = null;
+                if (!PART_Button.IsEnabled)
+                    AnimateBackgroundTo("DisabledButtonBgColor");
+            }
             else
                 throw new InvalidOperationException($"Style '{key}' not found in resources.");
         }
