@@ -54,6 +54,7 @@ namespace beltetro.ellaLin.Controls
         public CustomPinCodeBox()
         {
             InitializeComponent();
+            RenderInputs();
         }
 
         public void FocusFirstCell()
@@ -70,8 +71,7 @@ namespace beltetro.ellaLin.Controls
             foreach (var textBox in _textBoxes)
                 textBox.Text = "•";
 
-            // Assumes at least one box exists; with Length 0 or before any render this indexing
-            // throws.
+            // Assumes at least one box exists; with Length 0 this indexing throws.
             _textBoxes[0].Focus();
 
             HasError = false;
