@@ -268,6 +268,8 @@ namespace beltetro.ellaLin.Controls
                     // found. If the lookup on Loaded failed, nothing animates.
                     ExpanderBorder?.BeginAnimation(HeightProperty, animation);
                 }
+
+                SetInteractiveElementsFocusable(true);
             }
         }
 
@@ -288,9 +290,11 @@ namespace beltetro.ellaLin.Controls
                             To = (Color)FindResource("PrimaryBlockColor"),
                             Duration = TimeSpan.FromMilliseconds(150)
                         };
-                        // This animates the existing brush in place. If it is a frozen brush from
-                        // a resource reference, the animation call fails.
-                        originalBrush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
+                        // The brush is cloned at its current value and swapped in, so a frozen
+                        // brush from a resource reference can still be animated.
+                        SolidColorBrush brush = originalBrush.CloneCurrentValue();
+                        ExpanderBorder.Background = brush;
+                        brush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
                     }
                 }
 
@@ -332,7 +336,9 @@ namespace beltetro.ellaLin.Controls
                         To = (Color)FindResource("SecondaryBlockColor"),
                         Duration = TimeSpan.FromMilliseconds(200)
                     };
-                    originalBrush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
+                    SolidColorBrush brush = originalBrush.CloneCurrentValue();
+                    ExpanderBorder.Background = brush;
+                    brush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
                 }
             }
         }
@@ -351,7 +357,9 @@ namespace beltetro.ellaLin.Controls
                         To = (Color)FindResource("PrimaryBlockColor"),
                         Duration = TimeSpan.FromMilliseconds(150)
                     };
-                    originalBrush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
+                    SolidColorBrush brush = originalBrush.CloneCurrentValue();
+                    ExpanderBorder.Background = brush;
+                    brush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
                 }
             }
         }
