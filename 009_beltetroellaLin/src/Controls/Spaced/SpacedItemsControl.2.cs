@@ -46,19 +46,19 @@ public class SpacedItemsControl : ItemsControl
         int index = this.ItemContainerGenerator.IndexFromContainer(element);
         int itemCount = this.Items.Count;
 
-        // With Gap 8 and three items the margins are 0/8, 8/8 and 8/0, so adjacent items sit 16
-        // apart, twice the Gap. A single item hits the first branch and gets only a bottom margin.
+        // With Gap 8 and three items the margins are 0/4, 4/4 and 4/0, so adjacent items sit 8
+        // apart, one Gap. A single item hits the first branch and gets only a bottom margin.
         if (index == 0)
         {
-            frameworkElement.Margin = new Thickness(0, 0, 0, Gap);
+            frameworkElement.Margin = new Thickness(0, 0, 0, Gap / 2);
         }
         else if (index == itemCount - 1)
         {
-            frameworkElement.Margin = new Thickness(0, Gap, 0, 0);
+            frameworkElement.Margin = new Thickness(0, Gap / 2, 0, 0);
         }
         else
         {
-            frameworkElement.Margin = new Thickness(0, Gap, 0, Gap);
+            frameworkElement.Margin = new Thickness(0, Gap / 2, 0, Gap / 2);
         }
     }
 
