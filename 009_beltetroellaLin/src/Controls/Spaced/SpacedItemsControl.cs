@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 
 namespace beltetro.ellaLin.Controls.Spaced;
 
@@ -21,9 +22,42 @@ public class SpacedItemsControl : ItemsControl
         = DependencyProperty.Register("Gap", typeof(double), typeof(SpacedItemsControl),
             new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsArrange));
 
+    public SpacedItemsControl()
+    {
+        ItemContainerGenerator.ItemsChanged += OnGeneratorItemsChanged;
+    }
+
+    private void OnGeneratorItemsChanged(object sender, ItemsChangedEventArgs e)
+    {
+        var count = Items.Count;
+        for (var i = 0; i < count; i++)
+        {
+            if (ItemContainerGenerator.ContainerFromIndex(i) is FrameworkElement el)
+            {
+                ApplyMargin(el, i, count);
+            }
+        }
+    }
+
+    private void ApplyMargin(FrameworkElement el, int index, int count)
+    {
+        if (index == 0)
+        {
+            el.Margin = new Thickness(0, 0, 0, Gap / 2);
+        }
+        else if (index == count - 1)
+        {
+            el.Margin = new Thickness(0, Gap / 2, 0, 0);
+        }
+        else
+        {
+            el.Margin = new Thickness(0, Gap / 2, 0, Gap / 2);
+        }
+    }
+
     /// <summary>
     /// Half of each gap sits on each neighbour. With Gap 4, the space between any two adjacent
-    /// items is 4 + 4 = 8, and there is none above the first item or below the last.
+    /// items is 2 + 2 = 4, and there is none above the first item or below the last.
     /// </summary>
     protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
     {
@@ -36,18 +70,7 @@ public class SpacedItemsControl : ItemsControl
             var index = ItemContainerGenerator.IndexFromContainer(element);
             var count = Items.Count;
 
-            if (index == 0)
-            {
-                el.Margin = new Thickness(0, 0, 0, Gap);
-            }
-            else if (index == count - 1)
-            {
-                el.Margin = new Thickness(0, Gap, 0, 0);
-            }
-            else
-            {
-                el.Margin = new Thickness(0, Gap, 0, Gap);
-            }
+            ApplyMargin(el, index, count);
         }
     }
 
