@@ -65,9 +65,18 @@ public class ThemeToggleButton : ToggleButton
                 // Otherwise treat the key as a URI (Relative or Absolute)
                 if (Uri.TryCreate(button.ImageKey, UriKind.RelativeOrAbsolute, out var uri))
                 {
-                    button._themeImage.Source = new BitmapImage(uri);
+                    try
+                    {
+                        button._themeImage.Source = new BitmapImage(uri);
+                        return;
+                    }
+                    catch (Exception)
+                    {
+                        // Fall through to the system image below.
+                    }
                 }
-                else if (Uri.TryCreate(PackApplicationAssetsSystemPng, UriKind.Absolute, out var header))
+
+                if (Uri.TryCreate(PackApplicationAssetsSystemPng, UriKind.Absolute, out var header))
                 {
                     button._themeImage.Source = new BitmapImage(header);
                 }
