@@ -220,7 +220,7 @@ public class SettingsProvider
             // thrown above skips the deletion and returns false.
             ServiceLocator.Logger.LogInformation("Imported settings from the previous application version.");
 
-            var versionDirToDelete = Path.GetDirectoryName(Path.GetDirectoryName(userConfig));
+            var versionDirToDelete = previousVersionFolder;
             if (!string.IsNullOrEmpty(versionDirToDelete))
             {
                 Directory.Delete(versionDirToDelete, true);
