@@ -87,6 +87,9 @@ public abstract class BaseDialogControl<T> : Control
         Visibility = Visibility.Visible;
         IsShown = true;
 
+        if (LayoutRoot is not null)
+            VisualStateManager.GoToState(LayoutRoot, OpenPopupStateName, true);
+
         // The root panel is searched for in each call to ShowAsync, so a changed main window
         // layout is picked up on the next show.
         _parentPanel = GetRootPanel(Application.Current.MainWindow);
