@@ -141,6 +141,10 @@ public abstract class BaseDialogControl<T> : Control, IOverlayDialog
         // Resize tracking runs only while the dialog is shown.
         Application.Current.MainWindow.SizeChanged += OnMainWindowSizeChanged;
         _parentPanel?.Children.Add(this);
+        if (LayoutRoot != null)
+        {
+            VisualStateManager.GoToState(LayoutRoot, OpenPopupStateName, true);
+        }
         //Ждём
         result = await DismissTaskSource.Task;
         //и закрываем диалог
