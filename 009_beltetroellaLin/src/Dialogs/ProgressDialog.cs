@@ -53,6 +53,16 @@ public class ProgressDialog : BaseDialogControl<ProgressDialogParams>, IProgress
         // description.
         _currentParams = parameter;
 
+        if (_titleTextBlock is not null)
+        {
+            _titleTextBlock.Text = _currentParams?.Title ?? string.Empty;
+        }
+
+        if (_descriptionTextBlock is not null)
+        {
+            _descriptionTextBlock.Text = _currentParams?.Description ?? string.Empty;
+        }
+
         return await base.ShowAsync(parameter);
     }
 
