@@ -46,7 +46,7 @@ public class ServerRequestDialog : BaseDialogControl<ServerByRequestDialogParams
         _serverRequestButton = GetTemplateChild(ServerRequestButtonName) as Button;
         _countrySupportTextBlock = GetTemplateChild(CountrySupportTextName) as TextBlock;
 
-        if (_dialogParams is not null && _serverRequestButton is not null)
+        if (_serverRequestButton is not null)
         {
             _serverRequestButton.Click += OnServerRequestButtonClick;
         }
