@@ -62,10 +62,11 @@ public static class FadeInBehavior
 
             // The element collapses only after the fade finishes, so the fade-out stays visible. A
             // fade-in started before then replaces this animation, but this handler can still
-            // fire.
+            // fire, so it collapses only while the flag is still false.
             animation.Completed += (_, _) =>
             {
-                element.Visibility = Visibility.Collapsed;
+                if (!GetIsActive(element))
+                    element.Visibility = Visibility.Collapsed;
             };
 
             // The animation holds Opacity after finishing, so a local Opacity set later has no
