@@ -31,7 +31,7 @@ namespace beltetro.ellaLin.Infrastructure.Utils
         private static int GetHashValue(string input, int size)
         {
             using var sha256    = SHA256.Create();
-            byte[] hash         = sha256.ComputeHash(Encoding.UTF8.GetBytes(input));
+            byte[] hash         = sha256.ComputeHash(Encoding.UTF8.GetBytes(input ?? string.Empty));
 
             // Takes the first four hash bytes as an int; the remainder is between -9 and 9, and
             // Abs makes it 0 to 9. For example -1234567 % 10 is -7, giving 7.
