@@ -298,20 +298,22 @@ public partial class MainWindow : Window
                     _hasSigningError = false;
                     _ = Task.Run(async () =>
                 {
+                    var serversReadyTcs = _serversReadyTcs;
+                    var vpnReadyTcs = _vpnReadyTcs;
+
                     if (_serversService.IsReady)
                     {
-                        // SetResult throws if the task is already complete, for example after
-                        // OnServersReadyChanged has completed it. The exception is lost inside the
-                        // unawaited Task.Run.
-                        _serversReadyTcs.SetResult(true);
+                        // TrySetResult does nothing if the task is already complete, for example
+                        // after OnServersReadyChanged has completed it.
+                        serversReadyTcs.TrySetResult(true);
                     }
 
                     if (_vpnConfigService.IsReady)
                     {
-                        _vpnReadyTcs.SetResult(true);
+                        vpnReadyTcs.TrySetResult(true);
                     }
 
-                    await Task.WhenAll(_serversReadyTcs.Task, _vpnReadyTcs.Task);
+                    await Task.WhenAll(serversReadyTcs.Task, vpnReadyTcs.Task);
 
                     // Fresh sources are created so the next ConfigLoaded waits for new ready
                     // signals.
