@@ -68,9 +68,9 @@ namespace beltetro.ellaLin.Notifications
             get => _notificationType;
             set
             {
-                // Assigning the current type is a no-op; on a fresh instance the default enum
-                // value therefore never passes through here and leaves BackgroundBrush null.
-                if (value == _notificationType) return;
+                // Assigning the current type is a no-op once a brush has been set; on a fresh
+                // instance the default enum value still passes through to set BackgroundBrush.
+                if (value == _notificationType && _backgroundBrush != null) return;
                 _notificationType = value;
 
                 var brush = _brushes.GetValueOrDefault(_notificationType);
