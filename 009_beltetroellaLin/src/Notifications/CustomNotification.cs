@@ -48,7 +48,7 @@ public class CustomNotification : NotificationBase, INotifyPropertyChanged
         get => _notificationType;
         set
         {
-            if (value == _notificationType)
+            if (value == _notificationType && _backgroundBrush != null)
                 return;
 
             _notificationType = value;
