@@ -29,7 +29,7 @@ public partial class SubscriptionPage
         {
             // ContainerFromIndex returns null for items whose containers are not generated yet,
             // such as virtualized rows, so those are skipped.
-            var container = CodesItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+            var container = CodesItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ListViewItem;
             if (container is null) continue;
 
             var btn = FindChild<Button>(container, "ContainerBtn");
@@ -153,8 +153,8 @@ public partial class SubscriptionPage
         // Найдем родительский элемент, в котором у нас есть Cards
         var parent = ((ListView)sender).Parent as UIElement;
 
-        // Raises a fresh wheel event on each ancestor up the visual tree, so outer scroll
-        // containers can scroll while the mouse is over the list.
+        // Raises a fresh wheel event on the nearest ancestor, from where it bubbles up, so outer
+        // scroll containers can scroll while the mouse is over the list.
         while (parent != null)
         {
             // Проверим, что событие не остановлено, и передадим его на родителя
@@ -166,6 +166,7 @@ public partial class SubscriptionPage
                     RoutedEvent = MouseWheelEvent,
                     Source = e.Source
                 });
+                break;
             }
 
             // Logical Parent is used only for the first step; after that the walk follows visual
