@@ -202,20 +202,21 @@ namespace beltetro.ellaLin.Services
         /// request. This prevents returning to the splash screen after navigation has occurred.</remarks>
         public void GoBack()
         {
-            // Reads the second entry of the history, which needs at least two entries; with
-            // exactly one, indexing past the end throws.
+            // Reads the top entry of the history, which is the one shown next.
             if (_contentControl != null && _viewHistory.Count > 0)
             {
-                // Stack.ToArray lists entries from top to bottom, so index 1 is the entry below
-                // the top.
-                var previousView = _viewHistory.ToArray()[1];
+                // Stack.Peek returns the top entry without removing it.
+                var previousView = _viewHistory.Peek();
                 if (previousView is SplashPage)
                     return;
 
                 // The top entry is shown and removed. Showing it does not push the current view,
                 // so going back cannot be undone by going forward.
                 var lastView = _viewHistory.Pop();
-                NavigateToView(lastView, slide: true);
+                if (lastView is Page lastPage)
+                    _frame?.Navigate(lastPage);
+                else
+                    NavigateToView(lastView, slide: true);
             }
             else if (_frame?.CanGoBack == true)
             {
@@ -348,6 +349,9 @@ namespace beltetro.ellaLin.Services
             {
                 // Takes the view out of the temporary Grid's presenter and makes it the control's
                 // content again.
+                if (!ReferenceEquals(_currentView, view))
+                    return;
+
                 _contentControl.Content = view;
                 _currentView = view as FrameworkElement;
                 NavigatedViewChanged?.Invoke(this, new NavigationEventArgs((FrameworkElement)view));
