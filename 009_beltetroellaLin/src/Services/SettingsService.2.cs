@@ -603,7 +603,7 @@ public class SettingsService : ViewModelBase, ISettingsService
         var param = string.Format(pattern, region);
         // The key is the pattern with the region filled in, for example killswitch_wind_ru. A
         // missing key yields null.
-        return valueParameters?.FirstOrDefault(p => p.Key.Equals(param)).Value.DefaultValue?.Value;
+        return valueParameters?.FirstOrDefault(p => p.Key.Equals(param)).Value?.DefaultValue?.Value;
     }
 
     private static Dictionary<string, BaseParameter>? GetValueParameters(RemoteConfigResponse response, string region)
