@@ -131,23 +131,26 @@ namespace beltetro.ellaLin.ViewModels.Modals
         }
 
         /// <summary>
-        /// Rebuilds AllServers from the full source on every call, so it draws on all groups rather
-        /// than only those filtered by protocol at construction.
+        /// Rebuilds AllServers on every call from the groups that offer the saved protocol.
         /// </summary>
         private void UpdateServers()
         {
             List<CountryServer>? allServers = null;
+            VpnProtocol protocol = (VpnProtocol)SettingsProvider.Instance.GetSetting<byte>("Protocol", (byte)0);
+            var protocolServers = _serversService.ServersSource
+            .Where(countryServer =>
+            countryServer.Servers?.Any(server => server.Services?.Any(service => service.Key == protocol.ToString()) == true) == true).ToList();
 
             // Empty or whitespace-only text shows every group.
             if (string.IsNullOrWhiteSpace(this.SearchText))
             {
-                allServers = _serversService.ServersSource;
+                allServers = protocolServers;
             }
             else
             {
                 // A group matches if its country name or any server name contains the text,
                 // ignoring case. For example "ger" matches the country "Germany".
-                allServers = _serversService.ServersSource.Where(cs =>
+                allServers = protocolServers.Where(cs =>
                     (cs.CountryName?.Contains(this.SearchText, StringComparison.OrdinalIgnoreCase) == true) ||
                     cs.Servers.Any(server =>
                         server.Name?.Contains(this.SearchText, StringComparison.OrdinalIgnoreCase) == true)
