@@ -11,7 +11,7 @@ using beltetro.ellaLin.Infrastructure.Utils;
 
 namespace beltetro.ellaLin.ViewModels;
 
-public class OnboardingViewModel
+public class OnboardingViewModel : INotifyPropertyChanged
 {
     public Constants _constants { get; }
     
@@ -68,9 +68,10 @@ public class OnboardingViewModel
 
     public void LoadImages()
     {
-        // Texts is never cleared, so calling LoadImages again appends texts and misaligns them
-        // with the images.
+        // Texts, images and steps are all cleared, so calling LoadImages again keeps the texts
+        // aligned with the images.
         Images.Clear();
+        Texts.Clear();
         ProgressSteps.Clear();
         
         _constants.LoadDrawingImages();
