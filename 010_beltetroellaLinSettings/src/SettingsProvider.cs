@@ -55,8 +55,14 @@ public class SettingsProvider
     {
         try
         {
-            result = GetSetting(key, default(T));
-            return true;
+            if (_settings.TryGetValue(key, out var value) && value is T t)
+            {
+                result = t;
+                return true;
+            }
+
+            result = default;
+            return false;
         }
         catch (KeyNotFoundException)
         {
