@@ -140,5 +140,24 @@ public class VlessClientTests : IDisposable
         Assert.Empty(_errors);
     }
 
+    [Fact]
+    public async Task Connect_WhileAnEarlierConnectIsStarting_StopsTheEarlierXray()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        var client = NewClient("echo $$ >> \"$0.pid\"\nexec sleep 30");
+        client.Connect(NewConfig(), CancellationToken.None);
+        while (!File.Exists(PathOf("xray.exe.pid"))) await Task.Delay(50);
+
+        client.Connect(NewConfig(), CancellationToken.None);
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (File.ReadAllLines(PathOf("xray.exe.pid")).Length < 2 && DateTime.UtcNow < deadline) await Task.Delay(50);
+        var pids = File.ReadAllLines(PathOf("xray.exe.pid"));
+        client.Disconnect();
+        await _disconnected.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(2, pids.Length);
+        Assert.False(Directory.Exists("/proc/" + pids[0]));
+    }
+
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 }
