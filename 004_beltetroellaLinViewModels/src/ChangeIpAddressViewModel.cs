@@ -354,6 +354,7 @@ public class ChangeIpAddressViewModel : ObservableObject
             catch (Exception ex)
             {
                 _logger.LogError($"Failed to retry VPN authorization: {ex.Message}");
+                ProviderLocator.SynchronizationContextProvider.Run(() => { IsTryAgainButtonVisible = true; });
             }
             finally
             {
