@@ -7,6 +7,7 @@ using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using beltetro.ellaLin.Tests.CoreVpn;
 using beltetro.ellaLin.ViewModels;
+using beltetro.ellaLin.ViewModels.SettingsPage;
 using beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -40,6 +41,20 @@ public class SettingsAndFavoritesTests
             Assert.False(vm.Working);
         }
         finally { WeakReferenceMessenger.Default.UnregisterAll(vm); }
+    }
+
+    [Fact]
+    public void Language_PageIsBuilt_WhenNoLanguageIsSaved()
+    {
+        CoreVpnSetup.Ensure();
+        CoreVpnSetup.Set("CurrentLanguage", null!);
+        try
+        {
+            var vm = new LanguageViewModel();
+            WeakReferenceMessenger.Default.UnregisterAll(vm);
+            Assert.Equal(string.Empty, vm.CurrentLanguage);
+        }
+        finally { CoreVpnSetup.Set("CurrentLanguage", "en"); }
     }
 
     [Fact]
