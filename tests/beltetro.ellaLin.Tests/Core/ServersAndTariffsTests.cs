@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
+using beltetro.ellaLin.Core.Providers;
 using beltetro.ellaLin.Core.Services;
 using beltetro.ellaLin.Models;
 using beltetro.ellaLin.Models.Server;
@@ -71,5 +72,18 @@ public class ServersAndTariffsTests
 
         Assert.Equal(["GET /api/tariffs.php?out=js&lang=en", "GET /api/tariffs.php?out=js&lang=en"], api.Requests);
         Assert.Equal([("Month", "-10%"), ("Kept", "-30%"), ("", "")], plans.Select(p => (p.TitleEn, p.SaveEn)));
+    }
+
+    [Fact]
+    public async Task A_refresh_whose_token_is_cancelled_before_it_starts_does_not_stay_refreshing()
+    {
+        using var api = new LocalApi(_ => (500, "down"));
+        var provider = new ServersProvider();
+
+        provider.RefreshServers(new CancellationToken(true));
+        for (var i = 0; i < 100 && provider.IsRefreshing; i++)
+            await Task.Delay(50);
+
+        Assert.False(provider.IsRefreshing);
     }
 }
