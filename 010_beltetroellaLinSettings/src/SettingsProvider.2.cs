@@ -48,11 +48,14 @@ public class SettingsProvider
     {
         try
         {
-            // For value types default(T) is non-null, so this always returns true even when the
-            // key is absent; only reference and nullable types can reach the false branch.
-            var value = GetSetting(key, default(T));
-            result = value;
-            return true;
+            if (_settings.TryGetValue(key, out var value) && value is T tValue)
+            {
+                result = tValue;
+                return true;
+            }
+
+            result = default;
+            return false;
         }
         catch (KeyNotFoundException)
         {
