@@ -68,12 +68,18 @@ public class ThemeToggleButton : System.Windows.Controls.Primitives.ToggleButton
             return;
         }
 
-        // A relative or absolute string is accepted here, so the fallback below is reached only
-        // for strings that are not a valid URI.
+        // A relative or absolute string is accepted here; an image that fails to load falls
+        // through to the fallback below.
         if (Uri.TryCreate(button.ImageKey, UriKind.RelativeOrAbsolute, out Uri? imagePathUri))
         {
-            button._themeImage.Source = new BitmapImage(imagePathUri);
-            return;
+            try
+            {
+                button._themeImage.Source = new BitmapImage(imagePathUri);
+                return;
+            }
+            catch (Exception)
+            {
+            }
         }
 
         // Fallback to the theme system icon when an invalid key/path is provided.
