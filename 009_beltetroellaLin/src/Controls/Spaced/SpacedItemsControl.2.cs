@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 
 namespace beltetro.ellaLin.Controls.Spaced;
 
@@ -26,6 +27,25 @@ public class SpacedItemsControl : ItemsControl
         set => SetValue(GapProperty, value);
     }
 
+    public SpacedItemsControl()
+    {
+        this.ItemContainerGenerator.ItemsChanged += OnGeneratorItemsChanged;
+    }
+
+    private void OnGeneratorItemsChanged(object sender, ItemsChangedEventArgs e)
+    {
+        // Existing containers are given the margins of their new position after an insert or
+        // removal.
+        int itemCount = this.Items.Count;
+        for (int index = 0; index < itemCount; index++)
+        {
+            if (this.ItemContainerGenerator.ContainerFromIndex(index) is FrameworkElement frameworkElement)
+            {
+                ApplyMargin(frameworkElement, index, itemCount);
+            }
+        }
+    }
+
     /// <summary>
     /// Overrides the base implementation to apply vertical margins to item containers, creating a spaced-out effect.
     /// </summary>
@@ -40,12 +60,16 @@ public class SpacedItemsControl : ItemsControl
             return;
         }
 
-        // Margins depend on the item's position and are set only when the container is prepared.
-        // Inserting or removing items does not update neighbours, so the old last item keeps its
-        // edges.
+        // Margins depend on the item's position; OnGeneratorItemsChanged updates the neighbours
+        // when items are inserted or removed.
         int index = this.ItemContainerGenerator.IndexFromContainer(element);
         int itemCount = this.Items.Count;
 
+        ApplyMargin(frameworkElement, index, itemCount);
+    }
+
+    private void ApplyMargin(FrameworkElement frameworkElement, int index, int itemCount)
+    {
         // With Gap 8 and three items the margins are 0/4, 4/4 and 4/0, so adjacent items sit 8
         // apart, one Gap. A single item hits the first branch and gets only a bottom margin.
         if (index == 0)
