@@ -274,7 +274,9 @@ namespace beltetro.ellaLin.Controls
                             Duration = TimeSpan.FromMilliseconds(150)
                         };
 
-                        originalBrush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
+                        var newBrush = originalBrush.CloneCurrentValue();
+                        ExpanderBorder.Background = newBrush;
+                        newBrush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
                     }
                 }
 
@@ -327,7 +329,9 @@ namespace beltetro.ellaLin.Controls
                         Duration = TimeSpan.FromMilliseconds(200),
                     };
 
-                    brush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
+                    var newBrush = brush.CloneCurrentValue();
+                    ExpanderBorder.Background = newBrush;
+                    newBrush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
                 }
             }
         }
@@ -348,7 +352,9 @@ namespace beltetro.ellaLin.Controls
                         Duration = TimeSpan.FromMilliseconds(150)
                     };
 
-                    brush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
+                    var newBrush = brush.CloneCurrentValue();
+                    ExpanderBorder.Background = newBrush;
+                    newBrush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
                 }
             }
         }
