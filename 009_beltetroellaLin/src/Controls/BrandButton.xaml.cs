@@ -251,8 +251,10 @@ namespace beltetro.ellaLin.Controls
                 {
                     // Clearing _animatedBrush first means the brush clone is rebuilt from the
                     // style once the gradient stops. StartGradientAnimation returns early if it is
-                    // already running, so repeated Connecting messages do not restart it.
-                    ResetBackgroundOverride();
+                    // already running, so repeated Connecting messages do not restart it, and the
+                    // transparent background it set is kept.
+                    if (!_isGradientAnimating)
+                        ResetBackgroundOverride();
                     StartGradientAnimation();
                 }
                 else
