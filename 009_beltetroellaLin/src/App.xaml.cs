@@ -378,16 +378,14 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            // Restore system proxy on unexpected exit
-            ProxyCleanupHelper.DisableSystemProxy();
             ServiceLocator.Logger.LogError($"TaskScheduler unobserved task exception: {e.Exception}");
         }
         catch
         {
         }
 
-        // SetObserved marks the exception as handled, so it is not rethrown as unobserved. The
-        // proxy is still disabled above even though the app keeps running.
+        // SetObserved marks the exception as handled, so it is not rethrown as unobserved, and the
+        // app keeps running with its proxy.
         e.SetObserved();
     }
 
