@@ -238,7 +238,7 @@ namespace beltetro.ellaLin
 
         void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            try { Watcher.WatcherBackgroundService.DisableSystemProxy(); ServiceLocator.Logger.LogError($"Dispatcher unhandled exception: {e.Exception}"); } catch { }
+            try { ServiceLocator.Logger.LogError($"Dispatcher unhandled exception: {e.Exception}"); } catch { }
             // Marked handled so the app keeps running after a UI-thread exception.
             e.Handled = true;
         }
@@ -250,7 +250,7 @@ namespace beltetro.ellaLin
 
         void TaskScheduler_UnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
         {
-            try { Watcher.WatcherBackgroundService.DisableSystemProxy(); ServiceLocator.Logger.LogError($"TaskScheduler unobserved task exception: {e.Exception}"); } catch { }
+            try { ServiceLocator.Logger.LogError($"TaskScheduler unobserved task exception: {e.Exception}"); } catch { }
             // Marks the exception observed so it is not escalated further.
             e.SetObserved();
         }
