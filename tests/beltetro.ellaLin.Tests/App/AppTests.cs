@@ -68,6 +68,34 @@ public class AppTests
     }
 
     [Fact]
+    public void Importing_an_older_version_removes_that_version_folder_and_keeps_the_current_one()
+    {
+        CoreVpnSetup.Ensure();
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "beltetro.ellaLin_3.0");
+        var rootExisted = Directory.Exists(root);
+        var install = Path.Combine(root, "beltetro.ellaLin_Tests");
+        var current = Path.GetFileName(Path.GetDirectoryName(
+            System.Configuration.ConfigurationManager.OpenExeConfiguration(
+                System.Configuration.ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath))!;
+        var older = Path.Combine(install, "0.0.0.1");
+        try
+        {
+            Directory.CreateDirectory(older);
+            Directory.CreateDirectory(Path.Combine(install, current));
+            File.WriteAllText(Path.Combine(older, "user.config"), "<configuration />");
+            File.WriteAllText(Path.Combine(install, current, "user.config"), "<configuration />");
+
+            Assert.True(SettingsProvider.Instance.CopySettingsFromPreviousVersion());
+            Assert.False(Directory.Exists(older));
+            Assert.True(File.Exists(Path.Combine(install, current, "user.config")));
+        }
+        finally
+        {
+            Directory.Delete(rootExisted ? install : root, true);
+        }
+    }
+
+    [Fact]
     public void Secrets_are_the_code_and_the_two_passwords_and_plain_or_broken_values_pass_as_plain()
     {
         Assert.True(SettingsSecretProtector.IsSensitive("SelectedCode"));

@@ -27,6 +27,15 @@ public class SettingsProviderTests
     }
 
     [Fact]
+    public void MissingValueTypeKey_IsNotReportedAsFound()
+    {
+        var settings = Provider();
+
+        Assert.False(settings.TryGetSetting<int>("SettingsProviderTests.MissingInt", out var value));
+        Assert.Equal(0, value);
+    }
+
+    [Fact]
     public void SaveRequestSendsChangeMessage_AndStoreFollowsTheChangedMessage()
     {
         var settings = Provider();
