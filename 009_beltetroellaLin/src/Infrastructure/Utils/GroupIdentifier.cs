@@ -30,7 +30,7 @@ namespace beltetro.ellaLin.Infrastructure.Utils
         private static int GetHashValue(string input, int size)
         {
             using var sha256 = SHA256.Create();
-            var hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(input));
+            var hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(input ?? string.Empty));
             // The remainder is taken before Math.Abs, so it is already between -9 and 9 and Abs
             // cannot overflow. For example, -1234567 % 10 = -7, which gives 7.
             return Math.Abs(BitConverter.ToInt32(hashBytes, 0) % size);
