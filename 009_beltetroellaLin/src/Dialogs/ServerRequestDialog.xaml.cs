@@ -42,14 +42,9 @@ namespace beltetro.ellaLin.Dialogs
             _serverRequestButton = GetTemplateChild(ServerRequestButtonName) as Button;
             _countrySupportTextBlock = GetTemplateChild(CountrySupportTextName) as TextBlock;
 
-            // The click handler is attached only when parameters were already set when the
-            // template was applied.
-            if (_dialogParams != null)
+            if (_serverRequestButton != null)
             {
-                if (_serverRequestButton != null)
-                {
-                    _serverRequestButton.Click += OnServerRequestButtonClick;
-                }
+                _serverRequestButton.Click += OnServerRequestButtonClick;
             }
 
             ConfigureUiControls();
