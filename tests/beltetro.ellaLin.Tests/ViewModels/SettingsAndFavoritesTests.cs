@@ -7,6 +7,7 @@ using beltetro.ellaLin.Models.Server;
 using beltetro.ellaLin.Settings;
 using beltetro.ellaLin.Tests.CoreVpn;
 using beltetro.ellaLin.ViewModels;
+using beltetro.ellaLin.ViewModels.Modals;
 using beltetro.ellaLin.ViewModels.SettingsPage;
 using beltetro.ellaLin.ViewModels.SettingsPage.VpnProxySettings;
 using CommunityToolkit.Mvvm.Input;
@@ -110,5 +111,25 @@ public class SettingsAndFavoritesTests
             Assert.Same(country, loaded.CountryServer);
         }
         finally { WeakReferenceMessenger.Default.UnregisterAll(vm); }
+    }
+
+    [Fact]
+    public void AutoConnectList_Search_KeepsOnlyGroupsWithTheSavedProtocol()
+    {
+        CoreVpnSetup.Ensure();
+        var protocol = ((VpnProtocol)SettingsProvider.Instance.GetSetting<byte>("Protocol", (byte)0)).ToString();
+        var offered = new CountryServer { CountryNameEn = "Germany", Servers = [CoreVpnSetup.NewServer(1, protocol, new())] };
+        var other = new CountryServer { CountryNameEn = "Austria", Servers = [CoreVpnSetup.NewServer(2, protocol + "-other", new())] };
+        var source = ServiceLocator.ServersService.ServersSource;
+        source.AddRange([offered, other]);
+        try
+        {
+            var vm = new AutomationServersContentViewModel();
+            Assert.Same(offered, Assert.Single(vm.AllServers));
+
+            vm.SearchText = "a";
+            Assert.Same(offered, Assert.Single(vm.AllServers));
+        }
+        finally { source.Clear(); }
     }
 }
