@@ -755,12 +755,12 @@ public partial class ServersViewModel : ObservableObject
 
                 _serversService.SelectServer(serverForSelect, !isSameCountrySelect, false);
 
-                var transparency = Application.Current.TryFindResource("UnavailableServerChangedString")?.ToString()
+                var messageFormat = Application.Current.TryFindResource("UnavailableServerChangedString")?.ToString()
                                    ?? "Server {0} is no longer available, it has been automatically replaced with {1}";
 
                 var newServerName = _serversService.GetCurrentServerName();
 
-                var text = string.Format(transparency, currentServerName, newServerName);
+                var text = string.Format(messageFormat, currentServerName, newServerName);
 
                 await DialogLocator.AttentionDialog.ShowAsync(new CustomDialogParams
                 {
