@@ -852,8 +852,8 @@ public class SettingsService : ViewModelBase, ISettingsService
     /// </summary>
     internal static string? GetValueParameter(string region, Dictionary<string, BaseParameter>? valueParameters, string pattern)
     {
-        var killSwitchParamsKey = string.Format(pattern, region);
-        return valueParameters?.FirstOrDefault(p => p.Key.Equals(killSwitchParamsKey)).Value?.DefaultValue?.Value;
+        var parameterKey = string.Format(pattern, region);
+        return valueParameters?.FirstOrDefault(p => p.Key.Equals(parameterKey)).Value?.DefaultValue?.Value;
     }
 
     /// <summary>
