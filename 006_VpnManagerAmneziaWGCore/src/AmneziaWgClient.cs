@@ -599,7 +599,7 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
 
         // True once a handshake response has been seen in this batch; a retry line after it in the
         // same batch is then treated as stale and does not undo the handshake.
-        bool isRecommunication = false;
+        bool handshakeSeenInBatch = false;
 
         foreach (var line in lines)
         {
@@ -625,7 +625,7 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
             if (line.IndexOf("Received handshake response", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 handshakeObserved = true;
-                isRecommunication = true;
+                handshakeSeenInBatch = true;
                 // Each response pushes the deadline out again, so Connected is reported only after
                 // the stabilization window has passed without a reset. Example: responses at t=0
                 // and t=3 give a deadline of t=8.
@@ -639,7 +639,7 @@ public class AmneziaWgClient : VpnClient<WireGuardConfig>, IWireGuardProperties
             // is reset; a retry before any response is normal startup noise and is ignored.
             if (IsHandshakeFailureLine(line) &&
                 handshakeObserved &&
-                isRecommunication == false)
+                handshakeSeenInBatch == false)
             {
                 handshakeObserved = false;
                 stabilizationDeadline = null;
