@@ -611,7 +611,7 @@ public class XRayVpnClient : VpnClient<XRayConfig>
     /// </summary>
     /// <param name="config">Configuration holding the server IP address.</param>
     /// <returns>Task containing the ping reply.</returns>
-    private Task<PingReply> IsServerAvailableAsync(XRayConfig config)
+    private Task<PingReply> PingServerAsync(XRayConfig config)
     {
         var tcs = new TaskCompletionSource<PingReply>();
         var ping = new Ping();
@@ -664,7 +664,7 @@ public class XRayVpnClient : VpnClient<XRayConfig>
                     }
 
                     // Check server availability
-                    var reply = await IsServerAvailableAsync(_config);
+                    var reply = await PingServerAsync(_config);
                     if (reply?.Status != IPStatus.Success)
                     {
                         Disconnect();
