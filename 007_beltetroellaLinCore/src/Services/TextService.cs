@@ -48,11 +48,11 @@ public class TextService
         for (var i = 0; i < maxLength; i++)
         {
             // Missing parts count as zero, so "1.2" equals "1.2.0".
-            var num1 = i < parts1.Length ? parts1[i] : 0;
-            var num2 = i < parts2.Length ? parts2[i] : 0;
+            var part1 = i < parts1.Length ? parts1[i] : 0;
+            var part2 = i < parts2.Length ? parts2[i] : 0;
             
-            if (num1 != num2)
-                return num1.CompareTo(num2);
+            if (part1 != part2)
+                return part1.CompareTo(part2);
         }
         
         return 0;
