@@ -477,9 +477,9 @@ namespace beltetro.ellaLin
                                 MoveFileEx(file, null, MOVEFILE_DELAY_UNTIL_REBOOT);
                                 Log($"Scheduled {file} for removal on next reboot.");
                             }
-                            catch(Exception ex_2)
+                            catch(Exception moveEx)
                             {
-                                Log($"MoveFileEx also failed: {ex_2.Message}");
+                                Log($"MoveFileEx also failed: {moveEx.Message}");
                             }
                         }
                     }

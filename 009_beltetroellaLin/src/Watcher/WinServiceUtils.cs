@@ -228,9 +228,9 @@ public  static class  WinServiceUtils
             Log($"ServiceController retrieved successfully. Status: {currentStatus}");
             return controller;
         }
-        catch (InvalidOperationException knsEx) // More specific for "service not found"
+        catch (InvalidOperationException notFoundEx) // More specific for "service not found"
         {
-            Log($"ServiceController not found: {knsEx.Message}");
+            Log($"ServiceController not found: {notFoundEx.Message}");
             return null;
         }
         catch (Exception ex)
