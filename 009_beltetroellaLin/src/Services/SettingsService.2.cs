@@ -183,7 +183,7 @@ public class SettingsService : ViewModelBase, ISettingsService
         _systemLaunch = Properties.Settings.Default.SystemLaunch;
         _minimizeOnConnect = Properties.Settings.Default.MinimizeOnConnect;
 
-        WeakReferenceMessenger.Default.Register<DeveloperModeSettingsChangedMessage>(this, OnDeveloperModelSettingsChanged);
+        WeakReferenceMessenger.Default.Register<DeveloperModeSettingsChangedMessage>(this, OnDeveloperModeSettingsChanged);
         WeakReferenceMessenger.Default.Register<RequestToResetSettingsMessage>(this, OnRequestToResetSettings);
     }
 
@@ -817,7 +817,7 @@ public class SettingsService : ViewModelBase, ISettingsService
 
     #endregion
 
-    private void OnDeveloperModelSettingsChanged(object recipient, DeveloperModeSettingsChangedMessage message)
+    private void OnDeveloperModeSettingsChanged(object recipient, DeveloperModeSettingsChangedMessage message)
     {
         // While developer mode is locked, override messages are dropped, so remote values stay in
         // force.

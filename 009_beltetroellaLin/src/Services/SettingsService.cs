@@ -216,7 +216,7 @@ public class SettingsService : ViewModelBase, ISettingsService
         _systemLaunch = Settings.Default.SystemLaunch;
         _minimizeOnConnect = Settings.Default.MinimizeOnConnect;
 
-        WeakReferenceMessenger.Default.Register<DeveloperModeSettingsChangedMessage>(this, OnDeveloperModelSettingsChanged);
+        WeakReferenceMessenger.Default.Register<DeveloperModeSettingsChangedMessage>(this, OnDeveloperModeSettingsChanged);
         WeakReferenceMessenger.Default.Register<RequestToResetSettingsMessage>(this, OnRequestToResetSettings);
     }
 
@@ -1144,7 +1144,7 @@ public class SettingsService : ViewModelBase, ISettingsService
     /// This is ignored while the lock is set. A padding of -1 and a blank domain mean "leave
     /// unchanged".
     /// </summary>
-    private void OnDeveloperModelSettingsChanged(object recipient, DeveloperModeSettingsChangedMessage message)
+    private void OnDeveloperModeSettingsChanged(object recipient, DeveloperModeSettingsChangedMessage message)
     {
         if (Settings.Default.DeveloperModeLock)
             return;
