@@ -285,8 +285,7 @@ public partial class MainViewModel : ObservableObject
             case VpnProtocol.OpenVpn:
             case VpnProtocol.OpenVpnTcp:
                 var isUdp = protocol == VpnProtocol.OpenVpn;
-                var str = isUdp ? "ou" : "ot";
-                var stringBuilder = new StringBuilder(str);
+                var stringBuilder = new StringBuilder(isUdp ? "ou" : "ot");
                 stringBuilder.Append(':');
 
                 if (obfProvider.AnyObfuscation(VpnObfuscation.BasicObfus_1))

@@ -29,8 +29,7 @@ public static class ResponseParser
     {
         try
         {
-            var result = JsonSerializer.Deserialize<T>(jsonString, _options);
-            return result;
+            return JsonSerializer.Deserialize<T>(jsonString, _options);
         }
         catch (Exception)
         {
@@ -62,9 +61,7 @@ public static class ResponseParser
     {
         try
         {
-            var jsonString = await ReadContentAsString(responseMessage);
-
-            return jsonString;
+            return await ReadContentAsString(responseMessage);
         }
         catch (Exception)
         {

@@ -411,8 +411,7 @@ namespace VpnManager.OpenVPN.Core.Tap
                             if (string.Equals(currentPnpId, pnpDeviceId, StringComparison.OrdinalIgnoreCase))
                             {
                                 // Found the matching adapter
-                                string? adapterName = connectionKey.GetValue("Name") as string;
-                                return adapterName;
+                                return connectionKey.GetValue("Name") as string;
                             }
                         }
                     }

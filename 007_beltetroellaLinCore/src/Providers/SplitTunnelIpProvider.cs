@@ -479,11 +479,9 @@ public class SplitTunnelIpProvider
             bypassProvider.Routes.Concat(additionalIpAddresses ?? []));
         // Each forced host becomes a /32 or /128 route; a value that is not a plain address makes
         // ToCidr throw.
-        var result = forcedTunnelHosts
+        return forcedTunnelHosts
             .Select(ToCidr)
             .ToList();
-
-        return result;
     }
 
     private IReadOnlyList<string> BuildWireGuardExcludedAllowedIps(IReadOnlyList<string> ipAddresses)

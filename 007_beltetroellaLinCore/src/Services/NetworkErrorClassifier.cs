@@ -34,7 +34,7 @@ public static class NetworkErrorClassifier
     {
         // Only the outer exception is tested for cancellation. An OperationCanceledException
         // nested deeper falls through to the checks below.
-        if (ex is OperationCanceledException canceled)
+        if (ex is OperationCanceledException)
         {
             if (userToken is { IsCancellationRequested: true })
             {
