@@ -647,7 +647,7 @@ namespace VpnManager.XRay.Core
             var iteration = 0;
             // Example: 1000 / 150 = 6, so a snapshot is logged after every 6th failed poll, which
             // is about every 900 ms.
-            var logEvery = Math.Max(1, (int)(1000 / WinTunDiscoveryPollMs));
+            var logEvery = Math.Max(1, 1000 / WinTunDiscoveryPollMs);
             while (adapter == null)
             {
                 token.ThrowIfCancellationRequested();
@@ -1336,7 +1336,7 @@ namespace VpnManager.XRay.Core
                 // The tunnel adapter is found by interface index, not by name. If it is missing,
                 // the baseline stays 0 and the adapter's total counters are reported.
                 var tunAdapter = NetworkInterface.GetAllNetworkInterfaces()
-                    .FirstOrDefault(n => (long)(ulong)NetworkInterfaceUtils.GetInterfaceIndex(n) == (long)_tunIndex);
+                    .FirstOrDefault(n => NetworkInterfaceUtils.GetInterfaceIndex(n) == _tunIndex);
 
                 if (tunAdapter != null)
                 {
@@ -1372,7 +1372,7 @@ namespace VpnManager.XRay.Core
                         }
 
                         var adapters = NetworkInterface.GetAllNetworkInterfaces();
-                        var tunAdapter = adapters.FirstOrDefault(n => (long)(ulong)NetworkInterfaceUtils.GetInterfaceIndex(n) == (long)_tunIndex);
+                        var tunAdapter = adapters.FirstOrDefault(n => NetworkInterfaceUtils.GetInterfaceIndex(n) == _tunIndex);
 
                         if (tunAdapter != null)
                         {

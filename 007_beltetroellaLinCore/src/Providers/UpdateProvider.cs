@@ -467,7 +467,7 @@ public class UpdateProvider
             // awaited, so the download runs while the dialog is shown. The dialog is dismissed
             // whether or not the update succeeded.
             var cancelTokenSource = new CancellationTokenSource();
-            ((IDialog<ProgressDialogParams>)DialogLocator.ProgressDialog).ShowAsync(new ProgressDialogParams(
+            DialogLocator.ProgressDialog.ShowAsync(new ProgressDialogParams(
                 Application.Current.TryFindResource("UpdatingString")?.ToString() ?? "Updating...",
                 Application.Current.TryFindResource("DownloadingUpdatesString")?.ToString() ?? "Please wait, updates are downloading",
                 cancelTokenSource));
@@ -481,7 +481,7 @@ public class UpdateProvider
                 }
             }
 
-            ((IDialog<ProgressDialogParams>)DialogLocator.ProgressDialog).Dismiss();
+            DialogLocator.ProgressDialog.Dismiss();
         }
         return result;
     }

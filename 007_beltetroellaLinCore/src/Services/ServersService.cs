@@ -481,7 +481,7 @@ namespace beltetro.ellaLin.Core.Services
                         {
                             var timeout = timeoutProvider.GetTimeout(policy, attempt);
                             statusesResp = await statusesRequestBuilder
-                                .Create((HttpClientHandler?)null)
+                                .Create(null)
                                 .SetTimeout(timeout)
                                 .Get(ServerStatusEndpoint)
                                 .SendAsync(null);
@@ -612,11 +612,11 @@ namespace beltetro.ellaLin.Core.Services
             ServiceLocator.Logger.LogInformation("Syncing favorite servers...");
 
             var favoriteCountries = ServersSource
-                .Where(cs => ((BaseServer)cs).IsFavorite)
+                .Where(cs => cs.IsFavorite)
                 .ToDictionary(cs => cs.CountryCode ?? string.Empty, cs => cs);
             var favoriteServers = ServersSource
                 .SelectMany(cs => cs.Servers)
-                .Where(s => ((BaseServer)s).IsFavorite && s.Id.HasValue)
+                .Where(s => s.IsFavorite && s.Id.HasValue)
                 .ToDictionary(s => s.Id!.Value, s => s);
 
             int favoriteCountriesCount = 0;
@@ -626,7 +626,7 @@ namespace beltetro.ellaLin.Core.Services
             {
                 if (!string.IsNullOrEmpty(countryServer.CountryCode) && favoriteCountries.ContainsKey(countryServer.CountryCode))
                 {
-                    ((BaseServer)countryServer).IsFavorite = true;
+                    countryServer.IsFavorite = true;
                     favoriteCountriesCount++;
                 }
 
@@ -634,7 +634,7 @@ namespace beltetro.ellaLin.Core.Services
                 {
                     if (server.Id.HasValue && favoriteServers.ContainsKey(server.Id.Value))
                     {
-                        ((BaseServer)server).IsFavorite = true;
+                        server.IsFavorite = true;
                         favoriteServersCount++;
                     }
                 }
@@ -904,7 +904,7 @@ namespace beltetro.ellaLin.Core.Services
                         using var serversRequestBuilder = _requestBuilderFactory.Create();
                         var timeout = timeoutProvider.GetTimeout(policy, attempt);
                         serversResp = await serversRequestBuilder
-                            .Create((HttpClientHandler?)null)
+                            .Create(null)
                             .SetTimeout(timeout)
                             .Get(string.Format(ServerListEndpoint, code))
                             .SendAsync(null);
@@ -1049,7 +1049,7 @@ namespace beltetro.ellaLin.Core.Services
                 // The status request has no timeout and no retry. A failed reply leaves the string
                 // empty, which yields an empty map below.
                 var statusResp = await statusRequestBuilder
-                    .Create((HttpClientHandler?)null)
+                    .Create(null)
                     .Get(ServerStatusEndpoint)
                     .SendAsync(null);
                 var statuses = statusResp.IsSuccessStatusCode
@@ -1260,7 +1260,7 @@ namespace beltetro.ellaLin.Core.Services
                 try
                 {
                     serversResp = await serversRequestBuilder
-                        .Create((HttpClientHandler?)null)
+                        .Create(null)
                         .Get(string.Format(PagedServerListEndpoint, code, apiPage, perPage))
                         .SendAsync(null);
                 }

@@ -228,7 +228,7 @@ public class VpnService : beltetro.ellaLin.Models.Interfaces.IVpnService, IDispo
     public async Task ConnectAsync(Server? server = null)
     {
         // Stored as a byte; 0 when the setting is missing.
-        var protocol = (byte)SettingsProvider.Instance.GetSetting("Protocol", (byte)0);
+        var protocol = SettingsProvider.Instance.GetSetting("Protocol", (byte)0);
 
         // Auto is resolved into a concrete protocol by the Auto connect service.
         if (protocol == AutoProtocolCode)

@@ -313,7 +313,7 @@ public abstract class BaseDialogControl<T> : Control, IOverlayDialog
     private void FocusInitialElement()
     {
         var preferred = GetInitialFocusOverride()
-            ?? (CloseButton is { IsVisible: true } ? (UIElement)CloseButton : FindFirstFocusable(this));
+            ?? (CloseButton is { IsVisible: true } ? CloseButton : FindFirstFocusable(this));
         var target = preferred;
         // Without a rounded Border above the target, the whole control is marked as the dialog.
         FrameworkElement? dialogBox = target != null ? FindDialogBox(target) : null;
@@ -545,7 +545,7 @@ public abstract class BaseDialogControl<T> : Control, IOverlayDialog
 
         // Same choice as the initial focus, but nothing is announced or marked as a dialog.
         var preferred = GetInitialFocusOverride()
-            ?? (CloseButton is { IsVisible: true } ? (UIElement)CloseButton : FindFirstFocusable(this));
+            ?? (CloseButton is { IsVisible: true } ? CloseButton : FindFirstFocusable(this));
         if (preferred == null)
         {
             return;

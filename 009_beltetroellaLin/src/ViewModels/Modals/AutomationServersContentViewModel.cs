@@ -96,7 +96,7 @@ namespace beltetro.ellaLin.ViewModels.Modals
         {
             // The setting is stored as a byte and cast to the enum; with no saved value, 0 is
             // used. The enum name is then matched against service keys.
-            VpnProtocol protocol = (VpnProtocol)SettingsProvider.Instance.GetSetting<byte>("Protocol", (byte)0);
+            VpnProtocol protocol = (VpnProtocol)SettingsProvider.Instance.GetSetting<byte>("Protocol", 0);
 
             // Groups or servers with null collections are treated as having no match rather than
             // throwing.
@@ -136,7 +136,7 @@ namespace beltetro.ellaLin.ViewModels.Modals
         private void UpdateServers()
         {
             List<CountryServer>? allServers = null;
-            VpnProtocol protocol = (VpnProtocol)SettingsProvider.Instance.GetSetting<byte>("Protocol", (byte)0);
+            VpnProtocol protocol = (VpnProtocol)SettingsProvider.Instance.GetSetting<byte>("Protocol", 0);
             var protocolServers = _serversService.ServersSource
             .Where(countryServer =>
             countryServer.Servers?.Any(server => server.Services?.Any(service => service.Key == protocol.ToString()) == true) == true).ToList();
