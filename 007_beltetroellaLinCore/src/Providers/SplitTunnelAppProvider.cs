@@ -327,7 +327,7 @@ public sealed class SplitTunnelAppProvider
                     if (recvLen >= 20)
                     {
                         byte protocol = WinDivertNative.GetProtocol(packet);
-                        if (protocol == 6 || protocol == 17)
+                        if (protocol == WinDivertNative.ProtoTcp || protocol == WinDivertNative.ProtoUdp)
                         {
                             int ipHeaderLen = WinDivertNative.GetIpHeaderLength(packet);
                             // The four bytes past the IP header hold the source and destination
@@ -404,7 +404,7 @@ public sealed class SplitTunnelAppProvider
                     if (recvLen >= 20)
                     {
                         byte protocol = WinDivertNative.GetProtocol(packet);
-                        if (protocol == 6 || protocol == 17)
+                        if (protocol == WinDivertNative.ProtoTcp || protocol == WinDivertNative.ProtoUdp)
                         {
                             int ipHeaderLen = WinDivertNative.GetIpHeaderLength(packet);
                             if (recvLen >= ipHeaderLen + 4)

@@ -247,7 +247,7 @@ public class SettingsService : ViewModelBase, ISettingsService
             WeakReferenceMessenger.Default.Send(new ChangeSettingsMessage(key: "Obfuscations", value: "chameleon_2|awg2s4"));
         }
 
-        SetMaxPadding(32);
+        SetMaxPadding(HardSettings.DefaultMaxPadding);
 
         if (!SettingsProvider.Instance.SettingExists<byte>("Autoconnect") || isForce)
             automationVM.UpdateAutoConnect(AutoconnectMode.Off);
@@ -329,7 +329,7 @@ public class SettingsService : ViewModelBase, ISettingsService
                 // Marking the group as hard-set lets GetDomain replace this fallback of 25 with a
                 // computed group on the next successful sync.
                 SettingsProvider.Instance.SetSetting("HardGroupNumberSet", true);
-                groupNumber = 25;
+                groupNumber = HardSettings.DefaultGroupNumber;
                 SettingsProvider.Instance.SetSetting("GroupNumber", groupNumber);
             }
 
@@ -559,7 +559,7 @@ public class SettingsService : ViewModelBase, ISettingsService
             // overrides it inside SetMaxPadding.
             SetMaxPadding(short.TryParse(maxPaddingParamsValue, out var maxPaddingValue)
                 ? maxPaddingValue
-                : (short)32);
+                : HardSettings.DefaultMaxPadding);
 
             var isApiDomainEmpty = string.IsNullOrWhiteSpace(ApiDomain);
 
