@@ -67,16 +67,16 @@ public class VpnStateInterceptionService
         // and is true.
         if (SettingsProvider.Instance.TryGetSetting<bool>("MinimizeOnConnect", out var minimizeOnConnect) && minimizeOnConnect)
         {
-            var mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
-            if (mainWindow != null && mainWindow.IsWindowVisible)
+            // Message handlers may run off the UI thread, so the window is read and changed
+            // through the synchronization context provider.
+            ProviderLocator.SynchronizationContextProvider.Run(() =>
             {
-                // Message handlers may run off the UI thread, so the window change is marshalled
-                // through the synchronization context provider.
-                ProviderLocator.SynchronizationContextProvider.Run(() =>
+                var mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+                if (mainWindow != null && mainWindow.IsWindowVisible)
                 {
                     mainWindow.ChangeVisibilityState(false);
-                }, default);
-            }
+                }
+            }, default);
         }
     }
 
