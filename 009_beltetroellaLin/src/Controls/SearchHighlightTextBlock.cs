@@ -59,10 +59,11 @@ namespace beltetro.ellaLin.Controls
             try
             {
                 _isUpdating = true;
-                Inlines.Clear();
-
+                // Read before the runs are cleared: clearing them empties Text.
                 var text = Text;
                 var searchText = SearchText;
+
+                Inlines.Clear();
 
                 // Empty Text leaves no inlines at all. Empty SearchText shows the whole text
                 // without highlight.
