@@ -64,10 +64,11 @@ public class SearchHighlightTextBlock : TextBlock
         try
         {
             _isUpdating = true;
-            Inlines.Clear();
-
+            // Read before the runs are cleared: clearing them empties Text.
             var text = Text;
             var search = SearchText;
+
+            Inlines.Clear();
 
             // Empty or null Text leaves no inlines at all.
             if (string.IsNullOrEmpty(text))
