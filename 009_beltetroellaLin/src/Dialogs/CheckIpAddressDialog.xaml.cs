@@ -43,8 +43,8 @@ public class CheckIpAddressDialog : BaseDialogControl<bool>, ICheckIpAddressDial
     public override void Dismiss()
     {
         base.Dismiss();
-        // Cancelling puts the shared view model back to Checking.
-        ViewModelLocator.CheckIpAddressViewModel.State = CheckIpState.Checking;
+        // Cancelling resets the shared view model to None.
+        ViewModelLocator.CheckIpAddressViewModel.State = CheckIpState.None;
     }
 
     //Пока диалог открыт, объявляем ход и результат проверки IP для экранного диктора
