@@ -119,9 +119,9 @@ public class AutoUpdateViewModel : ObservableObject
 
     private void OnNavigated(object recipient, NavigatedMessage message)
     {
-        // The pending update dialog is shown only on the VpnProxySettings page, so navigation to
+        // The pending update dialog is shown only on the auto-update page, so navigation to
         // other pages leaves the flag set for later.
-        if (message.Page != PagesEnum.VpnProxySettings)
+        if (message.Page != PagesEnum.AutoUpdate)
             return;
 
         var needDisplayUpdateDialog = SettingsProvider.Instance.GetSetting("NeedDisplayUpdateDialog", false);
